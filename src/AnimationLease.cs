@@ -16,7 +16,7 @@ namespace Iaido_Katana
     // and gives the spearman back -- at the same speed, on his own path -- when the
     // animation archetype is wrong, the animator has been destroyed, the game slows him
     // itself, or he stops following the animation we began.
-    internal sealed class AnimationLease
+    internal sealed partial class AnimationLease
     {
         /// <summary>
         /// Read by Current to re-check the lease against its own player and animator.

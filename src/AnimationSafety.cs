@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace Iaido_Katana
 {
-    internal static class AnimationSafety
+    internal static partial class AnimationSafety
     {
         internal const float EntryGrace = .5f;
         /// <summary>
@@ -92,7 +92,7 @@ namespace Iaido_Katana
         /// Tracks the speed the game had before any write, the last speed written, and whether a
         /// write is outstanding.
         /// </summary>
-        internal sealed class SpeedState
+        internal sealed partial class SpeedState
         {
             internal float GameSpeed;
             internal float LastSpeed;
@@ -121,7 +121,7 @@ namespace Iaido_Katana
         /// <summary>
         /// Remembers the last state hashes and times seen, and how long they have held still.
         /// </summary>
-        internal sealed class Progress
+        internal sealed partial class Progress
         {
             private bool _seen;
             private int _state;

@@ -17,7 +17,7 @@ namespace Iaido_Katana;
 // fades out with age. It stores world points, so a blade that changes mid cut just adds
 // more points. One strip between base and tip, drawn with the trail material of the
 // game's own sword.
-internal sealed class BladeTrail
+internal sealed partial class BladeTrail
 {
     // How long a slash reads, and how many points it keeps.
     private const float Life = 0.22f;
@@ -32,7 +32,7 @@ internal sealed class BladeTrail
     /// Scale stores only lossyScale.x and multiplies every local offset, so the ribbon follows the
     /// blade's x scale alone.
     /// </summary>
-    private struct Point { internal Vector3 Pos; internal Quaternion Rot; internal float Scale; internal float Time; }
+    private partial struct Point { internal Vector3 Pos; internal Quaternion Rot; internal float Scale; internal float Time; }
 
     /// <summary>
     /// These buffers are cleared and refilled on every Sample rather than reallocated.

@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace Iaido_Katana
 {
-    internal static class Chop
+    internal static partial class Chop
     {
         /// <summary>
         /// Holds the layer mask once it has been built, so the layer names are looked up only on

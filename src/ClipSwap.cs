@@ -21,7 +21,7 @@ namespace Iaido_Katana
     /// Own attack animations. While the katana is held, the game's greatsword clips on the player's
     /// animator are replaced by name through an override controller built on the animator's own one.
     /// </summary>
-    internal static class ClipSwap
+    internal static partial class ClipSwap
     {
         /// <summary>
         /// Manifest resource name of the embedded asset bundle; if it is absent, no clips load and
@@ -32,7 +32,7 @@ namespace Iaido_Katana
         /// <summary>
         /// Per-animator record of the override built for it and the controller it was built on.
         /// </summary>
-        private sealed class Swap
+        private sealed partial class Swap
         {
             /// <summary>
             /// The controller the override was built on; Step puts it back when the katana is put

@@ -19,7 +19,7 @@ namespace Iaido_Katana
     /// The katana's answer to a parry: a strike on the parried attacker after a short delay, with an
     /// optional swing animation, and a cut across whoever else stands in the stroke.
     /// </summary>
-    internal static class Counter
+    internal static partial class Counter
     {
         const float CounterPush = 5f;    // TakeDamage discards pushes under 2
         const float SwingTimeout = 0.6f; // the strike lands by this even when the swing reports no hit

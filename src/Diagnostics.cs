@@ -15,7 +15,7 @@ namespace Iaido_Katana
     // Finding stuck attacks, in one file: the breadcrumb history, the
     // throttled animator snapshot, the watchdog that logs an attack flag that
     // stays up too long, and the animation dump.
-    internal static class Diagnostics
+    internal static partial class Diagnostics
     {
         /// <summary>
         /// Static, so the full controller dump happens once per session, for the first animator

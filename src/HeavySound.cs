@@ -18,7 +18,7 @@ namespace Iaido_Katana
     // The heavy swing's sound: the game's sword swing clip and its overlay,
     // pitched down and played as a row of tapering taps, and a swell sound
     // embedded in the dll whose peak is placed on the blow.
-    internal static class HeavySound
+    internal static partial class HeavySound
     {
         /// <summary>
         /// Names passed to ThunderCharge.ClipOf, which returns a clip and its mixer group.

@@ -13,7 +13,7 @@ using UnityEngine;
 namespace Iaido_Katana
 {
     // The three katana variants; they differ in their stats and crafting recipe.
-    internal static class Katana
+    internal static partial class Katana
     {
         /// <summary>
         /// IsKatana and IsThunderblood match the shared name against the tokens, not the prefab

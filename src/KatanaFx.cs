@@ -23,7 +23,7 @@ namespace Iaido_Katana
     // charge, the slash sounds, and the lightning, sparks and flames copied from other
     // weapon prefabs. The materials are copies of a prefab's trail material; the plugin
     // only wires them together and owns the lifetimes.
-    internal static class KatanaFx
+    internal static partial class KatanaFx
     {
         // The trail material field of MeleeWeaponTrail.
         private static readonly HarmonyLib.AccessTools.FieldRef<MeleeWeaponTrail, Material> TrailMaterial =

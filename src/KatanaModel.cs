@@ -17,7 +17,7 @@ using UnityEngine;
 
 namespace Iaido_Katana;
 
-internal static class KatanaModel
+internal static partial class KatanaModel
 {
     // Meshes and textures are embedded in the dll. The emission only shows through the
     // game sword material's own emission pass.

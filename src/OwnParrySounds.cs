@@ -18,7 +18,7 @@ namespace Iaido_Katana;
 //
 // Loaded from config/Iaido_Katana/ParrySounds, the dll carries no sounds. With an empty
 // folder nothing is played here.
-internal static class OwnParrySounds
+internal static partial class OwnParrySounds
 {
     /// <summary>
     /// Used only in log text; Folder builds the actual path.

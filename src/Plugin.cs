@@ -34,7 +34,7 @@ namespace Iaido_Katana
     [BepInPlugin(ModGuid, ModName, ModVersion)]
     [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
-    public class Plugin : BaseUnityPlugin
+    public partial class Plugin : BaseUnityPlugin
     {
         /// <summary>
         /// ModGuid also names the Harmony instance and the second settings file, so changing it
@@ -243,7 +243,7 @@ namespace Iaido_Katana
         /// Holds the fields ApplyMoveSettings overwrites on a katana: the animation state, plus
         /// each attack's animation name, chain levels and random animations.
         /// </summary>
-        private struct BaseMoveset
+        private partial struct BaseMoveset
         {
             internal ItemDrop.ItemData.AnimationState State;
             internal string Attack;
