@@ -88,8 +88,5 @@ namespace Iaido_Katana
             _renderer.enabled = true;
         }
 
-        private partial struct Point
-        {
-        }
     }
 }

@@ -32,7 +32,7 @@ internal sealed partial class BladeTrail
     /// Scale stores only lossyScale.x and multiplies every local offset, so the ribbon follows the
     /// blade's x scale alone.
     /// </summary>
-    private partial struct Point { internal Vector3 Pos; internal Quaternion Rot; internal float Scale; internal float Time; }
+    private struct Point { internal Vector3 Pos; internal Quaternion Rot; internal float Scale; internal float Time; }
 
     /// <summary>
     /// These buffers are cleared and refilled on every Sample rather than reallocated.

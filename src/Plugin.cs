@@ -243,7 +243,7 @@ namespace Iaido_Katana
         /// Holds the fields ApplyMoveSettings overwrites on a katana: the animation state, plus
         /// each attack's animation name, chain levels and random animations.
         /// </summary>
-        private partial struct BaseMoveset
+        private struct BaseMoveset
         {
             internal ItemDrop.ItemData.AnimationState State;
             internal string Attack;
