@@ -384,10 +384,6 @@ namespace UnityEngine
         {
         }
 
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f)
-        {
-        }
-
         public static void DrawRay(Vector3 start, Vector3 dir)
         {
         }
