@@ -107,6 +107,18 @@ namespace UnityEngine
         {
             if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract)
                 throw new ArgumentException("AddComponent: " + type + " is not a component type.");
+            if (typeof(Transform).IsAssignableFrom(type))
+            {
+                // a RectTransform takes the place of the plain Transform; an object has only one
+                if (type.IsInstanceOfType(_transform))
+                    return _transform;
+                var t = (Transform)Activator.CreateInstance(type, true);
+                t.Attach(this);
+                Components[Components.IndexOf(_transform)] = t;
+                _transform.ReplaceWith(t);
+                _transform = t;
+                return t;
+            }
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this);
             Components.Add(c);

@@ -228,6 +228,8 @@ namespace UnityEngine
             go.tag = source.tag;
             go.ActiveSelfRaw = source.activeSelf;
             map[source] = go;
+            if (source.transform.GetType() != typeof(Transform))
+                ((Transform)go.AddComponentRaw(source.transform.GetType())).CopyLayout(source.transform);
             Transform st = source.transform, gt = go.transform;
             map[st] = gt;
             gt.localPosition = st.localPosition;
@@ -334,6 +336,11 @@ namespace UnityEngine
             }
             return value;
         }
+    }
+
+    // a data asset; what it holds is up to its subclasses
+    public class ScriptableObject : Object
+    {
     }
 
     public static class Resources

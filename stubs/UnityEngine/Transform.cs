@@ -107,6 +107,32 @@ namespace UnityEngine
             _parent = null;
         }
 
+        // moves this transform's place in the hierarchy, its local values and its children over to t
+        // (a RectTransform taking the place of a plain Transform); this one is then gone
+        internal void ReplaceWith(Transform t)
+        {
+            t._localPosition = _localPosition;
+            t._localRotation = _localRotation;
+            t._localScale = _localScale;
+            t._parent = _parent;
+            if (_parent != null)
+                _parent.Children[_parent.Children.IndexOf(this)] = t;
+            _parent = null;
+            foreach (Transform c in Children)
+            {
+                c._parent = t;
+                t.Children.Add(c);
+            }
+            Children.Clear();
+            Destroyed = true;
+            Live.Remove(this);
+        }
+
+        // copies the layout values a Transform subtype adds (Instantiate calls this)
+        internal virtual void CopyLayout(Transform from)
+        {
+        }
+
         public Transform Find(string path)
         {
             Transform t = this;
