@@ -355,7 +355,7 @@ namespace Iaido_Katana
             }
             else
                 IaiStance.HoldSlash(player, freeze);
-            ImpactFrame.Play(hit.m_point, true, false);
+            ImpactFrame.Play(hit.m_point, true);
 
             // The skill is raised once per counter, however many targets it hits.
             player.RaiseSkill(Skills.SkillType.Swords, 1f);
@@ -443,7 +443,7 @@ namespace Iaido_Katana
 
             LocalFreeze(player, Plugin.ImpactFreeze.Value);
             IaiStance.HoldDaisho(player, Plugin.ImpactFreeze.Value);
-            ImpactFrame.Play(point, true, true);
+            ImpactFrame.Play(point, true);
         }
 
         static HitData Hit(Player player, Character target, ItemDrop.ItemData weapon, float factor)

@@ -231,9 +231,9 @@ internal static partial class KatanaModel
                     material = renderer.sharedMaterial;
                 }
                 renderer.enabled = false;
-                foreach (Collider collider in filter.GetComponents<Collider>())
+                foreach (Collider each in filter.GetComponents<Collider>())
                 {
-                    collider.enabled = false;
+                    each.enabled = false;
                 }
             }
         }

@@ -487,7 +487,7 @@ internal static class Thunderclap
             if (!_impact)
             {
                 _impact = true;
-                ImpactFrame.Play(hit.m_point, false, false);
+                ImpactFrame.Play(hit.m_point, false);
             }
             // One skill raise for each enemy actually hit.
             player.RaiseSkill(Skills.SkillType.Swords, 1f);

@@ -90,6 +90,39 @@ public class HitData
         return m_damage.GetTotalDamage();
     }
 
+    // The attacking character, found among the live characters by its ZDOID.
+    public Character GetAttacker()
+    {
+        if (m_attacker.IsNone())
+        {
+            return null;
+        }
+        foreach (var character in Character.GetAllCharacters())
+        {
+            if (character && character.GetZDOID() == m_attacker)
+            {
+                return character;
+            }
+        }
+        return null;
+    }
+
+    public void SetAttacker(Character attacker)
+    {
+        m_attacker = attacker ? attacker.GetZDOID() : ZDOID.None;
+    }
+
+    // Takes `damage` off the hit, spread over its damage types in proportion.
+    public void BlockDamage(float damage)
+    {
+        var total = GetTotalDamage();
+        if (total <= 0f)
+        {
+            return;
+        }
+        m_damage.Modify(Mathf.Clamp01((total - damage) / total));
+    }
+
     public HitData Clone()
     {
         return (HitData)MemberwiseClone();

@@ -1,5 +1,6 @@
 // Stand-in for the game's Skills: not the game; only what the mod calls.
 using System.Collections.Generic;
+using UnityEngine;
 
 public class Skills
 {
@@ -39,6 +40,15 @@ public class Skills
     public float GetSkillFactor(SkillType skill)
     {
         return GetSkillLevel(skill) / 100f;
+    }
+
+    // Damage factor for one hit: an unskilled hit lands between 0.4 and 0.6 of full, a master's near full.
+    public float GetRandomSkillFactor(SkillType skill)
+    {
+        var factor = GetSkillFactor(skill);
+        var high = Mathf.Lerp(0.6f, 1f, factor);
+        var low = Mathf.Lerp(0.4f, 0.9f, factor);
+        return UnityEngine.Random.Range(low, high);
     }
 
     public void SetSkillLevel(SkillType skill, float level)

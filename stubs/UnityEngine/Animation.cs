@@ -425,6 +425,20 @@ namespace UnityEngine
             StartState(stateName, layer, 0f, float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime);
         }
 
+        // the state whose short name or full path ("Layer.state") hashes to stateNameHash
+        public void Play(int stateNameHash, int layer, float normalizedTime)
+        {
+            if (_controller == null)
+                return;
+            var candidates = new List<RuntimeAnimatorController.State>(_controller.Base.States);
+            for (int i = 0; i < layerCount; i++)
+                candidates.Add(IdleOf(i));
+            RuntimeAnimatorController.State s = candidates.FirstOrDefault(x => (layer < 0 || x.Layer == layer) &&
+                (StringToHash(x.Name) == stateNameHash || StringToHash(GetLayerName(x.Layer) + "." + x.Name) == stateNameHash));
+            if (s != null)
+                Play(s.Name, s.Layer, normalizedTime);
+        }
+
         public void CrossFade(string stateName, float normalizedTransitionDuration) => CrossFade(stateName, normalizedTransitionDuration, -1, 0f);
 
         public void CrossFade(string stateName, float normalizedTransitionDuration, int layer, float normalizedTimeOffset = 0f)

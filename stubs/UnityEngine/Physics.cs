@@ -125,6 +125,13 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
+        // Unity 6's name for velocity
+        public Vector3 linearVelocity
+        {
+            get => velocity;
+            set => velocity = value;
+        }
+
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }

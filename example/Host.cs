@@ -1,0 +1,32 @@
+// The host's part, as BepInEx, Jotunn and the game do it around the plug-in: points BepInEx at a
+// folder, builds the stand-in world, creates Plugin so Awake runs, raises Jotunn's
+// prefabs-available event so the katanas are made, spawns a player holding a katana and ticks frames.
+using BepInEx;
+using HarmonyLib;
+using Iaido_Katana;
+using Jotunn.Managers;
+using UnityEngine;
+
+namespace Example
+{
+    public static class Host
+    {
+        public static Plugin Plugin;
+        public static Player Player;
+
+        public static Plugin Start(string bepinexRoot, string katana = "IaidoKatanaSteel")
+        {
+            // a start in the same process begins from a fresh game: the last start's patches and objects go
+            new Harmony("Example").UnpatchAll(Plugin.ModGuid);
+            Frames.Reset();
+            Paths.SetRoot(bepinexRoot);
+            StandInWorld.Create();
+            Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            PrefabManager.RaiseVanillaPrefabsAvailable();
+            Player = StandInWorld.SpawnPlayer(Vector3.zero);
+            StandInWorld.Equip(Player, katana);
+            Frames.Run(0.2f);
+            return Plugin;
+        }
+    }
+}
