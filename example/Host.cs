@@ -28,5 +28,12 @@ namespace Example
             Frames.Run(0.2f);
             return Plugin;
         }
+
+        // one frame of the player's input, as the game's controller hands it on, then the frame
+        public static void Press(bool attack = false, bool secondary = false, bool block = false, bool dodge = false)
+        {
+            Player.SetControls(Vector3.zero, attack, attack, secondary, secondary, block, block, false, false, false, false, dodge);
+            Frames.Tick();
+        }
     }
 }

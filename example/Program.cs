@@ -30,10 +30,38 @@ namespace Example
             Console.WriteLine("player holds " + Host.Player.GetRightItem()?.m_dropPrefab?.name);
             foreach (string action in actions)
             {
-                Console.WriteLine("unknown action " + action);
-                return 1;
+                if (action == "swing") Swing(3, false);
+                else if (action == "heavy") Swing(1, true);
+                else
+                {
+                    Console.WriteLine("unknown action " + action);
+                    return 1;
+                }
             }
             return 0;
+        }
+
+        // presses attack (or the heavy) `count` times at a creature in front and prints each swing
+        private static void Swing(int count, bool heavy)
+        {
+            Player player = Host.Player;
+            Character target = StandInWorld.SpawnCreature("Troll", player.transform.position + player.transform.forward * 1.5f, 5000f);
+            for (int i = 0; i < count; i++)
+            {
+                float health = target.GetHealth(), stamina = player.GetStamina(), start = Time.time;
+                Host.Press(attack: !heavy, secondary: heavy);
+                Attack attack = player.m_currentAttack;
+                Console.WriteLine((heavy ? "heavy" : "swing " + (i + 1)) + ": " + (attack == null ? "did not start" : "animation " + player.GetAnimator().GetCurrentAnimatorClipInfo(0).FirstOrDefault().clip?.name));
+                float hitAt = -1f;
+                while (Time.time - start < 1.6f && (player.InAttack() || Time.time - start < 0.1f))
+                {
+                    Frames.Tick();
+                    if (hitAt < 0f && target.GetHealth() < health) hitAt = Time.time - start;
+                }
+                Console.WriteLine("  hit at " + (hitAt < 0f ? "none" : hitAt.ToString("0.00") + " s") + ", damage " + (health - target.GetHealth()).ToString("0.0") + ", stamina used " + (stamina - player.GetStamina()).ToString("0.0"));
+            }
+            UnityEngine.Object.Destroy(target.gameObject);
+            Frames.Tick();
         }
     }
 }

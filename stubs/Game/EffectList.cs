@@ -1,4 +1,4 @@
-// Stand-in for the game's EffectList: not the game; only what the mod calls.
+// Stand-in for the game's EffectList: not the game; only what the mod calls. Create instantiates the enabled prefabs.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -36,7 +36,8 @@ public class EffectList
         return false;
     }
 
-    // Instantiates every enabled effect prefab at pos/rot (attached to parent if asked).
+    // One instance of every enabled effect (of the variant, when one is asked) at basePos/baseRot;
+    // m_childTransform places it at that child of baseParent, m_attach/m_follow parents it there.
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f,
         int variant = -1)
     {
@@ -52,12 +53,25 @@ public class EffectList
                 continue;
             }
             var parent = baseParent;
+            var pos = basePos;
             if (parent != null && !string.IsNullOrEmpty(effect.m_childTransform))
             {
-                parent = parent.Find(effect.m_childTransform) ?? parent;
+                var child = parent.Find(effect.m_childTransform);
+                if (child != null)
+                {
+                    parent = child;
+                    pos = child.position;
+                }
             }
-            var pos = parent != null && !string.IsNullOrEmpty(effect.m_childTransform) ? parent.position : basePos;
-            var rot = effect.m_randomRotation ? Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) : baseRot;
+            var rot = baseRot;
+            if (effect.m_inheritParentRotation && parent != null)
+            {
+                rot = parent.rotation;
+            }
+            if (effect.m_randomRotation)
+            {
+                rot = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f);
+            }
             var instance = UnityEngine.Object.Instantiate(effect.m_prefab, pos, rot);
             if (effect.m_scale)
             {

@@ -79,6 +79,8 @@ public class Player : Humanoid
 
     public string GetPlayerName() => m_playerName;
 
+    public float GetStamina() => m_stamina;
+
     public override bool IsPlayer() => true;
 
     public override Skills GetSkills() => m_skills;

@@ -1,237 +1,533 @@
-// Stand-in world for the example host and the tests; not part of the game. It builds the game's
-// registries with the vanilla prefabs the mod clones or asks for by name, and places players,
-// creatures, trees, walls and workbenches in it.
+// Stand-in host helper, not part of the game: builds a small game world (network, prefab registry, item database
+// with the vanilla prefabs the mod uses, camera, HUD, ground) and spawns players, creatures, trees and walls.
+using System;
 using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine;
+using UnityEngine.Audio;
 using UnityEngine.PostProcessing;
+using Object = UnityEngine.Object;
 
 public static class StandInWorld
 {
-    // the inactive holder of the vanilla prefabs, as the game keeps them
-    public static GameObject Prefabs;
+    // inactive parent of the prefabs, so they do not wake up until instantiated
+    private static GameObject s_prefabs;
+    private static AudioMixerGroup s_sfxGroup;
+    private static Material s_material;
+    private static Mesh s_bladeMesh;
+    private static RuntimeAnimatorController s_playerController;
+    private static readonly HashSet<string> s_states = new HashSet<string>();
 
-    private static readonly string[] Materials =
+    // the player's bones: name, parent, local position (metres; +x right, +z forward)
+    private static readonly (string Name, string Parent, Vector3 Local)[] Bones =
     {
-        "Iron", "Coal", "FineWood", "LinenThread", "FlametalNew", "Blackwood", "AskHide", "GemstoneBlue",
-        "Gold", "BarkaBranch", "OrbThunderBlood", "Upgrader4Weapon", "Upgrader6Weapon", "Upgrader7Weapon"
+        ("Hips", "Visual", new Vector3(0f, 1f, 0f)),
+        ("Spine", "Hips", new Vector3(0f, 0.1f, 0f)),
+        ("Spine1", "Spine", new Vector3(0f, 0.12f, 0f)),
+        ("Spine2", "Spine1", new Vector3(0f, 0.14f, 0f)),
+        ("Neck", "Spine2", new Vector3(0f, 0.15f, 0f)),
+        ("Head", "Neck", new Vector3(0f, 0.1f, 0f)),
+        ("LeftShoulder", "Spine2", new Vector3(-0.07f, 0.12f, 0f)),
+        ("LeftArm", "LeftShoulder", new Vector3(-0.11f, 0f, 0f)),
+        ("LeftForeArm", "LeftArm", new Vector3(-0.28f, 0f, 0f)),
+        ("LeftHand", "LeftForeArm", new Vector3(-0.25f, 0f, 0f)),
+        ("RightShoulder", "Spine2", new Vector3(0.07f, 0.12f, 0f)),
+        ("RightArm", "RightShoulder", new Vector3(0.11f, 0f, 0f)),
+        ("RightForeArm", "RightArm", new Vector3(0.28f, 0f, 0f)),
+        ("RightHand", "RightForeArm", new Vector3(0.25f, 0f, 0f)),
+        ("LeftUpLeg", "Hips", new Vector3(-0.1f, -0.05f, 0f)),
+        ("LeftLeg", "LeftUpLeg", new Vector3(0f, -0.43f, 0f)),
+        ("LeftFoot", "LeftLeg", new Vector3(0f, -0.42f, 0f)),
+        ("RightUpLeg", "Hips", new Vector3(0.1f, -0.05f, 0f)),
+        ("RightLeg", "RightUpLeg", new Vector3(0f, -0.43f, 0f)),
+        ("RightFoot", "RightLeg", new Vector3(0f, -0.42f, 0f))
     };
 
-    private static readonly string[] Effects =
+    // the sounds: prefab name and its clip (the mod looks some clips up by name)
+    private static readonly (string Prefab, string Clip)[] Sounds =
     {
-        "sfx_metal_blocked", "sfx_metal_blocked_overlay", "sfx_sword_hit", "sfx_metalbars_break", "sfx_pickaxe_hit_vibration_only",
-        "sfx_build_hammer_metal", "fx_turret_newtarget", "sfx_sword_swing", "sfx_knife_swing", "sfx_kromsword_swing",
-        "sfx_battleaxe_swing_wosh", "sfx_dverger_heal_start", "sfx_fallenvalkyrie_attack_spin_charge", "sfx_weapons_lightning_enable",
-        "fx_Lightning", "ChainLightning", "vfx_lever", "fx_eikthyr_forwardshockwave", "fx_Torch_Basic",
-        "THSwordSlayerLightning", "THSwordGold_FrostFire"
+        ("sfx_metal_blocked", "Metal_Blocked_01"),
+        ("sfx_metal_blocked_overlay", "Metal_Blocked_Overlay_01"),
+        ("sfx_sword_hit", "Sword_Hit_01"),
+        ("sfx_sword_swing", "Sword_Swing_01"),
+        ("sfx_kromsword_swing", "Krom_Swing_01"),
+        ("sfx_knife_swing", "Knife_Swing_01"),
+        ("sfx_battleaxe_swing_wosh", "Battleaxe_Swing_01"),
+        ("sfx_dverger_heal_start", "Enemy_Dverger_ChargeUp_Big_01"),
+        ("sfx_fallenvalkyrie_attack_spin_charge", "Enemy_FallenValkyrie_Attack_Wingspin_Charge_01"),
+        ("sfx_weapons_lightning_enable", "Player_Weapons_Enchant_Lightning_Enable_02"),
+        ("ChainLightning", "Player_Weapons_Enchant_Lightning_Chain_0"),
+        ("fx_Lightning", "EnergyRifle_ElecHumLoop1"),
+        ("vfx_lever", "Thunder01")
     };
 
-    // the game's registries, camera and the vanilla prefabs
+    // recipe materials and upgrade idols
+    private static readonly string[] Ingredients =
+    {
+        "Iron", "Coal", "FineWood", "LinenThread", "FlametalNew", "Blackwood", "AskHide", "GemstoneBlue", "Gold",
+        "BarkaBranch", "OrbThunderBlood", "Upgrader4Weapon", "Upgrader6Weapon", "Upgrader7Weapon"
+    };
+
+    // ---- the world ----
+
+    // ZNet, ZNetScene and ObjectDB with the prefabs, a camera with post-processing, the HUD and flat ground at y = 0
     public static void Create()
     {
-        var main = new GameObject("_GameMain");
-        main.AddComponent<ZNet>();
-        main.AddComponent<ZNetScene>();
-        main.AddComponent<ObjectDB>();
-        main.AddComponent<Hud>();
-        var camera = new GameObject("Main Camera");
-        camera.AddComponent<Camera>();
-        camera.AddComponent<GameCamera>();
-        camera.AddComponent<PostProcessingBehaviour>().profile = new PostProcessingProfile();
-        camera.AddComponent<CameraEffects>();
-        Prefabs = new GameObject("_VanillaPrefabs");
-        Prefabs.SetActive(false);
-        foreach (string name in Effects)
+        new GameObject("_NetScene", typeof(ZNet), typeof(ZNetScene), typeof(ObjectDB));
+        var camera = new GameObject("Main Camera", typeof(Camera), typeof(PostProcessingBehaviour), typeof(CameraEffects), typeof(GameCamera));
+        camera.tag = "MainCamera";
+        camera.transform.position = new Vector3(0f, 2.5f, -4f);
+        camera.GetComponent<PostProcessingBehaviour>().profile = new PostProcessingProfile { name = "profile" };
+        new GameObject("Hud", typeof(Hud));
+        AddGround();
+
+        s_prefabs = new GameObject("_Prefabs");
+        s_prefabs.SetActive(false);
+        s_sfxGroup = new AudioMixerGroup { name = "SFX" };
+        s_material = new Material(Shader.Find("Custom/Creature")) { name = "sword_mat" };
+        s_bladeMesh = BoxMesh(new Vector3(0.06f, 1.4f, 0.02f), new Vector3(0f, 0.7f, 0f));
+        s_playerController = PlayerController();
+
+        foreach (var (prefab, clip) in Sounds)
         {
-            GameObject fx = Prefab(name);
-            if (name.StartsWith("sfx_"))
-            {
-                fx.AddComponent<AudioSource>();
-                fx.AddComponent<ZSFX>().m_audioClips = new[] { AudioClip.Create(name, 22050, 1, 44100, false) };
-            }
-            ZNetScene.instance.m_prefabs.Add(fx);
+            Sound(prefab, clip);
         }
-        foreach (string name in Materials)
+        Particles("vfx_HitSparks");
+        var shockwave = Particles("fx_eikthyr_forwardshockwave");
+        Sound(Child(shockwave, "sfx"), "Eikthyr_Forward_Shockwave_01");
+        foreach (var name in Ingredients)
         {
-            Item(Prefab(name), ItemDrop.ItemData.ItemType.Material);
+            Item(name);
         }
-        Weapon("THSwordKrom", 110f, "greatsword", 3, "greatsword_secondary", 0.5f);
-        Weapon("THSwordSlayer", 120f, "greatsword", 3, "greatsword_secondary", 0.5f);
-        Weapon("THSwordGold_BloodLightning", 130f, "greatsword", 3, "greatsword_secondary", 0.5f);
-        Weapon("SledgeIron", 35f, "swing_sledge", 0, "swing_sledge", 1f);
-        Weapon("SledgeStagbreaker", 20f, "swing_sledge", 0, "swing_sledge", 1f);
+        Station("workbench", "$piece_workbench");
         Station("forge", "$piece_forge");
         Station("blackforge", "$piece_blackforge");
-        Station("workbench", "$piece_workbench");
+        TreeParts();
+        Weapons();
     }
 
-    // a player with the bones the mod reads, an animator holding a state for every attack in ObjectDB
+    // ---- spawning ----
+
+    // a player at `at`, with a body, an animator with the attack states and a skeleton; made the local player
     public static Player SpawnPlayer(Vector3 at)
     {
-        var go = new GameObject("Player");
-        go.SetActive(false);
-        go.transform.position = at;
-        go.AddComponent<CapsuleCollider>();
-        go.AddComponent<Rigidbody>();
-        go.AddComponent<ZNetView>();
+        var go = Body("Player", at, 0.4f, 1.8f);
         go.AddComponent<ZSyncAnimation>();
-        var visual = new GameObject("Visual");
-        visual.transform.SetParent(go.transform, false);
-        var controller = new RuntimeAnimatorController();
-        controller.AddState("idle", Clip("idle", 1f, false), "", 0, true);
-        foreach (GameObject item in ObjectDB.instance.m_items)
+        AttackStates();
+        var visual = Child(go, "Visual");
+        var animator = visual.AddComponent<Animator>();
+        animator.runtimeAnimatorController = s_playerController;
+        var animEvent = visual.AddComponent<CharacterAnimEvent>();
+        var vis = visual.AddComponent<VisEquipment>();
+        foreach (var bone in Bones)
         {
-            ItemDrop.ItemData.SharedData shared = item.GetComponent<ItemDrop>().m_itemData.m_shared;
-            AttackStates(controller, shared.m_attack);
-            AttackStates(controller, shared.m_secondaryAttack);
+            var parent = bone.Parent == "Visual" ? visual.transform : Find(visual.transform, bone.Parent);
+            Child(parent.gameObject, bone.Name).transform.localPosition = bone.Local;
         }
-        visual.AddComponent<Animator>().runtimeAnimatorController = controller;
-        visual.AddComponent<CharacterAnimEvent>();
-        VisEquipment vis = visual.AddComponent<VisEquipment>();
-        Transform hips = Bone(visual.transform, "Hips", 0f, 0.91f, 0f);
-        Transform spine2 = Bone(Bone(Bone(hips, "Spine", 0f, 0.1f, 0f), "Spine1", 0f, 0.15f, 0f), "Spine2", 0f, 0.15f, 0f);
-        Bone(Bone(spine2, "Neck", 0f, 0.15f, 0f), "Head", 0f, 0.1f, 0f);
-        foreach (string side in new[] { "Left", "Right" })
-        {
-            float x = side == "Left" ? -1f : 1f;
-            Transform hand = Bone(Bone(Bone(Bone(spine2, side + "Shoulder", 0.08f * x, 0.1f, 0f), side + "Arm", 0.1f * x, 0f, 0f), side + "ForeArm", 0.28f * x, 0f, 0f), side + "Hand", 0.25f * x, 0f, 0f);
-            Bone(Bone(Bone(hips, side + "UpLeg", 0.1f * x, -0.05f, 0f), side + "Leg", 0f, -0.42f, 0f), side + "Foot", 0f, -0.4f, 0f);
-            Transform attach = Bone(hand, side + "Hand_Attach", 0.08f * x, 0f, 0f);
-            if (x > 0f) vis.m_rightHand = attach; else vis.m_leftHand = attach;
-        }
-        vis.m_backMelee = vis.m_backTwohandedMelee = vis.m_backTool = spine2;
-        Player player = go.AddComponent<Player>();
+        vis.m_rightHand = Child(Find(visual.transform, "RightHand").gameObject, "RightHand_Attach").transform;
+        vis.m_leftHand = Child(Find(visual.transform, "LeftHand").gameObject, "LeftHand_Attach").transform;
+        var back = Find(visual.transform, "Spine2").gameObject;
+        vis.m_backMelee = Child(back, "BackOneHanded_Attach").transform;
+        vis.m_backTwohandedMelee = Child(back, "BackTwohanded_Attach").transform;
+        vis.m_backTool = Child(back, "BackTool_Attach").transform;
+        vis.m_backShield = Child(back, "BackShield_Attach").transform;
+        vis.m_backBow = Child(back, "BackBow_Attach").transform;
+        vis.m_backAtgeir = Child(back, "BackAtgeir_Attach").transform;
+        animEvent.m_leftShoulder = Find(visual.transform, "LeftShoulder");
+        animEvent.m_rightShoulder = Find(visual.transform, "RightShoulder");
+        var player = go.AddComponent<Player>();
+        player.m_name = "Player";
+        player.m_eye = Child(Find(visual.transform, "Head").gameObject, "EyePos").transform;
         go.SetActive(true);
-        player.SetLocalPlayer();
+        Player.m_localPlayer = player;
         return player;
     }
 
-    // gives the player the item of that prefab and equips it
-    public static ItemDrop.ItemData Equip(Humanoid who, string prefab)
+    // gives the player a copy of the item prefab (from ObjectDB) and equips it
+    public static ItemDrop.ItemData Equip(Player player, string prefabName)
     {
-        ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
-        who.EquipItem(item);
+        var prefab = ObjectDB.instance.GetItemPrefab(prefabName);
+        if (!prefab)
+        {
+            throw new ArgumentException("no item prefab named " + prefabName);
+        }
+        var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        player.EquipItem(item);
         return item;
     }
 
-    // an enemy with that health
+    // an enemy creature with a body and that much health
     public static Character SpawnCreature(string name, Vector3 at, float health)
     {
-        var go = new GameObject(name);
-        go.SetActive(false);
-        go.transform.position = at;
-        go.layer = LayerMask.NameToLayer("character");
-        go.AddComponent<CapsuleCollider>();
-        go.AddComponent<ZNetView>();
-        Character creature = go.AddComponent<Character>();
+        var go = Body(name, at, 0.5f, 1.8f);
+        var creature = go.AddComponent<Character>();
+        creature.m_name = name;
         creature.m_faction = Character.Faction.ForestMonsters;
         creature.m_health = health;
         go.SetActive(true);
         return creature;
     }
 
+    // a tree that takes chop from tool tier minToolTier up; it falls into a log and leaves a stump
     public static TreeBase SpawnTree(Vector3 at, int minToolTier)
     {
         var go = new GameObject("Beech1");
+        go.SetActive(false);
         go.transform.position = at;
-        go.AddComponent<CapsuleCollider>();
-        TreeBase tree = go.AddComponent<TreeBase>();
+        var tree = go.AddComponent<TreeBase>();
+        tree.m_health = 200f;
         tree.m_minToolTier = minToolTier;
+        tree.m_logPrefab = ZNetScene.instance.GetPrefab("Beech_log");
+        tree.m_stubPrefab = ZNetScene.instance.GetPrefab("Beech_Stub");
+        Capsule(Child(go, "trunk"), 0.3f, 8f, 1);
+        go.SetActive(true);
         return tree;
     }
 
+    // a solid box on the static_solid layer (walls and rocks stop dashes, swings and chops)
     public static GameObject AddWall(Vector3 center, Vector3 size)
     {
-        var go = new GameObject("wall");
-        go.layer = LayerMask.NameToLayer("static_solid");
+        var go = new GameObject("Wall", typeof(BoxCollider)) { layer = LayerMask.NameToLayer("static_solid") };
         go.transform.position = center;
-        go.AddComponent<BoxCollider>().size = size;
+        go.GetComponent<BoxCollider>().size = size;
         return go;
     }
 
+    // a workbench placed at `at`; its build range counts for CraftingStation.HaveBuildStationInRange
     public static CraftingStation SpawnWorkbench(Vector3 at)
     {
-        GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("workbench"), at, Quaternion.identity);
-        return go.GetComponent<CraftingStation>();
+        return Object.Instantiate(ZNetScene.instance.GetPrefab("workbench"), at, Quaternion.identity).GetComponent<CraftingStation>();
     }
 
-    private static GameObject Prefab(string name)
+    // ---- prefabs ----
+
+    private static void Weapons()
     {
-        var go = new GameObject(name);
-        go.transform.SetParent(Prefabs.transform, false);
+        var krom = Weapon("THSwordKrom", "$item_thswordkrom", Greatsword(), Damage(slash: 120f), 6f, 54f);
+        Trail(Find(krom.transform, "attach").gameObject);
+        var slayer = Weapon("THSwordSlayer", "$item_thswordslayer", Greatsword(), Damage(slash: 130f, lightning: 20f), 6f, 60f);
+        Trail(Find(slayer.transform, "attach").gameObject);
+        var slayerLightning = Weapon("THSwordSlayerLightning", "$item_thswordslayer_lightning", Greatsword(),
+            Damage(slash: 130f, lightning: 40f), 6f, 60f);
+        LightningFx(Child(Find(slayerLightning.transform, "attach").gameObject, "default"));
+        var blood = Weapon("THSwordGold_BloodLightning", "$item_thswordgold_bloodlightning", Greatsword(),
+            Damage(slash: 140f, lightning: 40f), 6f, 66f);
+        LightningFx(Find(blood.transform, "attach").gameObject);
+        var frost = Weapon("THSwordGold_FrostFire", "$item_thswordgold_frostfire", Greatsword(), Damage(slash: 140f, frost: 40f), 6f, 66f);
+        var burny = Child(Child(Find(frost.transform, "attach").gameObject, "Krom"), "Burny vfx");
+        Particles(Child(burny, "flames"));
+        Particles(Child(burny, "fx_Torch_Basic"));
+        Child(burny, "Point light").AddComponent<Light>();
+
+        var iron = Weapon("SledgeIron", "$item_sledgeiron", Sledge(4f), Damage(blunt: 35f), 6f, 10f);
+        iron.GetComponent<ItemDrop>().m_itemData.m_shared.m_animationState = ItemDrop.ItemData.AnimationState.TwoHandedClub;
+        var stag = Weapon("SledgeStagbreaker", "$item_sledgestagbreaker", Sledge(3f), Damage(blunt: 20f, pierce: 5f), 3f, 8f);
+        stag.GetComponent<ItemDrop>().m_itemData.m_shared.m_animationState = ItemDrop.ItemData.AnimationState.TwoHandedClub;
+        foreach (var sledge in new[] { iron, stag })
+        {
+            sledge.GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType = Skills.SkillType.Clubs;
+        }
+    }
+
+    // a two-handed weapon: ItemDrop with its data, and an "attach" child with the mesh, renderer and collider
+    private static GameObject Weapon(string name, string token, (Attack Primary, Attack Secondary) attacks,
+        HitData.DamageTypes damage, float perLevel, float blockPower)
+    {
+        var go = Prefab(name, true);
+        go.layer = LayerMask.NameToLayer("item");
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        var drop = go.AddComponent<ItemDrop>();
+        var shared = drop.m_itemData.m_shared;
+        shared.m_name = token;
+        shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+        shared.m_animationState = ItemDrop.ItemData.AnimationState.Greatsword;
+        shared.m_skillType = Skills.SkillType.Swords;
+        shared.m_damages = damage;
+        shared.m_damagesPerLevel = Scaled(damage, perLevel / Mathf.Max(1f, damage.GetTotalDamage()));
+        shared.m_blockPower = blockPower;
+        shared.m_blockPowerPerLevel = 0f;
+        shared.m_deflectionForce = 40f;
+        shared.m_timedBlockBonus = 2f;
+        shared.m_attackForce = 60f;
+        shared.m_attack = attacks.Primary;
+        shared.m_secondaryAttack = attacks.Secondary;
+        shared.m_hitEffect = Effects("vfx_HitSparks", "sfx_sword_hit");
+        shared.m_blockEffect = Effects("sfx_metal_blocked", "vfx_HitSparks");
+        var attach = Child(go, "attach");
+        attach.AddComponent<MeshFilter>().sharedMesh = s_bladeMesh;
+        attach.AddComponent<MeshRenderer>().sharedMaterial = s_material;
+        var box = attach.AddComponent<BoxCollider>();
+        box.center = new Vector3(0f, 0.7f, 0f);
+        box.size = new Vector3(0.06f, 1.4f, 0.02f);
         return go;
     }
 
-    private static ItemDrop Item(GameObject go, ItemDrop.ItemData.ItemType type)
+    private static (Attack, Attack) Greatsword()
     {
-        ItemDrop drop = go.AddComponent<ItemDrop>();
-        drop.m_itemData.m_shared.m_name = "$item_" + go.name.ToLowerInvariant();
-        drop.m_itemData.m_shared.m_itemType = type;
-        drop.m_itemData.m_dropPrefab = go;
-        ObjectDB.instance.m_items.Add(go);
-        ZNetScene.instance.m_prefabs.Add(go);
-        return drop;
+        var primary = new Attack
+        {
+            m_attackAnimation = "greatsword", m_attackChainLevels = 3, m_attackStamina = 18f, m_attackRange = 2.8f,
+            m_attackHeight = 1.2f, m_attackAngle = 120f, m_attackType = Attack.AttackType.Horizontal
+        };
+        var secondary = new Attack
+        {
+            m_attackAnimation = "greatsword_secondary", m_attackStamina = 30f, m_damageMultiplier = 3f, m_attackRange = 3f,
+            m_attackHeight = 1.2f, m_attackAngle = 60f, m_attackType = Attack.AttackType.Vertical
+        };
+        return (primary, secondary);
     }
 
-    // a two-handed weapon with a blade model and collider under its attach point
-    private static void Weapon(string name, float slash, string animation, int chains, string secondary, float secondaryDamage)
+    private static (Attack, Attack) Sledge(float range)
     {
-        GameObject go = Prefab(name);
-        var attach = new GameObject("attach");
-        attach.transform.SetParent(go.transform, false);
-        var blade = new GameObject("model");
-        blade.transform.SetParent(attach.transform, false);
-        blade.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name };
-        blade.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
-        blade.AddComponent<BoxCollider>().size = new Vector3(0.05f, 1.2f, 0.02f);
-        ItemDrop.ItemData.SharedData shared = Item(go, ItemDrop.ItemData.ItemType.TwoHandedWeapon).m_itemData.m_shared;
-        shared.m_damages = new HitData.DamageTypes { m_slash = slash };
-        shared.m_attack = new Attack { m_attackAnimation = animation, m_attackChainLevels = chains, m_attackStamina = 15f, m_attackRange = 2.5f, m_attackOriginJoint = "RightHand" };
-        shared.m_blockEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ZNetScene.instance.GetPrefab("sfx_metal_blocked") } };
-        shared.m_secondaryAttack = new Attack { m_attackAnimation = secondary, m_attackStamina = 25f, m_damageMultiplier = secondaryDamage, m_attackRange = 2.5f, m_attackOriginJoint = "RightHand" };
+        var primary = new Attack
+        {
+            m_attackAnimation = "swing_sledge", m_attackStamina = 25f, m_attackRange = range, m_attackHeight = 1f,
+            m_attackAngle = 360f, m_attackType = Attack.AttackType.Area
+        };
+        return (primary, new Attack());
     }
 
-    private static void Station(string prefab, string name)
+    private static HitData.DamageTypes Damage(float slash = 0f, float blunt = 0f, float pierce = 0f, float lightning = 0f, float frost = 0f) =>
+        new HitData.DamageTypes { m_slash = slash, m_blunt = blunt, m_pierce = pierce, m_lightning = lightning, m_frost = frost };
+
+    private static HitData.DamageTypes Scaled(HitData.DamageTypes damage, float factor)
     {
-        GameObject go = Prefab(prefab);
-        go.AddComponent<CraftingStation>().m_name = name;
-        ZNetScene.instance.m_prefabs.Add(go);
+        var scaled = damage;
+        scaled.Modify(factor);
+        return scaled;
     }
 
-    private static Transform Bone(Transform parent, string name, float x, float y, float z)
+    private static EffectList Effects(params string[] prefabs)
     {
-        var bone = new GameObject(name).transform;
-        bone.SetParent(parent, false);
-        bone.localPosition = new Vector3(x, y, z);
-        return bone;
+        var list = new EffectList { m_effectPrefabs = new EffectList.EffectData[prefabs.Length] };
+        for (var i = 0; i < prefabs.Length; i++)
+        {
+            list.m_effectPrefabs[i] = new EffectList.EffectData { m_prefab = ZNetScene.instance.GetPrefab(prefabs[i]) };
+        }
+        return list;
     }
 
-    private static AnimationClip Clip(string name, float length, bool attack)
+    // the swing trail, with the material the mod copies for its own trails
+    private static void Trail(GameObject attach)
+    {
+        var trail = Child(attach, "trail").AddComponent<MeleeWeaponTrail>();
+        var material = new Material(Shader.Find("Particles/Additive")) { name = "trail_mat" };
+        typeof(MeleeWeaponTrail).GetField("_material", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(trail, material);
+    }
+
+    // the sword's lightning: VFX with Lightning (particles with a trail material), Sparcs and a Point light
+    private static void LightningFx(GameObject parent)
+    {
+        var vfx = Child(parent, "VFX");
+        var lightning = Particles(Child(vfx, "Lightning"));
+        lightning.GetComponent<ParticleSystemRenderer>().trailMaterial = new Material(Shader.Find("Particles/Additive")) { name = "lightning_trail" };
+        Particles(Child(vfx, "Sparcs"));
+        Child(vfx, "Point light").AddComponent<Light>();
+    }
+
+    private static void Item(string name)
+    {
+        var go = Prefab(name, true);
+        var shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
+        shared.m_name = "$item_" + name.ToLowerInvariant();
+        shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+        shared.m_animationState = ItemDrop.ItemData.AnimationState.Unarmed;
+        shared.m_skillType = Skills.SkillType.None;
+        shared.m_maxQuality = 1;
+        shared.m_useDurability = false;
+    }
+
+    private static void Station(string name, string token)
+    {
+        var go = Prefab(name, false);
+        go.layer = LayerMask.NameToLayer("piece");
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Piece>();
+        go.AddComponent<CraftingStation>().m_name = token;
+        go.AddComponent<BoxCollider>().size = new Vector3(2f, 1f, 1f);
+    }
+
+    // the fallen log and the stump trees leave
+    private static void TreeParts()
+    {
+        var log = Prefab("Beech_log", false);
+        log.AddComponent<TreeLog>().m_health = 60f;
+        Capsule(log, 0.3f, 6f, 2);
+        var stub = Prefab("Beech_Stub", false);
+        stub.AddComponent<Destructible>().m_destructibleType = DestructibleType.Tree;
+        Capsule(stub, 0.35f, 0.8f, 1);
+    }
+
+    // a sound prefab: an AudioSource on the SFX mixer group and a ZSFX with one clip
+    private static GameObject Sound(string prefab, string clip) => Sound(Prefab(prefab, false), clip);
+
+    private static GameObject Sound(GameObject go, string clip)
+    {
+        var source = go.AddComponent<AudioSource>();
+        source.playOnAwake = false;
+        source.outputAudioMixerGroup = s_sfxGroup;
+        source.spatialBlend = 1f;
+        var sfx = go.AddComponent<ZSFX>();
+        sfx.m_audioClips = new[] { AudioClip.Create(clip, 44100, 1, 44100, false) };
+        sfx.m_minPitch = 0.9f;
+        sfx.m_maxPitch = 1.1f;
+        return go;
+    }
+
+    private static GameObject Particles(string prefab) => Particles(Prefab(prefab, false));
+
+    private static GameObject Particles(GameObject go)
+    {
+        go.AddComponent<ParticleSystem>();
+        go.AddComponent<ParticleSystemRenderer>();
+        return go;
+    }
+
+    // the animator states of the player's attacks, each clip with its hit, chain and stop events
+    private static RuntimeAnimatorController PlayerController()
+    {
+        var controller = new RuntimeAnimatorController { name = "player" };
+        s_states.Clear();
+        s_states.UnionWith(new[] { "greatsword0", "greatsword1", "greatsword2", "greatsword_secondary", "swing_sledge", "shovel0", "shovel1", "shovel2" });
+        controller.AddState("greatsword0", Clip("Greatsword BaseAttack (1)", 1.2f, 0.62f, 0.8f));
+        controller.AddState("greatsword1", Clip("Greatsword BaseAttack (2)", 1.1f, 0.5f, 0.7f));
+        controller.AddState("greatsword2", Clip("Greatsword BaseAttack (3)", 1.3f, 0.64f, 0.85f));
+        controller.AddState("greatsword_secondary", Clip("Greatsword Secondary Attack", 2f, 1.33f, 0f));
+        controller.AddState("swing_sledge", Clip("Sledge-Attack1", 2f, 1.33f, 0f));
+        controller.AddState("shovel0", Clip("Shovel Attack (1)", 0.8f, 0.301f, 0.5f));
+        controller.AddState("shovel1", Clip("Shovel Attack (2)", 0.8f, 0.314f, 0.5f));
+        controller.AddState("shovel2", Clip("Shovel Attack (3)", 1f, 0.34f, 0f));
+        controller.AddState("stagger", new AnimationClip { name = "Stagger", length = 1f }, "stagger", 0, false);
+        controller.AddState("dodge", new AnimationClip { name = "Dodge", length = 0.7f }, "dodge", 0, false);
+        controller.AddState("equip_hip", new AnimationClip { name = "Equip Hip", length = 0.5f }, "equip", 1, false);
+        return controller;
+    }
+
+    // a plain state for every attack trigger of the items in ObjectDB the controller does not have yet
+    private static void AttackStates()
+    {
+        foreach (var prefab in ObjectDB.instance.m_items)
+        {
+            var shared = prefab ? prefab.GetComponent<ItemDrop>()?.m_itemData.m_shared : null;
+            foreach (var attack in shared != null ? new[] { shared.m_attack, shared.m_secondaryAttack } : new Attack[0])
+            {
+                if (attack == null || string.IsNullOrEmpty(attack.m_attackAnimation))
+                {
+                    continue;
+                }
+                var count = Mathf.Max(attack.m_attackChainLevels, attack.m_attackRandomAnimations);
+                for (var i = -1; i < count; i++)
+                {
+                    var trigger = i < 0 ? attack.m_attackAnimation : attack.m_attackAnimation + i;
+                    if (s_states.Add(trigger))
+                    {
+                        s_playerController.AddState(trigger, Clip(trigger, 1f, 0.45f, 0.7f));
+                    }
+                }
+            }
+        }
+    }
+
+    private static AnimationClip Clip(string name, float length, float hit, float chain)
     {
         var clip = new AnimationClip { name = name, length = length };
-        if (attack)
+        clip.AddEvent(new AnimationEvent { time = hit, functionName = "OnAttackTrigger" });
+        if (chain > 0f)
         {
-            clip.AddEvent(new AnimationEvent { time = 0.45f * length, functionName = "OnAttackTrigger" });
-            clip.AddEvent(new AnimationEvent { time = 0.7f * length, functionName = "Chain" });
-            clip.AddEvent(new AnimationEvent { time = 0.95f * length, functionName = "Stop" });
+            clip.AddEvent(new AnimationEvent { time = chain, functionName = "Chain" });
         }
+        clip.AddEvent(new AnimationEvent { time = length - 0.05f, functionName = "Stop" });
         return clip;
     }
 
-    // the states an attack's triggers start: its animation, with the chain level when it chains
-    private static void AttackStates(RuntimeAnimatorController controller, Attack attack)
+    // ---- pieces ----
+
+    // a prefab under the inactive holder, registered with ZNetScene (and ObjectDB for items)
+    private static GameObject Prefab(string name, bool item)
     {
-        if (string.IsNullOrEmpty(attack.m_attackAnimation))
+        var go = Child(s_prefabs, name);
+        ZNetScene.instance.m_prefabs.Add(go);
+        if (item)
         {
-            return;
+            ObjectDB.instance.m_items.Add(go);
         }
-        var names = new List<string> { attack.m_attackAnimation };
-        for (int i = 0; i < attack.m_attackChainLevels; i++)
+        return go;
+    }
+
+    private static GameObject Child(GameObject parent, string name)
+    {
+        var go = new GameObject(name) { layer = parent.layer };
+        go.transform.SetParent(parent.transform, false);
+        return go;
+    }
+
+    private static Transform Find(Transform root, string name)
+    {
+        if (root.name == name)
         {
-            names.Add(attack.m_attackAnimation + i);
+            return root;
         }
-        foreach (string name in names)
+        foreach (Transform child in root)
         {
-            controller.AddState(name, Clip(name, 1f, true));
+            var found = Find(child, name);
+            if (found != null)
+            {
+                return found;
+            }
         }
+        return null;
+    }
+
+    // an inactive object on the character layer with a network view, a rigidbody and a standing capsule
+    private static GameObject Body(string name, Vector3 at, float radius, float height)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        go.layer = LayerMask.NameToLayer("character");
+        go.transform.position = at;
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        Capsule(go, radius, height, 1);
+        return go;
+    }
+
+    private static void Capsule(GameObject go, float radius, float height, int direction)
+    {
+        var capsule = go.AddComponent<CapsuleCollider>();
+        capsule.radius = radius;
+        capsule.height = height;
+        capsule.direction = direction;
+        capsule.center = direction == 1 ? new Vector3(0f, height * 0.5f, 0f) : Vector3.zero;
+    }
+
+    private static void AddGround()
+    {
+        var ground = new GameObject("Terrain", typeof(BoxCollider)) { layer = LayerMask.NameToLayer("terrain") };
+        var box = ground.GetComponent<BoxCollider>();
+        box.center = new Vector3(0f, -0.5f, 0f);
+        box.size = new Vector3(2000f, 1f, 2000f);
+    }
+
+    // a box of that size around center
+    private static Mesh BoxMesh(Vector3 size, Vector3 center)
+    {
+        var h = size * 0.5f;
+        var mesh = new Mesh { name = "blade" };
+        var vertices = new Vector3[8];
+        for (var i = 0; i < 8; i++)
+        {
+            vertices[i] = center + new Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z);
+        }
+        mesh.vertices = vertices;
+        mesh.triangles = new[]
+        {
+            0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4,
+            2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5
+        };
+        mesh.RecalculateNormals();
+        mesh.RecalculateBounds();
+        return mesh;
     }
 }

@@ -1,17 +1,17 @@
-// Stand-in for the game's small helpers (GetStableHashCode): not the game; only what the mod calls.
+// Stand-in for the game's string helpers (GetStableHashCode): not the game; only what the mod and the stand-ins call.
 public static class StringExtensionMethods
 {
-    // Deterministic string hash (the same on every run, unlike string.GetHashCode).
+    // a string hash that is the same on every run (string.GetHashCode is not)
     public static int GetStableHashCode(this string str)
     {
         unchecked
         {
             var hash1 = 5381;
             var hash2 = hash1;
-            for (var i = 0; i < str.Length && str[i] != '\0'; i += 2)
+            for (var i = 0; i < str.Length; i += 2)
             {
                 hash1 = ((hash1 << 5) + hash1) ^ str[i];
-                if (i == str.Length - 1 || str[i + 1] == '\0')
+                if (i == str.Length - 1)
                 {
                     break;
                 }
