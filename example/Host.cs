@@ -2,6 +2,7 @@
 // folder, builds the stand-in world, creates Plugin so Awake runs, raises Jotunn's
 // prefabs-available event so the katanas are made, spawns a player holding a katana and ticks frames.
 using BepInEx;
+using BepInEx.Configuration;
 using HarmonyLib;
 using Iaido_Katana;
 using Jotunn.Managers;
@@ -27,6 +28,14 @@ namespace Example
             StandInWorld.Equip(Player, katana);
             Frames.Run(0.2f);
             return Plugin;
+        }
+
+        // sets SECTION.KEY to the value's text in the main config or, where it is not there, the second file
+        public static void Set(string setting, string value)
+        {
+            var definition = new ConfigDefinition(setting.Substring(0, setting.IndexOf('.')), setting.Substring(setting.IndexOf('.') + 1));
+            ConfigFile file = Plugin.Config.ContainsKey(definition) ? Plugin.Config : Traverse.Create<Plugin>().Field("_fixed").GetValue<ConfigFile>();
+            file[definition.Section, definition.Key].SetSerializedValue(value);
         }
 
         // one frame of the player's input, as the game's controller hands it on, then the frame

@@ -1,6 +1,7 @@
 // The example program: starts the plug-in as the game would, then runs the actions named on the
 // command line and prints what happened.
 //   dotnet run --project example -- [--bepinex DIR] [--katana PREFAB] [ACTION ...]
+// actions: swing, heavy, set=SECTION.KEY=VALUE
 using System;
 using System.IO;
 using System.Linq;
@@ -32,6 +33,12 @@ namespace Example
             {
                 if (action == "swing") Swing(3, false);
                 else if (action == "heavy") Swing(1, true);
+                else if (action.StartsWith("set") && action.Contains('='))
+                {
+                    string[] pair = action.Substring(4).Split('=', 2);
+                    Host.Set(pair[0], pair[1]);
+                    Console.WriteLine(pair[0] + " = " + pair[1]);
+                }
                 else
                 {
                     Console.WriteLine("unknown action " + action);

@@ -29,6 +29,10 @@ namespace BepInEx.Configuration
             else if (saveOnInit) Save();
         }
 
+        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
+
+        public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
+
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));
 
