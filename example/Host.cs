@@ -22,6 +22,8 @@ namespace Example
             Frames.Reset();
             Paths.SetRoot(bepinexRoot);
             StandInWorld.Create();
+            // the clips the mod's animation bundle holds
+            StandInWorld.AddBundleClips("Iaido Draw", "Iaido Overhead", "Iaido Diagonal", "Iaido Heavy", "Iaido Heavy Out");
             Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             PrefabManager.RaiseVanillaPrefabsAvailable();
             Player = StandInWorld.SpawnPlayer(Vector3.zero);

@@ -1,7 +1,7 @@
 // The example program: starts the plug-in as the game would, then runs the actions named on the
 // command line and prints what happened.
 //   dotnet run --project example -- [--bepinex DIR] [--katana PREFAB] [ACTION ...]
-// actions: swing, heavy, set=SECTION.KEY=VALUE
+// actions: swing, heavy, putaway, set=SECTION.KEY=VALUE
 using System;
 using System.IO;
 using System.Linq;
@@ -33,6 +33,13 @@ namespace Example
             {
                 if (action == "swing") Swing(3, false);
                 else if (action == "heavy") Swing(1, true);
+                else if (action == "putaway")
+                {
+                    Console.WriteLine("animator on " + ControllerOf(Host.Player) + "; putting the katana away");
+                    Host.Player.HideHandItems();
+                    Frames.Run(3f);
+                    Console.WriteLine("animator on " + ControllerOf(Host.Player) + ", katana " + (Host.Player.GetRightItem() == null ? "put away" : "still in hand"));
+                }
                 else if (action.StartsWith("set") && action.Contains('='))
                 {
                     string[] pair = action.Substring(4).Split('=', 2);
@@ -48,6 +55,9 @@ namespace Example
             return 0;
         }
 
+        private static string ControllerOf(Player player) =>
+            player.GetAnimator().runtimeAnimatorController is AnimatorOverrideController ? "the katana's override controller" : "the game's controller";
+
         // presses attack (or the heavy) `count` times at a creature in front and prints each swing
         private static void Swing(int count, bool heavy)
         {
@@ -58,6 +68,7 @@ namespace Example
                 float health = target.GetHealth(), stamina = player.GetStamina(), start = Time.time;
                 Host.Press(attack: !heavy, secondary: heavy);
                 Attack attack = player.m_currentAttack;
+                Frames.Run(0.2f);
                 Console.WriteLine((heavy ? "heavy" : "swing " + (i + 1)) + ": " + (attack == null ? "did not start" : "animation " + player.GetAnimator().GetCurrentAnimatorClipInfo(0).FirstOrDefault().clip?.name));
                 float hitAt = -1f;
                 while (Time.time - start < 1.6f && (player.InAttack() || Time.time - start < 0.1f))

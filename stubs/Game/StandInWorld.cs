@@ -430,6 +430,18 @@ public static class StandInWorld
         }
     }
 
+    // attack clips of those names for the asset bundles to yield (the embedded bundle is a blank placeholder)
+    public static void AddBundleClips(params string[] names)
+    {
+        foreach (string name in names)
+        {
+            if (!AssetBundle.StandInAssets.Exists(a => a.name == name))
+            {
+                AssetBundle.StandInAssets.Add(Clip(name, 1.2f, 0.55f, 0.8f));
+            }
+        }
+    }
+
     private static AnimationClip Clip(string name, float length, float hit, float chain)
     {
         var clip = new AnimationClip { name = name, length = length };

@@ -77,7 +77,7 @@ namespace UnityEngine
                 Tick(dt);
         }
 
-        // destroys every object and puts the clocks back to 0
+        // destroys every object but the asset bundles' assets and puts the clocks back to 0
         public static void Reset()
         {
             Routines.Clear();
@@ -87,7 +87,7 @@ namespace UnityEngine
                 if (o is GameObject go && go.transform.parent == null)
                     Object.DestroyImmediate(go);
             }
-            foreach (Object o in Object.Live.ToArray())
+            foreach (Object o in Object.Live.Except(AssetBundle.StandInAssets).ToArray())
                 Object.DestroyImmediate(o);
             Object.Pending.Clear();
             Time.time = Time.unscaledTime = Time.fixedTime = 0f;
