@@ -39,6 +39,18 @@ namespace Iaido_Katana.Tests
         }
 
         [Fact]
+        public void TheHeavyCutsItsOwnShapeWithFullBodyMovesAndBorrowsTheSledgesMotionWithout()
+        {
+            Host.Start(StartTests.NewRoot());
+            Attack heavy = Katana("IaidoKatanaSteel").m_secondaryAttack;
+            Assert.Equal(Attack.AttackType.Vertical, heavy.m_attackType);
+            Assert.Equal(120f, heavy.m_attackAngle);
+            Host.Set("Swing.CustomAnimations", "false");
+            Assert.Equal(Plugin.HeavyAngle.Value, heavy.m_attackAngle);
+            Assert.Equal(Katana("SledgeStagbreaker").m_attack.m_attackAnimation, heavy.m_attackAnimation);
+        }
+
+        [Fact]
         public void ABorrowedHeavyFallsBackToTheIronSledge()
         {
             Host.Start(StartTests.NewRoot());

@@ -41,5 +41,24 @@ namespace Iaido_Katana.Tests
             Assert.Equal(Plugin.HeavyDamageMultiplier.Value * 38f, heavy.Damage, 0.01f);
             Assert.Equal(Plugin.HeavyStamina.Value, heavy.Stamina, 0.5f);
         }
+
+        [Fact]
+        public void TheWindupAndStrikeSpeedsKeepTheHitAtItsTimeAndRefuseAStrikeTooSlow()
+        {
+            float windup = global::Iaido_Katana.Katana.WindupFor(0.4f, 2f);
+            Assert.Equal(0.4f / windup + 0.6f / 2f, 1f, 0.001f);
+            Assert.Equal(2f, global::Iaido_Katana.Katana.StrikeSpeed(0.4f, windup), 0.001f);
+            Assert.Equal(-1f, global::Iaido_Katana.Katana.WindupFor(0.4f, 0.62f));
+            Assert.Equal(-1f, global::Iaido_Katana.Katana.WindupFor(1f, 2f));
+        }
+
+        [Fact]
+        public void TheRaiseFitsTheWholePassIntoTheTotalOrGivesUp()
+        {
+            Assert.Equal(1f, global::Iaido_Katana.Katana.RaiseSpeedForTotal(1f, 0.4f, 2f, 0.1f, 0.2f, 1f), 0.001f);
+            Assert.Equal(-1f, global::Iaido_Katana.Katana.RaiseSpeedForTotal(1f, 0.4f, 2f, 0.1f, 0.2f, 0.7f));
+            Assert.Equal(0.5f, global::Iaido_Katana.Katana.WarpSpeed(0.3f, 1f, 0.4f, 0.5f, 2f, 1f));
+            Assert.Equal(3f, global::Iaido_Katana.Katana.WarpSpeed(0.5f, 1f, 0.4f, 0.5f, 2f, 1.5f));
+        }
     }
 }
