@@ -40,6 +40,15 @@ namespace Example
             file[definition.Section, definition.Key].SetSerializedValue(value);
         }
 
+        // the attacker's hit on the target, as the game sends it
+        public static void Hit(Character attacker, Character target, float damage, bool ranged = false)
+        {
+            var hit = new HitData { m_point = target.transform.position + Vector3.up, m_dir = (target.transform.position - attacker.transform.position).normalized, m_ranged = ranged, m_blockable = true, m_dodgeable = true };
+            hit.m_damage.m_blunt = damage;
+            hit.SetAttacker(attacker);
+            target.Damage(hit);
+        }
+
         // one frame of the player's input, as the game's controller hands it on, then the frame
         public static void Press(bool attack = false, bool secondary = false, bool block = false, bool dodge = false)
         {

@@ -1,10 +1,11 @@
 // The example program: starts the plug-in as the game would, then runs the actions named on the
 // command line and prints what happened.
 //   dotnet run --project example -- [--bepinex DIR] [--katana PREFAB] [ACTION ...]
-// actions: swing, heavy, putaway, set=SECTION.KEY=VALUE
+// actions: swing, heavy, parry, parry-late, parry-ranged, putaway, set=SECTION.KEY=VALUE
 using System;
 using System.IO;
 using System.Linq;
+using Iaido_Katana;
 using UnityEngine;
 
 namespace Example
@@ -33,6 +34,7 @@ namespace Example
             {
                 if (action == "swing") Swing(3, false);
                 else if (action == "heavy") Swing(1, true);
+                else if (action.StartsWith("parry")) Parry(action.Contains("late"), action.Contains("ranged"));
                 else if (action == "putaway")
                 {
                     Console.WriteLine("animator on " + ControllerOf(Host.Player) + "; putting the katana away");
@@ -53,6 +55,31 @@ namespace Example
                 }
             }
             return 0;
+        }
+
+        // blocks, then an attacker in front hits the player (late: after the window); prints the counter's hits
+        private static void Parry(bool late, bool ranged)
+        {
+            Player player = Host.Player;
+            Vector3 ahead = player.transform.forward;
+            var creatures = new[]
+            {
+                StandInWorld.SpawnCreature(ranged ? "Skeleton archer" : "Draugr", player.transform.position + ahead * (ranged ? 12f : 1.5f), 800f),
+                StandInWorld.SpawnCreature("Greyling left", player.transform.position + Quaternion.Euler(0f, -40f, 0f) * ahead * 2f, 800f),
+                StandInWorld.SpawnCreature("Greyling right", player.transform.position + Quaternion.Euler(0f, 40f, 0f) * ahead * 2f, 800f)
+            };
+            float window = Katana.ParryWindow(player), health = player.GetHealth();
+            Console.WriteLine("parry window " + (window * 1000f).ToString("0") + " ms with " + player.GetRightItem().m_dropPrefab.name);
+            for (float t = 0f; t < (late ? window + 0.1f : window * 0.5f); t += Time.deltaTime) Host.Press(block: true);
+            Host.Hit(creatures[0], player, 40f, ranged);
+            Console.WriteLine((ranged ? "arrow" : "hit") + " blocked " + (late ? "late" : "in the window") + ", player took " + (health - player.GetHealth()).ToString("0.0"));
+            for (int i = 0; i < 90; i++) Host.Press(block: i < 10);
+            foreach (Character c in creatures)
+            {
+                Console.WriteLine("  " + c.name + ": damage " + (800f - c.GetHealth()).ToString("0.0"));
+                UnityEngine.Object.Destroy(c.gameObject);
+            }
+            Frames.Tick();
         }
 
         private static string ControllerOf(Player player) =>

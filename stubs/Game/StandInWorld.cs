@@ -49,7 +49,11 @@ public static class StandInWorld
         ("sfx_metal_blocked", "Metal_Blocked_01"),
         ("sfx_metal_blocked_overlay", "Metal_Blocked_Overlay_01"),
         ("sfx_sword_hit", "Sword_Hit_01"),
-        ("sfx_sword_swing", "Sword_Swing_01"),
+        ("sfx_sword_swing", "Player_Movement_SwordSwing_M_03,Player_Movement_SwordSwing_Overlay_M_03"),
+        ("sfx_metalbars_break", "Metalbars_Break_01"),
+        ("sfx_pickaxe_hit_vibration_only", "Pickaxe_Hit_Vibration_01"),
+        ("sfx_build_hammer_metal", "Build_Hammer_Metal_01"),
+        ("fx_turret_newtarget", "Turret_NewTarget_01"),
         ("sfx_kromsword_swing", "Krom_Swing_01"),
         ("sfx_knife_swing", "Knife_Swing_01"),
         ("sfx_battleaxe_swing_wosh", "Battleaxe_Swing_01"),
@@ -370,7 +374,7 @@ public static class StandInWorld
         source.outputAudioMixerGroup = s_sfxGroup;
         source.spatialBlend = 1f;
         var sfx = go.AddComponent<ZSFX>();
-        sfx.m_audioClips = new[] { AudioClip.Create(clip, 44100, 1, 44100, false) };
+        sfx.m_audioClips = Array.ConvertAll(clip.Split(','), name => AudioClip.Create(name, 44100, 1, 44100, false));
         sfx.m_minPitch = 0.9f;
         sfx.m_maxPitch = 1.1f;
         return go;

@@ -1,0 +1,71 @@
+using Example;
+using UnityEngine;
+using Xunit;
+
+namespace Iaido_Katana.Tests
+{
+    public class ParryTests
+    {
+        // blocks for `blockSeconds`, then the attacker in front hits the player; the attacker and two creatures beside
+        internal static Character[] Parry(float blockSeconds, bool ranged = false)
+        {
+            Vector3 ahead = Host.Player.transform.forward;
+            var creatures = new[]
+            {
+                StandInWorld.SpawnCreature("Draugr", ahead * (ranged ? 12f : 1.5f), 800f),
+                StandInWorld.SpawnCreature("Greyling", Quaternion.Euler(0f, -40f, 0f) * ahead * 2f, 800f),
+                StandInWorld.SpawnCreature("Greyling", Quaternion.Euler(0f, 40f, 0f) * ahead * 2f, 800f)
+            };
+            for (float t = 0f; t < blockSeconds; t += Time.deltaTime) Host.Press(block: true);
+            Host.Hit(creatures[0], Host.Player, 40f, ranged);
+            for (int i = 0; i < 90; i++) Host.Press(block: i < 10);
+            return creatures;
+        }
+
+        [Fact]
+        public void APerfectParryCountersTheAttackerAndTheEnemiesAround()
+        {
+            Host.Start(StartTests.NewRoot());
+            float health = Host.Player.GetHealth();
+            var creatures = Parry(0.1f);
+            Assert.Equal(health, Host.Player.GetHealth());
+            Assert.All(creatures, c => Assert.True(c.GetHealth() < 800f));
+            Assert.True(creatures[0].GetHealth() < creatures[1].GetHealth());
+        }
+
+        [Fact]
+        public void ABlockAfterTheWindowIsAPlainBlockAndNoCounterFollows()
+        {
+            Host.Start(StartTests.NewRoot());
+            var creatures = Parry(0.3f);
+            Assert.All(creatures, c => Assert.Equal(800f, c.GetHealth()));
+        }
+
+        [Fact]
+        public void PreciseModeTakesItsOwnNarrowerWindow()
+        {
+            Host.Start(StartTests.NewRoot());
+            Host.Set("Parry.PreciseMode", "true");
+            Host.Set("Parry.WindowMs", "100");
+            Assert.Equal(800f, Parry(0.15f)[0].GetHealth());
+            Host.Set("Parry.PreciseMode", "false");
+            Assert.True(Parry(0.15f)[0].GetHealth() < 800f);
+        }
+
+        [Fact]
+        public void AParriedArrowIsSentBackToTheShooter()
+        {
+            Host.Start(StartTests.NewRoot());
+            Assert.True(Parry(0.1f, ranged: true)[0].GetHealth() < 800f);
+        }
+
+        [Fact]
+        public void TheWindowIsClampedBetween50And250Milliseconds()
+        {
+            Assert.Equal(0.25f, Katana.Window(400));
+            Assert.Equal(0.05f, Katana.Window(20));
+            Assert.Equal(0.15f, Katana.KatanaWindow(true, 200, 150));
+            Assert.Equal(0.2f, Katana.KatanaWindow(false, 200, 150));
+        }
+    }
+}
