@@ -1,7 +1,7 @@
 // The example program: starts the plug-in as the game would, then runs the actions named on the
 // command line and prints what happened.
 //   dotnet run --project example -- [--bepinex DIR] [--katana PREFAB] [ACTION ...]
-// actions: swing, heavy, parry, parry-late, parry-ranged, putaway, set=SECTION.KEY=VALUE
+// actions: swing, heavy, parry, parry-late, chop, parry-ranged, putaway, set=SECTION.KEY=VALUE
 using System;
 using System.IO;
 using System.Linq;
@@ -34,6 +34,7 @@ namespace Example
             {
                 if (action == "swing") Swing(3, false);
                 else if (action == "heavy") Swing(1, true);
+                else if (action == "chop") Chop();
                 else if (action.StartsWith("parry")) Parry(action.Contains("late"), action.Contains("ranged"));
                 else if (action == "putaway")
                 {
@@ -80,6 +81,24 @@ namespace Example
                 UnityEngine.Object.Destroy(c.gameObject);
             }
             Frames.Tick();
+        }
+
+        // trees around a parry: one in reach, one behind a wall, one of a tier above the katana's; then the heavy
+        private static void Chop()
+        {
+            Vector3 at = Host.Player.transform.position, ahead = Host.Player.transform.forward;
+            var trees = new (string Name, TreeBase Tree)[]
+            {
+                ("tree in reach", StandInWorld.SpawnTree(at + Quaternion.Euler(0f, 30f, 0f) * ahead * 2.2f, 0)),
+                ("tree behind a wall", StandInWorld.SpawnTree(at + Quaternion.Euler(0f, -30f, 0f) * ahead * 2.6f, 0)),
+                ("tree of tier 10", StandInWorld.SpawnTree(at + ahead * 3f, 10))
+            };
+            StandInWorld.AddWall(at + Quaternion.Euler(0f, -30f, 0f) * ahead * 1.7f, new Vector3(1.5f, 3f, 0.2f));
+            var health = trees.Select(t => t.Tree.m_health).ToArray();
+            Parry(false, false);
+            Swing(1, true);
+            for (int i = 0; i < trees.Length; i++)
+                Console.WriteLine("  " + trees[i].Name + ": " + (trees[i].Tree ? "chop damage " + (health[i] - trees[i].Tree.m_health).ToString("0.0") : "felled"));
         }
 
         private static string ControllerOf(Player player) =>

@@ -60,6 +60,22 @@ namespace Iaido_Katana.Tests
         }
 
         [Fact]
+        public void TheCounterChopsATreeInReachButNotOneBehindAWallOrOfAHigherTier()
+        {
+            Host.Start(StartTests.NewRoot());
+            Vector3 ahead = Host.Player.transform.forward;
+            TreeBase inReach = StandInWorld.SpawnTree(Quaternion.Euler(0f, 30f, 0f) * ahead * 2.2f, 0);
+            TreeBase walled = StandInWorld.SpawnTree(Quaternion.Euler(0f, -30f, 0f) * ahead * 2.6f, 0);
+            TreeBase hard = StandInWorld.SpawnTree(ahead * 3f, 10);
+            StandInWorld.AddWall(Quaternion.Euler(0f, -30f, 0f) * ahead * 1.7f, new Vector3(1.5f, 3f, 0.2f));
+            float full = walled.m_health;
+            Parry(0.1f);
+            Assert.True(!inReach || inReach.m_health < full);
+            Assert.Equal(full, walled.m_health);
+            Assert.Equal(full, hard.m_health);
+        }
+
+        [Fact]
         public void TheWindowIsClampedBetween50And250Milliseconds()
         {
             Assert.Equal(0.25f, Katana.Window(400));
