@@ -60,6 +60,32 @@ namespace Iaido_Katana.Tests
         }
 
         [Fact]
+        public void AKatanaParryNeverStaggersUnlessNoStaggerIsOff()
+        {
+            Host.Start(StartTests.NewRoot());
+            Character draugr = StandInWorld.SpawnCreature("Draugr", Host.Player.transform.forward * 1.5f, 800f);
+            foreach (bool noStagger in new[] { true, false })
+            {
+                Host.Set("Parry.NoStagger", noStagger.ToString());
+                for (int i = 0; i < 6; i++) Host.Press(block: true);
+                Host.Hit(draugr, Host.Player, 120f);
+                Assert.Equal(!noStagger, Host.Player.IsStaggering());
+                for (int i = 0; i < 150; i++) Host.Press();
+            }
+        }
+
+        [Fact]
+        public void APlainBlockWearsTheKatanaAsLittleAsItsBlockPowerIsBelowItsBaseSwords()
+        {
+            Host.Start(StartTests.NewRoot());
+            ItemDrop.ItemData katana = Host.Player.GetRightItem();
+            float durability = katana.m_durability;
+            Parry(0.3f);
+            float scale = katana.m_shared.m_blockPower / Katana.BaseBlockPower[katana.m_shared.m_name];
+            Assert.Equal(katana.m_shared.m_useDurabilityDrain * scale, durability - katana.m_durability, 0.001f);
+        }
+
+        [Fact]
         public void TheCounterChopsATreeInReachButNotOneBehindAWallOrOfAHigherTier()
         {
             Host.Start(StartTests.NewRoot());
