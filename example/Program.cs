@@ -70,6 +70,7 @@ namespace Example
                 StandInWorld.SpawnCreature("Greyling right", player.transform.position + Quaternion.Euler(0f, 40f, 0f) * ahead * 2f, 800f)
             };
             float window = Katana.ParryWindow(player), health = player.GetHealth();
+            int played = AudioSource.Played.Count;
             Console.WriteLine("parry window " + (window * 1000f).ToString("0") + " ms with " + player.GetRightItem().m_dropPrefab.name);
             for (float t = 0f; t < (late ? window + 0.1f : window * 0.5f); t += Time.deltaTime) Host.Press(block: true);
             Host.Hit(creatures[0], player, 40f, ranged);
@@ -80,6 +81,8 @@ namespace Example
                 Console.WriteLine("  " + c.name + ": damage " + (800f - c.GetHealth()).ToString("0.0"));
                 UnityEngine.Object.Destroy(c.gameObject);
             }
+            foreach (AudioPlay play in AudioSource.Played.Skip(played))
+                Console.WriteLine("  sound " + play.Clip + " at volume " + play.Volume.ToString("0.00"));
             Frames.Tick();
         }
 

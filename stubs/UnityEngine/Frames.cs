@@ -77,21 +77,18 @@ namespace UnityEngine
                 Tick(dt);
         }
 
-        // destroys every object but the asset bundles' assets and puts the clocks back to 0
+        // destroys the scene's objects, as loading a new scene does; assets and DontDestroyOnLoad objects stay
         public static void Reset()
         {
             Routines.Clear();
             Invokes.Clear();
             foreach (Object o in Object.Live.ToArray())
             {
-                if (o is GameObject go && go.transform.parent == null)
+                if (o is GameObject go && go.transform.parent == null && !Object.Kept.Contains(go))
                     Object.DestroyImmediate(go);
             }
-            foreach (Object o in Object.Live.Except(AssetBundle.StandInAssets).ToArray())
-                Object.DestroyImmediate(o);
             Object.Pending.Clear();
-            Time.time = Time.unscaledTime = Time.fixedTime = 0f;
-            Time.frameCount = 0;
+            // the clocks run on: times a plug-in keeps in static fields stay in the past
             Time.timeScale = 1f;
             Time.deltaTime = Time.unscaledDeltaTime = 1f / 60f;
         }

@@ -109,8 +109,14 @@ namespace UnityEngine
             }
         }
 
+        // roots that outlive Frames.Reset, as such objects outlive a scene load
+        internal static readonly HashSet<GameObject> Kept = new HashSet<GameObject>();
+
         public static void DontDestroyOnLoad(Object target)
         {
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null)
+                Kept.Add(go.transform.root.gameObject);
         }
 
         // ---- find ----

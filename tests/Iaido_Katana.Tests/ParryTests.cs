@@ -1,4 +1,8 @@
+using System;
+using System.IO;
+using System.Linq;
 using Example;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -99,6 +103,42 @@ namespace Iaido_Katana.Tests
             Assert.True(!inReach || inReach.m_health < full);
             Assert.Equal(full, walled.m_health);
             Assert.Equal(full, hard.m_health);
+        }
+
+        [Fact]
+        public void AParryClanksAtItsVolumeAndPlaysTheImpactSoundsOrInTheirPlaceThePlayersOwnFiles()
+        {
+            string root = StartTests.NewRoot();
+            Host.Start(root);
+            Host.Set("Impact.ParryClankVolume", "0.5");
+            int from = AudioSource.Played.Count;
+            Parry(0.1f);
+            var played = AudioSource.Played.Skip(from).ToList();
+            Assert.Contains(played, p => p.Clip == "Metal_Blocked_01" && Math.Abs(p.Volume - 0.5f) < 0.01f);
+            Assert.Contains(played, p => p.Clip == "Metal_Blocked_Overlay_01");
+
+            string folder = Path.Combine(root, "config", "Iaido_Katana", "ParrySounds");
+            Directory.CreateDirectory(folder);
+            using (var wav = new BinaryWriter(File.Create(Path.Combine(folder, "mine.wav"))))
+            {
+                wav.Write("RIFF".ToCharArray()); wav.Write(36 + 200); wav.Write("WAVEfmt ".ToCharArray());
+                wav.Write(16); wav.Write((short)1); wav.Write((short)1); wav.Write(22050); wav.Write(44100); wav.Write((short)2); wav.Write((short)16);
+                wav.Write("data".ToCharArray()); wav.Write(200); wav.Write(new byte[200]);
+            }
+            var cache = Traverse.Create(typeof(OwnParrySounds)).Field("_clips");
+            cache.SetValue(null);
+            try
+            {
+                from = AudioSource.Played.Count;
+                Parry(0.1f);
+                played = AudioSource.Played.Skip(from).ToList();
+                Assert.Contains(played, p => p.Clip == "mine");
+                Assert.DoesNotContain(played, p => p.Clip == "Metal_Blocked_Overlay_01");
+            }
+            finally
+            {
+                cache.SetValue(null);
+            }
         }
 
         [Fact]
