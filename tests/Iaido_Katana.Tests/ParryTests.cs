@@ -106,6 +106,16 @@ namespace Iaido_Katana.Tests
         }
 
         [Fact]
+        public void TheSteelHeavyChopsATreeAhead()
+        {
+            Host.Start(StartTests.NewRoot());
+            TreeBase tree = StandInWorld.SpawnTree(Host.Player.transform.forward * 1.8f, 0);
+            float full = tree.m_health;
+            SwingTests.Swings(1, true);
+            Assert.True(!tree || tree.m_health < full);
+        }
+
+        [Fact]
         public void AParryClanksAtItsVolumeAndPlaysTheImpactSoundsOrInTheirPlaceThePlayersOwnFiles()
         {
             string root = StartTests.NewRoot();
@@ -139,6 +149,26 @@ namespace Iaido_Katana.Tests
             {
                 cache.SetValue(null);
             }
+        }
+
+        [Fact]
+        public void TheCountersImpactFrameShowsTheInkFrameShakesTheCameraAndThenGoes()
+        {
+            Host.Start(StartTests.NewRoot());
+            Character draugr = StandInWorld.SpawnCreature("Draugr", Host.Player.transform.forward * 1.5f, 800f);
+            for (int i = 0; i < 6; i++) Host.Press(block: true);
+            Host.Hit(draugr, Host.Player, 40f);
+            var ink = Traverse.Create(typeof(ImpactFrame)).Field("_ink");
+            bool shown = false;
+            for (int i = 0; i < 30; i++)
+            {
+                Host.Press();
+                shown |= ink.GetValue<UnityEngine.UI.RawImage>() is var image && image && image.enabled;
+            }
+            Assert.True(shown);
+            Assert.True(Traverse.Create(GameCamera.instance).Field("m_shakeIntensity").GetValue<float>() > 0f);
+            Frames.Run(ImpactFrame.InkHides + 1f);
+            Assert.False(ink.GetValue<UnityEngine.UI.RawImage>().enabled);
         }
 
         [Fact]
