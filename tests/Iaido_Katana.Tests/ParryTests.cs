@@ -179,5 +179,21 @@ namespace Iaido_Katana.Tests
             Assert.Equal(0.15f, Katana.KatanaWindow(true, 200, 150));
             Assert.Equal(0.2f, Katana.KatanaWindow(false, 200, 150));
         }
+
+        [Fact]
+        public void TheCounterGrowsWithBlockSkillUpToItsBonusAndAReflectedHitTakesItsShare()
+        {
+            Assert.Equal(1.8f, Katana.CounterFactor(1.2f, 0.5f, false, 1f, 2f, 0.5f), 0.001f);
+            Assert.Equal(0.9f, Katana.CounterFactor(1.2f, 0.5f, true, 1f, 2f, 0.5f), 0.001f);
+            Assert.Equal(Katana.CounterFactor(1f, 1f, false, 1f, 2f, 0.5f), Katana.CounterFactor(1f, 3f, false, 1f, 2f, 0.5f));
+        }
+
+        [Fact]
+        public void ACutReachesOnlyWhatIsInItsRangeAndArc()
+        {
+            Assert.True(Katana.InSwing(new Vector3(0f, 0f, 2f), Vector3.forward, 0f, 3f, 90f));
+            Assert.False(Katana.InSwing(new Vector3(2f, 0f, 0.1f), Vector3.forward, 0f, 3f, 90f));
+            Assert.False(Katana.InSwing(new Vector3(0f, 0f, 4f), Vector3.forward, 0f, 3f, 90f));
+        }
     }
 }
