@@ -106,6 +106,23 @@ namespace Iaido_Katana.Tests
         }
 
         [Fact]
+        public void AnotherPlayerIsCounteredOnlyWithPvP()
+        {
+            Host.Start(StartTests.NewRoot());
+            Player other = StandInWorld.SpawnPlayer(Host.Player.transform.forward * 1.5f);
+            Host.Player.SetLocalPlayer();
+            foreach (bool pvp in new[] { false, true })
+            {
+                Host.Set("Counter.PvP", pvp.ToString());
+                float health = other.GetHealth();
+                for (int i = 0; i < 6; i++) Host.Press(block: true);
+                Host.Hit(other, Host.Player, 40f);
+                for (int i = 0; i < 90; i++) Host.Press();
+                Assert.Equal(pvp, other.GetHealth() < health);
+            }
+        }
+
+        [Fact]
         public void TheSteelHeavyChopsATreeAhead()
         {
             Host.Start(StartTests.NewRoot());
