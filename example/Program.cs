@@ -1,7 +1,7 @@
 // The example program: starts the plug-in as the game would, then runs the actions named on the
 // command line and prints what happened.
 //   dotnet run --project example -- [--bepinex DIR] [--katana PREFAB] [ACTION ...]
-// actions: swing, heavy, parry, parry-late, chop, parry-ranged, putaway, set=SECTION.KEY=VALUE
+// actions: swing, heavy, parry, parry-late, parry-ranged, chop, thunderclap, thunderclap-dodge, putaway, set=SECTION.KEY=VALUE
 using System;
 using System.IO;
 using System.Linq;
@@ -35,6 +35,7 @@ namespace Example
                 if (action == "swing") Swing(3, false);
                 else if (action == "heavy") Swing(1, true);
                 else if (action == "chop") Chop();
+                else if (action.StartsWith("thunderclap")) Thunderclap(action.Contains("dodge"));
                 else if (action.StartsWith("parry")) Parry(action.Contains("late"), action.Contains("ranged"));
                 else if (action == "putaway")
                 {
@@ -102,6 +103,33 @@ namespace Example
             Swing(1, true);
             for (int i = 0; i < trees.Length; i++)
                 Console.WriteLine("  " + trees[i].Name + ": " + (trees[i].Tree ? "chop damage " + (health[i] - trees[i].Tree.m_health).ToString("0.0") : "felled"));
+        }
+
+        // the heavy of the Flametal Katana (--katana IaidoKatanaFlametal) with creatures on the way, one aside, a tree and a wall
+        private static void Thunderclap(bool dodge)
+        {
+            Player player = Host.Player;
+            Vector3 at = player.transform.position, ahead = player.transform.forward;
+            var creatures = new[]
+            {
+                StandInWorld.SpawnCreature("Boar at 3 m", at + ahead * 3f, 2000f),
+                StandInWorld.SpawnCreature("Wolf at 7 m", at + ahead * 7f, 2000f),
+                StandInWorld.SpawnCreature("Deer 4 m aside", at + ahead * 5f + player.transform.right * 4f, 2000f)
+            };
+            TreeBase tree = StandInWorld.SpawnTree(at + ahead * 5f + player.transform.right * 0.6f, 0);
+            float treeHealth = tree.m_health, stamina = player.GetStamina();
+            StandInWorld.AddWall(at + ahead * 10f, new Vector3(4f, 3f, 0.5f));
+            Host.Press(secondary: true);
+            Console.WriteLine("thunderclap: stamina used " + (stamina - player.GetStamina()).ToString("0.0"));
+            for (int i = 0; i < 300; i++)
+            {
+                Host.Press(dodge: dodge && i == 30);
+                if (i % 30 == 0) Console.WriteLine("  " + (i / 60f).ToString("0.0") + " s: player at " + player.transform.position.ToString("F2"));
+            }
+            float travelled = Vector3.Dot(player.transform.position - at, ahead);
+            Console.WriteLine("  dash ended " + travelled.ToString("0.0") + " m ahead" + (travelled > 9f ? ", short of the wall at 10 m" : ""));
+            foreach (Character c in creatures) Console.WriteLine("  " + c.name + ": damage " + (2000f - c.GetHealth()).ToString("0.0"));
+            Console.WriteLine("  tree on the way: " + (tree ? "chop damage " + (treeHealth - tree.m_health).ToString("0.0") : "felled"));
         }
 
         private static string ControllerOf(Player player) =>

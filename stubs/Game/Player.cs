@@ -9,7 +9,7 @@ public class Player : Humanoid
     private static readonly List<Player> s_players = new List<Player>();
     private static long s_nextPlayerID = 1;
 
-    public float m_maxStamina = 100f;
+    public float m_maxStamina = 200f;
     public float m_staminaRegen = 6f;
     public float m_staminaRegenDelay = 1f;
     public float m_dodgeStaminaUsage = 10f;

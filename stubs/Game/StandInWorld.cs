@@ -60,7 +60,7 @@ public static class StandInWorld
         ("sfx_dverger_heal_start", "Enemy_Dverger_ChargeUp_Big_01"),
         ("sfx_fallenvalkyrie_attack_spin_charge", "Enemy_FallenValkyrie_Attack_Wingspin_Charge_01"),
         ("sfx_weapons_lightning_enable", "Player_Weapons_Enchant_Lightning_Enable_02"),
-        ("ChainLightning", "Player_Weapons_Enchant_Lightning_Chain_0"),
+        ("ChainLightning", "Player_Weapons_Enchant_Lightning_Chain_01,Player_Weapons_Enchant_Lightning_Chain_02,Player_Weapons_Enchant_Lightning_Chain_03,Player_Weapons_Enchant_Lightning_Chain_04,Player_Weapons_Enchant_Lightning_Chain_05,Player_Weapons_Enchant_Lightning_Chain_06"),
         ("fx_Lightning", "EnergyRifle_ElecHumLoop1"),
         ("vfx_lever", "Thunder01")
     };

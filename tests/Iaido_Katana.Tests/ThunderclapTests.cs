@@ -1,0 +1,70 @@
+using Example;
+using UnityEngine;
+using Xunit;
+
+namespace Iaido_Katana.Tests
+{
+    public class ThunderclapTests
+    {
+        // creatures on the path at 3 and 7 m and one 4 m aside, a tree by the path and a wall at 10 m; presses the heavy
+        private static (Character[] Creatures, TreeBase Tree, float TreeHealth, float Stamina) Thunderclap(bool dodge = false)
+        {
+            Player player = Host.Player;
+            Vector3 ahead = player.transform.forward, right = player.transform.right;
+            var creatures = new[]
+            {
+                StandInWorld.SpawnCreature("Boar", ahead * 3f, 2000f),
+                StandInWorld.SpawnCreature("Wolf", ahead * 7f, 2000f),
+                StandInWorld.SpawnCreature("Deer", ahead * 5f + right * 4f, 2000f)
+            };
+            TreeBase tree = StandInWorld.SpawnTree(ahead * 5f + right * 0.6f, 0);
+            StandInWorld.AddWall(ahead * 10f, new Vector3(4f, 3f, 0.5f));
+            float stamina = player.GetStamina(), treeHealth = tree.m_health;
+            Host.Press(secondary: true);
+            float used = stamina - player.GetStamina();
+            for (int i = 0; i < 300; i++) Host.Press(dodge: dodge && i == 30);
+            return (creatures, tree, treeHealth, used);
+        }
+
+        [Fact]
+        public void TheFlametalHeavyGathersThenDashesThroughWhatIsOnItsPathUpToTheWall()
+        {
+            Host.Start(StartTests.NewRoot(), "IaidoKatanaFlametal");
+            var (creatures, tree, treeHealth, stamina) = Thunderclap();
+            Assert.Equal(Plugin.ThunderStamina.Value, stamina, 0.5f);
+            float travelled = Host.Player.transform.position.z;
+            Assert.InRange(travelled, 8f, 10f);
+            Assert.True(creatures[0].GetHealth() < 2000f && creatures[1].GetHealth() < 2000f);
+            Assert.Equal(2000f, creatures[2].GetHealth());
+            Assert.True(!tree || tree.m_health < treeHealth);
+        }
+
+        [Fact]
+        public void ADodgeInTheGatherCancelsItWithTheStaminaGone()
+        {
+            Host.Start(StartTests.NewRoot(), "IaidoKatanaFlametal");
+            var (creatures, _, _, stamina) = Thunderclap(dodge: true);
+            Assert.Equal(Plugin.ThunderStamina.Value, stamina, 0.5f);
+            Assert.True(Host.Player.transform.position.z < 1f);
+            Assert.All(creatures, c => Assert.Equal(2000f, c.GetHealth()));
+        }
+
+        [Fact]
+        public void OffTheHeavyIsAPlainHeavyAndWithoutTheStaminaNothingStarts()
+        {
+            Host.Start(StartTests.NewRoot(), "IaidoKatanaFlametal");
+            Host.Set("Thunderclap.Enabled", "false");
+            var (creatures, _, _, _) = Thunderclap();
+            Assert.True(creatures[0].GetHealth() < 2000f);
+            Assert.Equal(2000f, creatures[1].GetHealth());
+            Assert.True(Host.Player.transform.position.z < 1f);
+
+            Host.Set("Thunderclap.Enabled", "true");
+            Host.Player.UseStamina(Host.Player.GetStamina() - 10f);
+            Host.Press(secondary: true);
+            Frames.Run(1f);
+            Assert.False(Host.Player.InAttack());
+            Assert.True(Hud.instance.m_staminaFlashes > 0);
+        }
+    }
+}
