@@ -1,3 +1,4 @@
+using System.Linq;
 using Example;
 using UnityEngine;
 using Xunit;
@@ -65,6 +66,27 @@ namespace Iaido_Katana.Tests
             Frames.Run(1f);
             Assert.False(Host.Player.InAttack());
             Assert.True(Hud.instance.m_staminaFlashes > 0);
+        }
+    
+        [Fact]
+        public void TheGatherShowsTheChargeBallWithItsRisingSoundAndTheDashLeavesThePath()
+        {
+            Host.Start(StartTests.NewRoot(), "IaidoKatanaFlametal");
+            int from = AudioSource.Played.Count;
+            Host.Press(secondary: true);
+            Frames.Run(1.5f);
+            Assert.NotNull(GameObject.Find("IaidoKatana_chargeball"));
+            Assert.Contains(AudioSource.Played.Skip(from), p => p.Clip == "Enemy_Dverger_ChargeUp_Big_01");
+            bool path = false;
+            for (int i = 0; i < 120 && !path; i++)
+            {
+                Frames.Tick();
+                path = GameObject.Find("IaidoKatana_thunderpath") != null;
+            }
+            Assert.True(path);
+            Frames.Run(10f);
+            Assert.Null(GameObject.Find("IaidoKatana_chargeball"));
+            Assert.Null(GameObject.Find("IaidoKatana_thunderpath"));
         }
     }
 }
