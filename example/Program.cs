@@ -1,7 +1,7 @@
 // The example program: starts the plug-in as the game would, then runs the actions named on the
 // command line and prints what happened.
 //   dotnet run --project example -- [--bepinex DIR] [--katana PREFAB] [ACTION ...]
-// actions: swing, heavy, parry, parry-late, parry-ranged, chop, thunderclap, thunderclap-dodge, putaway, set=SECTION.KEY=VALUE
+// actions: swing, heavy, parry, parry-late, parry-ranged, chop, thunderclap, thunderclap-dodge, ranbu, putaway, set=SECTION.KEY=VALUE
 using System;
 using System.IO;
 using System.Linq;
@@ -35,6 +35,7 @@ namespace Example
                 if (action == "swing") Swing(3, false);
                 else if (action == "heavy") Swing(1, true);
                 else if (action == "chop") Chop();
+                else if (action == "ranbu") Ranbu();
                 else if (action.StartsWith("thunderclap")) Thunderclap(action.Contains("dodge"));
                 else if (action.StartsWith("parry")) Parry(action.Contains("late"), action.Contains("ranged"));
                 else if (action == "putaway")
@@ -130,6 +131,33 @@ namespace Example
             Console.WriteLine("  dash ended " + travelled.ToString("0.0") + " m ahead" + (travelled > 9f ? ", short of the wall at 10 m" : ""));
             foreach (Character c in creatures) Console.WriteLine("  " + c.name + ": damage " + (2000f - c.GetHealth()).ToString("0.0"));
             Console.WriteLine("  tree on the way: " + (tree ? "chop damage " + (treeHealth - tree.m_health).ToString("0.0") : "felled"));
+        }
+
+        // the heavy of the Thunderblood Katana (--katana IaidoKatanaThunderblood) among creatures and trees
+        private static void Ranbu()
+        {
+            Player player = Host.Player;
+            Vector3 at = player.transform.position, ahead = player.transform.forward;
+            var creatures = new[]
+            {
+                StandInWorld.SpawnCreature("Fuling at 3 m", at + ahead * 3f, 3000f),
+                StandInWorld.SpawnCreature("Seeker at 6 m", at + Quaternion.Euler(0f, 20f, 0f) * ahead * 6f, 3000f),
+                StandInWorld.SpawnCreature("Lox behind", at - ahead * 4f, 3000f)
+            };
+            TreeBase tree = StandInWorld.SpawnTree(at + Quaternion.Euler(0f, -20f, 0f) * ahead * 4f, 0);
+            float treeHealth = tree.m_health, stamina = player.GetStamina();
+            int from = AudioSource.Played.Count;
+            Host.Press(secondary: true);
+            Console.WriteLine("ranbu: stamina used " + (stamina - player.GetStamina()).ToString("0.0"));
+            float taken = player.GetHealth();
+            for (int i = 0; i < 360; i++)
+            {
+                if (i == 60) Host.Hit(creatures[0], player, 20f);
+                if (i == 61) Console.WriteLine("  a 20 hit during it took " + (taken - player.GetHealth()).ToString("0.0"));
+                Host.Press();
+            }
+            foreach (Character c in creatures) Console.WriteLine("  " + c.name + ": damage " + (3000f - c.GetHealth()).ToString("0.0"));
+            Console.WriteLine("  tree: " + (tree ? "chop damage " + (treeHealth - tree.m_health).ToString("0.0") : "felled"));
         }
 
         private static string ControllerOf(Player player) =>

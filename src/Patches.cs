@@ -184,7 +184,7 @@ namespace Iaido_Katana
                     ClipSwap.Step(pre, true);
                 }
 
-                if (!Thunderclap.TryStart(__instance, secondaryAttack))
+                if (!Thunderclap.TryStart(__instance, secondaryAttack) && !Daisho.TryStart(__instance, secondaryAttack))
                 {
                     return true;
                 }
@@ -501,6 +501,7 @@ namespace Iaido_Katana
                 if (ReferenceEquals(__instance, Player.m_localPlayer))
                 {
                     Thunderclap.Update(__instance);
+                    Daisho.Update(__instance);
                 }
 
                 ClipSwap.Step(__instance, false);
@@ -524,6 +525,19 @@ namespace Iaido_Katana
             }
         }
 
+        // Damage taken during the Ranbu falls with its progress, to RanbuResistMax at its end.
+        [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
+        private static class RanbuResist
+        {
+            private static void Prefix(Character __instance, HitData hit)
+            {
+                if (__instance is Player player && Daisho.Busy(player))
+                {
+                    hit.m_damage.Modify(1f - Plugin.RanbuResistMax.Value * Daisho.Progress(player));
+                }
+            }
+        }
+
         [HarmonyPatch(typeof(Player), nameof(Player.SetControls))]
         private static class ThunderControls
         {
@@ -533,6 +547,9 @@ namespace Iaido_Katana
                 bool dodge)
             {
                 Thunderclap.Controls(__instance, ref movedir, ref attack, ref attackHold,
+                    ref secondaryAttack, ref secondaryAttackHold, ref block, ref blockHold, ref jump,
+                    ref crouch, ref run, ref autoRun, dodge);
+                Daisho.Controls(__instance, ref movedir, ref attack, ref attackHold,
                     ref secondaryAttack, ref secondaryAttackHold, ref block, ref blockHold, ref jump,
                     ref crouch, ref run, ref autoRun, dodge);
             }
