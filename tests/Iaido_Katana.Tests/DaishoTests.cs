@@ -35,6 +35,35 @@ namespace Iaido_Katana.Tests
         }
 
         [Fact]
+        public void EachWaveGroupHitsACreatureOnceAndSparesTreesByAWorkbench()
+        {
+            Host.Start(StartTests.NewRoot(), "IaidoKatanaThunderblood");
+            Host.Set("Debug.LogCounters", "true");
+            var lines = new System.Collections.Generic.List<string>();
+            BepInEx.Logging.Logger.LogWritten += (level, source, text) => lines.Add(text);
+            var creatures = Creatures();
+            Vector3 at = Quaternion.Euler(0f, -20f, 0f) * Host.Player.transform.forward * 4f;
+            TreeBase tree = StandInWorld.SpawnTree(at, 0);
+            StandInWorld.SpawnWorkbench(at + Vector3.right * 2f);
+            float treeHealth = tree.m_health;
+            Host.Press(secondary: true);
+            Frames.Run(6f);
+            Assert.Equal(DaishoData.Ranbu.Cuts.Length, lines.Count(l => l.StartsWith("ranbu crescent on Fuling")));
+            Assert.Equal(treeHealth, tree.m_health);
+        }
+
+        [Fact]
+        public void ADodgeCancelsTheRanbu()
+        {
+            Host.Start(StartTests.NewRoot(), "IaidoKatanaThunderblood");
+            var creatures = Creatures();
+            Host.Press(secondary: true);
+            Host.Press(dodge: true);
+            Frames.Run(6f);
+            Assert.Equal(3000f, creatures[1].GetHealth());
+        }
+
+        [Fact]
         public void TheThunderbloodParryCutsWithBothBladesAndSendsWavesPastTheCounterReach()
         {
             Host.Start(StartTests.NewRoot(), "IaidoKatanaThunderblood");
