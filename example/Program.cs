@@ -1,7 +1,7 @@
 // The example program: starts the plug-in as the game would, then runs the actions named on the
 // command line and prints what happened.
 //   dotnet run --project example -- [--bepinex DIR] [--katana PREFAB] [ACTION ...]
-// actions: swing, heavy, parry, parry-late, parry-ranged, chop, thunderclap, thunderclap-dodge, ranbu, putaway, set=SECTION.KEY=VALUE
+// actions: swing, heavy, parry, parry-late, parry-ranged, chop, thunderclap, thunderclap-dodge, ranbu, stance, stance-run, putaway, set=SECTION.KEY=VALUE
 using System;
 using System.IO;
 using System.Linq;
@@ -38,6 +38,16 @@ namespace Example
                 else if (action == "ranbu") Ranbu();
                 else if (action.StartsWith("thunderclap")) Thunderclap(action.Contains("dodge"));
                 else if (action.StartsWith("parry")) Parry(action.Contains("late"), action.Contains("ranged"));
+                else if (action.StartsWith("stance"))
+                {
+                    Console.WriteLine("before: " + Pose());
+                    for (int i = 0; i < 90; i++)
+                    {
+                        Host.Player.SetControls(action == "stance-run" ? Vector3.forward : Vector3.zero, false, false, false, false, false, false, false, false, action == "stance-run", false, false);
+                        Frames.Tick();
+                    }
+                    Console.WriteLine("after 1.5 s" + (action == "stance-run" ? " running: " : ": ") + Pose());
+                }
                 else if (action == "putaway")
                 {
                     Console.WriteLine("animator on " + ControllerOf(Host.Player) + "; putting the katana away");
@@ -159,6 +169,16 @@ namespace Example
             foreach (Character c in creatures) Console.WriteLine("  " + c.name + ": damage " + (3000f - c.GetHealth()).ToString("0.0"));
             Console.WriteLine("  tree: " + (tree ? "chop damage " + (treeHealth - tree.m_health).ToString("0.0") : "felled"));
         }
+
+        // where the right hand, the katana and the upper spine are, in the player's own space
+        private static string Pose()
+        {
+            Transform root = Host.Player.transform, hand = Bone("RightHand"), spine = Bone("Spine2");
+            GameObject katana = Host.Player.GetComponentInChildren<VisEquipment>().m_rightHand.childCount > 0 ? Host.Player.GetComponentInChildren<VisEquipment>().m_rightHand.GetChild(0).gameObject : null;
+            return "right hand " + root.InverseTransformPoint(hand.position).ToString("F2") + ", katana " + (katana ? root.InverseTransformPoint(katana.transform.position).ToString("F2") + " pointing " + root.InverseTransformDirection(katana.transform.up).ToString("F2") : "none") + ", chest turned " + (Quaternion.Inverse(root.rotation) * spine.rotation).eulerAngles.y.ToString("0") + " degrees";
+        }
+
+        private static Transform Bone(string name) => Host.Player.GetComponentsInChildren<Transform>().First(t => t.name == name);
 
         private static string ControllerOf(Player player) =>
             player.GetAnimator().runtimeAnimatorController is AnimatorOverrideController ? "the katana's override controller" : "the game's controller";

@@ -403,6 +403,7 @@ public static class StandInWorld
         controller.AddState("shovel0", Clip("Shovel Attack (1)", 0.8f, 0.301f, 0.5f));
         controller.AddState("shovel1", Clip("Shovel Attack (2)", 0.8f, 0.314f, 0.5f));
         controller.AddState("shovel2", Clip("Shovel Attack (3)", 1f, 0.34f, 0f));
+        controller.AddState("idle", new AnimationClip { name = "Greatsword Idle", length = 2f, isLooping = true }, "", 0, true);
         controller.AddState("stagger", new AnimationClip { name = "Stagger", length = 1f }, "stagger", 0, false);
         controller.AddState("dodge", new AnimationClip { name = "Dodge", length = 0.7f }, "dodge", 0, false);
         controller.AddState("equip_hip", new AnimationClip { name = "Equip Hip", length = 0.5f }, "equip", 1, false);
