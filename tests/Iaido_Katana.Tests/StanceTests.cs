@@ -26,5 +26,45 @@ namespace Iaido_Katana.Tests
             Frames.Run(1.5f);
             Assert.Equal(-40f, ChestTurn(), 2f);
         }
+    
+        [Fact]
+        public void AfterTheDrawSlashPutAwayWaitsForTheSheathing()
+        {
+            Host.Start(StartTests.NewRoot());
+            Frames.Run(1f);
+            ParryTests.Parry(0.1f);
+            Assert.False(Host.Player.HideHandItems());
+            Assert.NotNull(Host.Player.GetRightItem());
+            Frames.Run(Plugin.StanceZanshin.Value + Plugin.StanceNoto.Value + 1f);
+            Assert.Null(Host.Player.GetRightItem());
+        }
+    
+        private static Arm Reach(Vector3 grip)
+        {
+            var right = new Arm { Shoulder = new Vector3(0.2f, 1.4f, 0f), Elbow = new Vector3(0.48f, 1.4f, 0f), Wrist = new Vector3(0.73f, 1.4f, 0f), Upper = Quaternion.identity, Lower = Quaternion.identity, Hand = Quaternion.identity };
+            var left = new Arm { Shoulder = new Vector3(-0.2f, 1.4f, 0f), Elbow = new Vector3(-0.48f, 1.4f, 0f), Wrist = new Vector3(-0.73f, 1.4f, 0f), Upper = Quaternion.identity, Lower = Quaternion.identity, Hand = Quaternion.identity };
+            StanceSolver.Solve(Vector3.zero, Quaternion.identity, new StanceSettings { Grip = grip }, ref right, ref left, Vector3.zero, Quaternion.identity, 1f, new StanceSolver.ElbowMemory());
+            return right;
+        }
+
+        [Fact]
+        public void TheHandReachesAGripInReachAndAGripTooFarIsClampedToTheArmsLength()
+        {
+            Arm near = Reach(new Vector3(0.3f, 1.2f, 0.3f));
+            Assert.True(Vector3.Distance(near.Wrist, new Vector3(0.3f, 1.2f, 0.3f)) < 0.001f);
+            Assert.Equal(0.28f, Vector3.Distance(near.Shoulder, near.Elbow), 0.001f);
+            Arm far = Reach(new Vector3(0.2f, 1.4f, 3f));
+            Assert.Equal(0.53f, Vector3.Distance(far.Shoulder, far.Wrist), 0.01f);
+            Assert.True(far.Wrist.z > 0.5f);
+        }
+
+        [Fact]
+        public void YawIsTheTurnAboutUpAndHalfATurnTwiceIsTheTurn()
+        {
+            Assert.Equal(30f, StanceSolver.Yaw(Quaternion.identity, Quaternion.Euler(0f, 30f, 0f)), 0.01f);
+            Assert.Equal(-170f, StanceSolver.Yaw(Quaternion.identity, Quaternion.Euler(0f, 190f, 0f)), 0.01f);
+            Quaternion turn = Quaternion.Euler(20f, 70f, 10f), half = StanceSolver.Half(turn);
+            Assert.True(Quaternion.Angle(turn, half * half) < 0.01f);
+        }
     }
 }
