@@ -66,5 +66,18 @@ namespace Iaido_Katana.Tests
             Quaternion turn = Quaternion.Euler(20f, 70f, 10f), half = StanceSolver.Half(turn);
             Assert.True(Quaternion.Angle(turn, half * half) < 0.01f);
         }
+    
+        [Fact]
+        public void TheThunderclapsGatherCrouchesWithTheFeetOnTheGround()
+        {
+            Host.Start(StartTests.NewRoot(), "IaidoKatanaFlametal");
+            Transform hips = Host.Player.GetComponentsInChildren<Transform>().First(t => t.name == "Hips");
+            Transform foot = Host.Player.GetComponentsInChildren<Transform>().First(t => t.name == "LeftFoot");
+            float standing = hips.position.y;
+            Host.Press(secondary: true);
+            Frames.Run(1.2f);
+            Assert.True(hips.position.y < standing - 0.1f);
+            Assert.InRange(foot.position.y, -0.05f, 0.2f);
+        }
     }
 }
