@@ -79,5 +79,20 @@ namespace Iaido_Katana.Tests
             Assert.True(hips.position.y < standing - 0.1f);
             Assert.InRange(foot.position.y, -0.05f, 0.2f);
         }
+    
+        [Fact]
+        public void PutAwayTheKatanaStaysSheathedOnThePlayer()
+        {
+            Host.Start(StartTests.NewRoot());
+            Frames.Run(1f);
+            Host.Player.HideHandItems();
+            Frames.Run(3f);
+            Assert.Null(Host.Player.GetRightItem());
+            GameObject sheathed = GameObject.Find("IaidoKatana_sheathed");
+            Assert.True(sheathed && sheathed.activeInHierarchy && sheathed.GetComponent<MeshRenderer>().enabled);
+            Host.Set("Visual.SheathedWhenPutAway", "false");
+            Frames.Run(0.5f);
+            Assert.False(sheathed && sheathed.activeInHierarchy && sheathed.GetComponent<MeshRenderer>().enabled);
+        }
     }
 }
