@@ -1,0 +1,38 @@
+using System.Linq;
+using Example;
+using UnityEngine;
+using Xunit;
+
+namespace Iaido_Katana.Tests
+{
+    public class LookTests
+    {
+        [Fact]
+        public void EachKatanaGetsItsModelOverTheHiddenBaseWeapon()
+        {
+            Host.Start(StartTests.NewRoot());
+            foreach (string prefab in new[] { "IaidoKatanaSteel", "IaidoKatanaFlametal", "IaidoKatanaThunderblood" })
+            {
+                GameObject item = ObjectDB.instance.GetItemPrefab(prefab);
+                Transform model = item.GetComponentsInChildren<Transform>(true).First(t => t.name == "katana");
+                Assert.True(model.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
+                Assert.NotNull(model.GetComponent<BoxCollider>());
+                Assert.All(item.GetComponentsInChildren<MeshRenderer>(true).Where(r => !r.transform.IsChildOf(model)), r => Assert.False(r.enabled));
+            }
+        }
+
+        [Fact]
+        public void TheHeavySwingsSoundScalesWithTheSlashVolumeAndIsSilentAtZero()
+        {
+            Host.Start(StartTests.NewRoot());
+            int from = AudioSource.Played.Count;
+            SwingTests.Swings(1, true);
+            var played = AudioSource.Played.Skip(from).Where(p => p.Clip.StartsWith("Player_Movement_SwordSwing") || p.Clip.Contains("swell")).ToList();
+            Assert.NotEmpty(played);
+            Host.Set("Visual.SlashSoundVolume", "0");
+            from = AudioSource.Played.Count;
+            SwingTests.Swings(1, true);
+            Assert.DoesNotContain(AudioSource.Played.Skip(from), p => p.Clip.StartsWith("Player_Movement_SwordSwing") || p.Clip.Contains("swell"));
+        }
+    }
+}
