@@ -1,7 +1,7 @@
 // The example program: starts the plug-in as the game would, then runs the actions named on the
 // command line and prints what happened.
 //   dotnet run --project example -- [--bepinex DIR] [--katana PREFAB] [ACTION ...]
-// actions: swing, heavy, parry, parry-late, parry-ranged, chop, thunderclap, thunderclap-dodge, ranbu, stance, stance-run, putaway, set=SECTION.KEY=VALUE
+// actions: swing, heavy, parry, parry-late, parry-ranged, chop, thunderclap, thunderclap-dodge, ranbu, stance, stance-run, looks, putaway, set=SECTION.KEY=VALUE
 using System;
 using System.IO;
 using System.Linq;
@@ -48,6 +48,7 @@ namespace Example
                     }
                     Console.WriteLine("after 1.5 s" + (action == "stance-run" ? " running: " : ": ") + Pose());
                 }
+                else if (action == "looks") Looks();
                 else if (action == "putaway")
                 {
                     Console.WriteLine("animator on " + ControllerOf(Host.Player) + "; putting the katana away");
@@ -179,6 +180,27 @@ namespace Example
         }
 
         private static Transform Bone(string name) => Host.Player.GetComponentsInChildren<Transform>().First(t => t.name == name);
+
+        // each katana's model and what the base weapon shows, then the effect objects alive while a parry plays out
+        private static void Looks()
+        {
+            foreach (string prefab in new[] { "IaidoKatanaSteel", "IaidoKatanaFlametal", "IaidoKatanaThunderblood" })
+            {
+                GameObject item = ObjectDB.instance.GetItemPrefab(prefab);
+                Transform model = item.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "katana");
+                Mesh mesh = model ? model.GetComponent<MeshFilter>().sharedMesh : null;
+                Console.WriteLine(prefab + ": " + (mesh ? "model " + mesh.vertexCount + " vertices, " + mesh.triangles.Length / 3 + " faces" : "tinted base weapon")
+                    + ", " + item.GetComponentsInChildren<MeshRenderer>(true).Count(r => !r.enabled) + " base renderers hidden");
+            }
+            Host.Press(block: true);
+            Host.Hit(StandInWorld.SpawnCreature("Draugr", Host.Player.transform.forward * 1.5f, 800f), Host.Player, 40f);
+            for (int step = 0; step < 6; step++)
+            {
+                Frames.Run(0.25f);
+                var effects = UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name.StartsWith("IaidoKatana_") && t.gameObject.activeInHierarchy).Select(t => t.name).Distinct();
+                Console.WriteLine("  at " + (0.25f * (step + 1)).ToString("0.00") + " s: " + string.Join(", ", effects));
+            }
+        }
 
         private static string ControllerOf(Player player) =>
             player.GetAnimator().runtimeAnimatorController is AnimatorOverrideController ? "the katana's override controller" : "the game's controller";

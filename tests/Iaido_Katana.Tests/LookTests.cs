@@ -34,5 +34,19 @@ namespace Iaido_Katana.Tests
             SwingTests.Swings(1, true);
             Assert.DoesNotContain(AudioSource.Played.Skip(from), p => p.Clip.StartsWith("Player_Movement_SwordSwing") || p.Clip.Contains("swell"));
         }
+    
+        [Fact]
+        public void TheParrysCutShowsItsGlintAndAfterimageAndEachGoesWhenItsTimeRunsOut()
+        {
+            Host.Start(StartTests.NewRoot());
+            Host.Press(block: true);
+            Host.Hit(StandInWorld.SpawnCreature("Draugr", Host.Player.transform.forward * 1.5f, 800f), Host.Player, 40f);
+            Frames.Run(0.25f);
+            Assert.NotNull(GameObject.Find("IaidoKatana_glint"));
+            Assert.NotNull(GameObject.Find("IaidoKatana_afterimage"));
+            Frames.Run(3f);
+            Assert.Null(GameObject.Find("IaidoKatana_glint"));
+            Assert.Null(GameObject.Find("IaidoKatana_afterimage"));
+        }
     }
 }
