@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Example;
 using UnityEngine;
@@ -19,6 +20,18 @@ namespace Iaido_Katana.Tests
                 Assert.NotNull(model.GetComponent<BoxCollider>());
                 Assert.All(item.GetComponentsInChildren<MeshRenderer>(true).Where(r => !r.transform.IsChildOf(model)), r => Assert.False(r.enabled));
             }
+        }
+
+        [Fact]
+        public void WithTheModelOffTheBaseWeaponIsTintedInstead()
+        {
+            string root = StartTests.NewRoot();
+            Directory.CreateDirectory(Path.Combine(root, "config"));
+            File.WriteAllText(Path.Combine(root, "config", Plugin.ModGuid + ".fixed"), "[Visual]\nKatanaModel = false\n");
+            Host.Start(root);
+            GameObject item = ObjectDB.instance.GetItemPrefab("IaidoKatanaSteel");
+            Assert.DoesNotContain(item.GetComponentsInChildren<Transform>(true), t => t.name == "katana");
+            Assert.All(item.GetComponentsInChildren<MeshRenderer>(true), r => Assert.EndsWith("_iaido", r.sharedMaterial.name));
         }
 
         [Fact]
