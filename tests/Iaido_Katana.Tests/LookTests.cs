@@ -61,5 +61,17 @@ namespace Iaido_Katana.Tests
             Assert.Null(GameObject.Find("IaidoKatana_glint"));
             Assert.Null(GameObject.Find("IaidoKatana_afterimage"));
         }
+    
+        [Fact]
+        public void TheModelsAreReadFromTheirObjFilesWithTheScabbardsMouthAndTheBladesSpine()
+        {
+            Host.Start(StartTests.NewRoot());
+            Assert.True(Vector3.Distance(new Vector3(0f, 0.45f, 0f), KatanaModel.SayaMouthFor("steel")) < 0.001f);
+            BladeShape blade = KatanaModel.ShapeFor("steel");
+            Assert.Equal(blade.Spine.Length, blade.Half.Length);
+            Assert.True(blade.Spine.Length > 2);
+            Assert.True(blade.Spine.Zip(blade.Spine.Skip(1), (a, b) => b.y > a.y).All(up => up));
+            Assert.True(blade.Strip.vertexCount > 0);
+        }
     }
 }
