@@ -73,5 +73,22 @@ namespace Iaido_Katana.Tests
             Assert.True(blade.Spine.Zip(blade.Spine.Skip(1), (a, b) => b.y > a.y).All(up => up));
             Assert.True(blade.Strip.vertexCount > 0);
         }
+    
+        [Fact]
+        public void TheTrailFillsAFastTurnAndItsPointsAgeOut()
+        {
+            Host.Start(StartTests.NewRoot());
+            BladeTrail trail = BladeTrail.Make(Host.Player.transform, 0);
+            var blade = new GameObject("blade").transform;
+            var points = HarmonyLib.Traverse.Create(trail).Field("_points");
+            trail.Sample(blade, true, KatanaLook.Steel);
+            Frames.Tick();
+            blade.rotation = Quaternion.Euler(0f, 40f, 0f);
+            trail.Sample(blade, true, KatanaLook.Steel);
+            Assert.Equal(8, points.Property("Count").GetValue<int>());
+            Frames.Run(0.3f);
+            trail.Sample(blade, false, KatanaLook.Steel);
+            Assert.Equal(0, points.Property("Count").GetValue<int>());
+        }
     }
 }
