@@ -90,5 +90,23 @@ namespace Iaido_Katana.Tests
             trail.Sample(blade, false, KatanaLook.Steel);
             Assert.Equal(0, points.Property("Count").GetValue<int>());
         }
+    
+        [Fact]
+        public void TheBladesSpineFollowsItsSlicesToAPointedTip()
+        {
+            var vertices = new System.Collections.Generic.List<Vector3>();
+            for (int i = 0; i <= 20; i++)
+            {
+                float y = i / 20f, half = 0.02f * (1f - y);
+                vertices.Add(new Vector3(-half, y, 0f));
+                vertices.Add(new Vector3(half, y, 0f));
+            }
+            BladeShape blade = BladeFx.Shape(vertices, 0.5f);
+            Assert.True(blade.Spine[0].y > 0.5f);
+            Assert.Equal(1f, blade.Spine[blade.Spine.Length - 1].y, 0.001f);
+            Assert.Equal(0f, blade.Half[blade.Half.Length - 1]);
+            Assert.True(blade.Half[0] > blade.Half[blade.Half.Length - 2]);
+            Assert.All(blade.Spine, p => Assert.Equal(0f, p.x, 0.001f));
+        }
     }
 }
