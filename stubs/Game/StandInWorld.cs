@@ -325,6 +325,7 @@ public static class StandInWorld
     private static void LightningFx(GameObject parent)
     {
         var vfx = Child(parent, "VFX");
+        vfx.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Additive")) { name = "lightning_glow" };
         var lightning = Particles(Child(vfx, "Lightning"));
         lightning.GetComponent<ParticleSystemRenderer>().trailMaterial = new Material(Shader.Find("Particles/Additive")) { name = "lightning_trail" };
         Particles(Child(vfx, "Sparcs"));

@@ -18,7 +18,8 @@ namespace Iaido_Katana.Tests
                 Transform model = item.GetComponentsInChildren<Transform>(true).First(t => t.name == "katana");
                 Assert.True(model.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
                 Assert.NotNull(model.GetComponent<BoxCollider>());
-                Assert.All(item.GetComponentsInChildren<MeshRenderer>(true).Where(r => !r.transform.IsChildOf(model)), r => Assert.False(r.enabled));
+                // the base weapon's own renderers, not the lightning and glow the mod lays over the blade
+                Assert.All(item.GetComponentsInChildren<MeshRenderer>(true).Where(r => !r.transform.IsChildOf(model) && !r.GetComponentsInParent<Transform>(true).Any(t => t.name == "VFX" || t.name.StartsWith("IaidoKatana_"))), r => Assert.False(r.enabled));
             }
         }
 
@@ -107,6 +108,16 @@ namespace Iaido_Katana.Tests
             Assert.Equal(0f, blade.Half[blade.Half.Length - 1]);
             Assert.True(blade.Half[0] > blade.Half[blade.Half.Length - 2]);
             Assert.All(blade.Spine, p => Assert.Equal(0f, p.x, 0.001f));
+        }
+    
+        [Fact]
+        public void TheFlametalBladeCarriesLightningWithItsGlowShellAndTheSteelNone()
+        {
+            Host.Start(StartTests.NewRoot());
+            Transform lightning = ObjectDB.instance.GetItemPrefab("IaidoKatanaFlametal").GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "IaidoKatana_lightning");
+            Assert.NotNull(lightning);
+            Assert.Contains(lightning.GetComponentsInChildren<Transform>(true), t => t.name == "glow");
+            Assert.DoesNotContain(ObjectDB.instance.GetItemPrefab("IaidoKatanaSteel").GetComponentsInChildren<Transform>(true), t => t.name == "IaidoKatana_lightning");
         }
     }
 }
