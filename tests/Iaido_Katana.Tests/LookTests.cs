@@ -119,5 +119,23 @@ namespace Iaido_Katana.Tests
             Assert.Contains(lightning.GetComponentsInChildren<Transform>(true), t => t.name == "glow");
             Assert.DoesNotContain(ObjectDB.instance.GetItemPrefab("IaidoKatanaSteel").GetComponentsInChildren<Transform>(true), t => t.name == "IaidoKatana_lightning");
         }
+    
+        private static bool Shown(string name) => GameObject.Find(name) is GameObject go && go.activeInHierarchy && go.GetComponent<MeshRenderer>().enabled;
+
+        [Fact]
+        public void TheScabbardHangsAtTheHipWhileOnAndTheThunderbloodBringsItsWakizashi()
+        {
+            Host.Start(StartTests.NewRoot());
+            Frames.Run(1f);
+            Assert.True(Shown("IaidoKatana_saya"));
+            Assert.False(Shown("IaidoKatana_wakizashi"));
+            Host.Set("Visual.Scabbard", "false");
+            Frames.Run(0.5f);
+            Assert.False(Shown("IaidoKatana_saya"));
+
+            Host.Start(StartTests.NewRoot(), "IaidoKatanaThunderblood");
+            Frames.Run(1f);
+            Assert.True(Shown("IaidoKatana_wakizashi"));
+        }
     }
 }
