@@ -40,6 +40,44 @@ namespace Example
             file[definition.Section, definition.Key].SetSerializedValue(value);
         }
 
+        // the parry scene: an attacker in front (an archer 12 m off when ranged) and a creature 2 m off, 40 degrees to each side
+        public static Character[] ParryScene(bool ranged = false)
+        {
+            Vector3 at = Player.transform.position, ahead = Player.transform.forward;
+            return new[]
+            {
+                StandInWorld.SpawnCreature(ranged ? "Skeleton archer" : "Draugr", at + ahead * (ranged ? 12f : 1.5f), 800f),
+                StandInWorld.SpawnCreature("Greyling left", at + Quaternion.Euler(0f, -40f, 0f) * ahead * 2f, 800f),
+                StandInWorld.SpawnCreature("Greyling right", at + Quaternion.Euler(0f, 40f, 0f) * ahead * 2f, 800f)
+            };
+        }
+
+        // the chop scene: a tree in the counter's reach, one behind a wall and one of tier 10
+        public static TreeBase[] ChopScene()
+        {
+            Vector3 at = Player.transform.position, ahead = Player.transform.forward;
+            StandInWorld.AddWall(at + Quaternion.Euler(0f, -30f, 0f) * ahead * 1.7f, new Vector3(1.5f, 3f, 0.2f));
+            return new[]
+            {
+                StandInWorld.SpawnTree(at + Quaternion.Euler(0f, 30f, 0f) * ahead * 2.2f, 0),
+                StandInWorld.SpawnTree(at + Quaternion.Euler(0f, -30f, 0f) * ahead * 2.6f, 0),
+                StandInWorld.SpawnTree(at + ahead * 3f, 10)
+            };
+        }
+
+        // the thunderclap scene: creatures on the path at 3 and 7 m and one 4 m aside, a tree by the path and a wall at 10 m
+        public static (Character[] Creatures, TreeBase Tree) ThunderclapScene()
+        {
+            Vector3 at = Player.transform.position, ahead = Player.transform.forward, right = Player.transform.right;
+            StandInWorld.AddWall(at + ahead * 10f, new Vector3(4f, 3f, 0.5f));
+            return (new[]
+            {
+                StandInWorld.SpawnCreature("Boar at 3 m", at + ahead * 3f, 2000f),
+                StandInWorld.SpawnCreature("Wolf at 7 m", at + ahead * 7f, 2000f),
+                StandInWorld.SpawnCreature("Deer 4 m aside", at + ahead * 5f + right * 4f, 2000f)
+            }, StandInWorld.SpawnTree(at + ahead * 5f + right * 0.6f, 0));
+        }
+
         // the attacker's hit on the target, as the game sends it
         public static void Hit(Character attacker, Character target, float damage, bool ranged = false)
         {

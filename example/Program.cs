@@ -75,13 +75,7 @@ namespace Example
         private static void Parry(bool late, bool ranged)
         {
             Player player = Host.Player;
-            Vector3 ahead = player.transform.forward;
-            var creatures = new[]
-            {
-                StandInWorld.SpawnCreature(ranged ? "Skeleton archer" : "Draugr", player.transform.position + ahead * (ranged ? 12f : 1.5f), 800f),
-                StandInWorld.SpawnCreature("Greyling left", player.transform.position + Quaternion.Euler(0f, -40f, 0f) * ahead * 2f, 800f),
-                StandInWorld.SpawnCreature("Greyling right", player.transform.position + Quaternion.Euler(0f, 40f, 0f) * ahead * 2f, 800f)
-            };
+            Character[] creatures = Host.ParryScene(ranged);
             float window = Katana.ParryWindow(player), health = player.GetHealth();
             int played = AudioSource.Played.Count;
             Console.WriteLine("parry window " + (window * 1000f).ToString("0") + " ms with " + player.GetRightItem().m_dropPrefab.name);
@@ -102,19 +96,13 @@ namespace Example
         // trees around a parry: one in reach, one behind a wall, one of a tier above the katana's; then the heavy
         private static void Chop()
         {
-            Vector3 at = Host.Player.transform.position, ahead = Host.Player.transform.forward;
-            var trees = new (string Name, TreeBase Tree)[]
-            {
-                ("tree in reach", StandInWorld.SpawnTree(at + Quaternion.Euler(0f, 30f, 0f) * ahead * 2.2f, 0)),
-                ("tree behind a wall", StandInWorld.SpawnTree(at + Quaternion.Euler(0f, -30f, 0f) * ahead * 2.6f, 0)),
-                ("tree of tier 10", StandInWorld.SpawnTree(at + ahead * 3f, 10))
-            };
-            StandInWorld.AddWall(at + Quaternion.Euler(0f, -30f, 0f) * ahead * 1.7f, new Vector3(1.5f, 3f, 0.2f));
-            var health = trees.Select(t => t.Tree.m_health).ToArray();
+            string[] names = { "tree in reach", "tree behind a wall", "tree of tier 10" };
+            TreeBase[] trees = Host.ChopScene();
+            var health = trees.Select(t => t.m_health).ToArray();
             Parry(false, false);
             Swing(1, true);
             for (int i = 0; i < trees.Length; i++)
-                Console.WriteLine("  " + trees[i].Name + ": " + (trees[i].Tree ? "chop damage " + (health[i] - trees[i].Tree.m_health).ToString("0.0") : "felled"));
+                Console.WriteLine("  " + names[i] + ": " + (trees[i] ? "chop damage " + (health[i] - trees[i].m_health).ToString("0.0") : "felled"));
         }
 
         // the heavy of the Flametal Katana (--katana IaidoKatanaFlametal) with creatures on the way, one aside, a tree and a wall
@@ -122,15 +110,8 @@ namespace Example
         {
             Player player = Host.Player;
             Vector3 at = player.transform.position, ahead = player.transform.forward;
-            var creatures = new[]
-            {
-                StandInWorld.SpawnCreature("Boar at 3 m", at + ahead * 3f, 2000f),
-                StandInWorld.SpawnCreature("Wolf at 7 m", at + ahead * 7f, 2000f),
-                StandInWorld.SpawnCreature("Deer 4 m aside", at + ahead * 5f + player.transform.right * 4f, 2000f)
-            };
-            TreeBase tree = StandInWorld.SpawnTree(at + ahead * 5f + player.transform.right * 0.6f, 0);
+            var (creatures, tree) = Host.ThunderclapScene();
             float treeHealth = tree.m_health, stamina = player.GetStamina();
-            StandInWorld.AddWall(at + ahead * 10f, new Vector3(4f, 3f, 0.5f));
             Host.Press(secondary: true);
             Console.WriteLine("thunderclap: stamina used " + (stamina - player.GetStamina()).ToString("0.0"));
             for (int i = 0; i < 300; i++)
@@ -175,7 +156,8 @@ namespace Example
         private static string Pose()
         {
             Transform root = Host.Player.transform, hand = Bone("RightHand"), spine = Bone("Spine2");
-            GameObject katana = Host.Player.GetComponentInChildren<VisEquipment>().m_rightHand.childCount > 0 ? Host.Player.GetComponentInChildren<VisEquipment>().m_rightHand.GetChild(0).gameObject : null;
+            Transform attach = Host.Player.GetComponentInChildren<VisEquipment>().m_rightHand;
+            GameObject katana = attach.childCount > 0 ? attach.GetChild(0).gameObject : null;
             return "right hand " + root.InverseTransformPoint(hand.position).ToString("F2") + ", katana " + (katana ? root.InverseTransformPoint(katana.transform.position).ToString("F2") + " pointing " + root.InverseTransformDirection(katana.transform.up).ToString("F2") : "none") + ", chest turned " + (Quaternion.Inverse(root.rotation) * spine.rotation).eulerAngles.y.ToString("0") + " degrees";
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -31,15 +32,23 @@ namespace Iaido_Katana.Tests
         {
             string root = StartTests.NewRoot();
             var lines = new List<string>();
-            Logger.LogWritten += (level, source, text) => lines.Add(text);
-            Host.Start(root);
-            Host.Set("Debug.LogCounters", "true");
-            Host.Set("Debug.DumpAnimationClips", "true");
-            Host.Set("Debug.RecordPoses", "true");
-            Host.Press(attack: true);
-            Frames.Run(1.5f);
-            Host.Player.HideHandItems();
-            Frames.Run(3f);
+            Action<LogLevel, string, string> record = (level, source, text) => lines.Add(text);
+            Logger.LogWritten += record;
+            try
+            {
+                Host.Start(root);
+                Host.Set("Debug.LogCounters", "true");
+                Host.Set("Debug.DumpAnimationClips", "true");
+                Host.Set("Debug.RecordPoses", "true");
+                Host.Press(attack: true);
+                Frames.Run(1.5f);
+                Host.Player.HideHandItems();
+                Frames.Run(3f);
+            }
+            finally
+            {
+                Logger.LogWritten -= record;
+            }
             Assert.Contains(lines, l => l.StartsWith("katana normal swing started"));
             Assert.Single(lines, l => l.StartsWith("player animator "));
             Assert.True(Directory.GetFiles(Path.Combine(root, "IaidoPoses")).Length > 0);

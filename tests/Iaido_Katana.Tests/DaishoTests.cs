@@ -40,14 +40,22 @@ namespace Iaido_Katana.Tests
             Host.Start(StartTests.NewRoot(), "IaidoKatanaThunderblood");
             Host.Set("Debug.LogCounters", "true");
             var lines = new System.Collections.Generic.List<string>();
-            BepInEx.Logging.Logger.LogWritten += (level, source, text) => lines.Add(text);
+            System.Action<BepInEx.Logging.LogLevel, string, string> record = (level, source, text) => lines.Add(text);
             var creatures = Creatures();
             Vector3 at = Quaternion.Euler(0f, -20f, 0f) * Host.Player.transform.forward * 4f;
             TreeBase tree = StandInWorld.SpawnTree(at, 0);
             StandInWorld.SpawnWorkbench(at + Vector3.right * 2f);
             float treeHealth = tree.m_health;
-            Host.Press(secondary: true);
-            Frames.Run(6f);
+            BepInEx.Logging.Logger.LogWritten += record;
+            try
+            {
+                Host.Press(secondary: true);
+                Frames.Run(6f);
+            }
+            finally
+            {
+                BepInEx.Logging.Logger.LogWritten -= record;
+            }
             Assert.Equal(DaishoData.Ranbu.Cuts.Length, lines.Count(l => l.StartsWith("ranbu crescent on Fuling")));
             Assert.Equal(treeHealth, tree.m_health);
         }

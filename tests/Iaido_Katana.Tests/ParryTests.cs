@@ -10,16 +10,10 @@ namespace Iaido_Katana.Tests
 {
     public class ParryTests
     {
-        // blocks for `blockSeconds`, then the attacker in front hits the player; the attacker and two creatures beside
+        // the parry scene (Host.ParryScene): blocks for `blockSeconds`, then the attacker hits the player
         internal static Character[] Parry(float blockSeconds, bool ranged = false)
         {
-            Vector3 ahead = Host.Player.transform.forward;
-            var creatures = new[]
-            {
-                StandInWorld.SpawnCreature("Draugr", ahead * (ranged ? 12f : 1.5f), 800f),
-                StandInWorld.SpawnCreature("Greyling", Quaternion.Euler(0f, -40f, 0f) * ahead * 2f, 800f),
-                StandInWorld.SpawnCreature("Greyling", Quaternion.Euler(0f, 40f, 0f) * ahead * 2f, 800f)
-            };
+            Character[] creatures = Host.ParryScene(ranged);
             for (float t = 0f; t < blockSeconds; t += Time.deltaTime) Host.Press(block: true);
             Host.Hit(creatures[0], Host.Player, 40f, ranged);
             for (int i = 0; i < 90; i++) Host.Press(block: i < 10);
@@ -93,11 +87,8 @@ namespace Iaido_Katana.Tests
         public void TheCounterChopsATreeInReachButNotOneBehindAWallOrOfAHigherTier()
         {
             Host.Start(StartTests.NewRoot());
-            Vector3 ahead = Host.Player.transform.forward;
-            TreeBase inReach = StandInWorld.SpawnTree(Quaternion.Euler(0f, 30f, 0f) * ahead * 2.2f, 0);
-            TreeBase walled = StandInWorld.SpawnTree(Quaternion.Euler(0f, -30f, 0f) * ahead * 2.6f, 0);
-            TreeBase hard = StandInWorld.SpawnTree(ahead * 3f, 10);
-            StandInWorld.AddWall(Quaternion.Euler(0f, -30f, 0f) * ahead * 1.7f, new Vector3(1.5f, 3f, 0.2f));
+            TreeBase[] trees = Host.ChopScene();
+            TreeBase inReach = trees[0], walled = trees[1], hard = trees[2];
             float full = walled.m_health;
             Parry(0.1f);
             Assert.True(!inReach || inReach.m_health < full);

@@ -7,19 +7,11 @@ namespace Iaido_Katana.Tests
 {
     public class ThunderclapTests
     {
-        // creatures on the path at 3 and 7 m and one 4 m aside, a tree by the path and a wall at 10 m; presses the heavy
+        // the thunderclap scene (Host.ThunderclapScene); presses the heavy
         private static (Character[] Creatures, TreeBase Tree, float TreeHealth, float Stamina) Thunderclap(bool dodge = false)
         {
             Player player = Host.Player;
-            Vector3 ahead = player.transform.forward, right = player.transform.right;
-            var creatures = new[]
-            {
-                StandInWorld.SpawnCreature("Boar", ahead * 3f, 2000f),
-                StandInWorld.SpawnCreature("Wolf", ahead * 7f, 2000f),
-                StandInWorld.SpawnCreature("Deer", ahead * 5f + right * 4f, 2000f)
-            };
-            TreeBase tree = StandInWorld.SpawnTree(ahead * 5f + right * 0.6f, 0);
-            StandInWorld.AddWall(ahead * 10f, new Vector3(4f, 3f, 0.5f));
+            var (creatures, tree) = Host.ThunderclapScene();
             float stamina = player.GetStamina(), treeHealth = tree.m_health;
             Host.Press(secondary: true);
             float used = stamina - player.GetStamina();
