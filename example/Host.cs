@@ -87,10 +87,10 @@ namespace Example
             target.Damage(hit);
         }
 
-        // one frame of the player's input, as the game's controller hands it on, then the frame
-        public static void Press(bool attack = false, bool secondary = false, bool block = false, bool dodge = false)
+        // one frame of the player's input (run: running forward), as the game's controller hands it on, then the frame
+        public static void Press(bool attack = false, bool secondary = false, bool block = false, bool dodge = false, bool run = false)
         {
-            Player.SetControls(Vector3.zero, attack, attack, secondary, secondary, block, block, false, false, false, false, dodge);
+            Player.SetControls(run ? Vector3.forward : Vector3.zero, attack, attack, secondary, secondary, block, block, false, false, run, false, dodge);
             Frames.Tick();
         }
     }

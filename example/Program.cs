@@ -41,11 +41,7 @@ namespace Example
                 else if (action.StartsWith("stance"))
                 {
                     Console.WriteLine("before: " + Pose());
-                    for (int i = 0; i < 90; i++)
-                    {
-                        Host.Player.SetControls(action == "stance-run" ? Vector3.forward : Vector3.zero, false, false, false, false, false, false, false, false, action == "stance-run", false, false);
-                        Frames.Tick();
-                    }
+                    for (int i = 0; i < 90; i++) Host.Press(run: action == "stance-run");
                     Console.WriteLine("after 1.5 s" + (action == "stance-run" ? " running: " : ": ") + Pose());
                 }
                 else if (action == "looks") Looks();

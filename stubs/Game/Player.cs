@@ -1,5 +1,5 @@
 // Stand-in for the game's Player: not the game; only what the mod calls.
-// Stores the controls it is given and plays them into the Humanoid each frame: attacks, block, dodge; keeps stamina and skills.
+// Stores the controls it is given and plays them into the Humanoid each frame: attacks, block, dodge, running; keeps stamina and skills.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -129,6 +129,18 @@ public class Player : Humanoid
         UpdateActionQueue();
         PlayerAttackInput(dt);
         UpdateDodge(dt);
+        UpdateRun();
+    }
+
+    // The base layer plays the run clip while running in a direction and goes back to idle when the run stops.
+    private void UpdateRun()
+    {
+        var running = m_run && m_moveDir.sqrMagnitude > 0.0001f;
+        var state = m_animator.GetCurrentAnimatorStateInfo(0);
+        if (m_zanim != null && !m_animator.IsInTransition(0) && (running ? state.IsName("idle") : state.IsName("run")))
+        {
+            m_zanim.SetTrigger(running ? "run" : "idle");
+        }
     }
 
     // A press is kept for half a second so a swing can chain into the next when it allows.

@@ -121,6 +121,8 @@ public static class StandInWorld
         var visual = Child(go, "Visual");
         var animator = visual.AddComponent<Animator>();
         animator.runtimeAnimatorController = s_playerController;
+        // the characters animate with the physics step, so the mod's Player.Update finds this frame's pose
+        animator.updateMode = AnimatorUpdateMode.AnimatePhysics;
         var animEvent = visual.AddComponent<CharacterAnimEvent>();
         var vis = visual.AddComponent<VisEquipment>();
         foreach (var bone in Bones)
@@ -128,6 +130,8 @@ public static class StandInWorld
             var parent = bone.Parent == "Visual" ? visual.transform : Find(visual.transform, bone.Parent);
             Child(parent.gameObject, bone.Name).transform.localPosition = bone.Local;
         }
+        // the skeleton as the model has it is the pose the animator writes back each frame
+        animator.Rebind();
         vis.m_rightHand = Child(Find(visual.transform, "RightHand").gameObject, "RightHand_Attach").transform;
         vis.m_leftHand = Child(Find(visual.transform, "LeftHand").gameObject, "LeftHand_Attach").transform;
         var back = Find(visual.transform, "Spine2").gameObject;
@@ -405,6 +409,7 @@ public static class StandInWorld
         controller.AddState("shovel1", Clip("Shovel Attack (2)", 0.8f, 0.314f, 0.5f));
         controller.AddState("shovel2", Clip("Shovel Attack (3)", 1f, 0.34f, 0f));
         controller.AddState("idle", new AnimationClip { name = "Greatsword Idle", length = 2f, isLooping = true }, "", 0, true);
+        controller.AddState("run", new AnimationClip { name = "Run New Greatsword", length = 0.8f, isLooping = true }, "", 0, true);
         controller.AddState("stagger", new AnimationClip { name = "Stagger", length = 1f }, "stagger", 0, false);
         controller.AddState("dodge", new AnimationClip { name = "Dodge", length = 0.7f }, "dodge", 0, false);
         controller.AddState("equip_hip", new AnimationClip { name = "Equip Hip", length = 0.5f }, "equip", 1, false);

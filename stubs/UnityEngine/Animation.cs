@@ -1,6 +1,7 @@
 // Stand-in for Unity's animation system (Animator, controllers, override controllers, clips, events,
-// asset bundles): not Unity; only what the mod calls. Nothing is posed: an Animator plays one state per
-// layer, advances its clip's time each frame (Frames.AnimationStep) and fires the clip's events.
+// asset bundles): not Unity; only what the mod calls. Clips hold no curves: an Animator plays one state per
+// layer, advances its clip's time each frame (Frames.PhysicsStep or AnimationStep), fires the clip's events and writes the
+// model's pose (the bones below it as Rebind found them) back to the bones, as the clips would.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -275,6 +276,7 @@ namespace UnityEngine
         private readonly List<Layer> _layers = new List<Layer>();
         private readonly Dictionary<int, AnimatorControllerParameter> _params = new Dictionary<int, AnimatorControllerParameter>();
         private readonly Dictionary<int, object> _values = new Dictionary<int, object>();
+        private readonly List<(Transform Bone, Vector3 Position, Quaternion Rotation)> _pose = new List<(Transform, Vector3, Quaternion)>();
 
         public float speed { get; set; } = 1f;
         public Avatar avatar { get; set; }
@@ -288,17 +290,17 @@ namespace UnityEngine
 
         static Animator()
         {
-            Frames.AnimationStep += StepAll;
+            Frames.PhysicsStep += dt => StepAll(dt, true);
+            Frames.AnimationStep += dt => StepAll(dt, false);
         }
 
-        private static void StepAll(float dt)
+        // AnimatePhysics animators advance with the physics step, before Update; the others after Update
+        private static void StepAll(float dt, bool physics)
         {
             foreach (Animator a in Object.Live.OfType<Animator>().ToArray())
             {
-                if (a.isActiveAndEnabled && a.updateMode != AnimatorUpdateMode.UnscaledTime)
-                    a.Update(dt);
-                else if (a.isActiveAndEnabled)
-                    a.Update(Time.unscaledDeltaTime);
+                if (a.isActiveAndEnabled && (a.updateMode == AnimatorUpdateMode.AnimatePhysics) == physics)
+                    a.Update(a.updateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledDeltaTime : dt);
             }
         }
 
@@ -329,8 +331,15 @@ namespace UnityEngine
                 l.Weight = Mathf.Clamp01(weight);
         }
 
+        // binds the transforms below the animator, taking their pose now as the model's pose
         public void Rebind()
         {
+            _pose.Clear();
+            foreach (Transform bone in GetComponentsInChildren<Transform>(true))
+            {
+                if (bone != transform)
+                    _pose.Add((bone, bone.localPosition, bone.localRotation));
+            }
             _layers.Clear();
             if (_controller == null)
                 return;
@@ -548,7 +557,8 @@ namespace UnityEngine
 
         // ---- time ----
 
-        // advances every layer by dt * speed, firing the events crossed; a finished clip goes back to idle
+        // advances every layer by dt * speed, firing the events crossed; a finished clip goes back to idle;
+        // then the bones take the model's pose again
         public void Update(float deltaTime)
         {
             if (_controller == null)
@@ -574,6 +584,11 @@ namespace UnityEngine
                 {
                     Advance(l.Current, dt, i);
                 }
+            }
+            foreach (var (bone, position, rotation) in _pose)
+            {
+                if (bone)
+                    bone.SetLocalPositionAndRotation(position, rotation);
             }
         }
 

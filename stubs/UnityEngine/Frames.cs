@@ -28,7 +28,10 @@ namespace UnityEngine
         private static readonly List<Coroutine> Routines = new List<Coroutine>();
         private static readonly List<Invocation> Invokes = new List<Invocation>();
 
-        // called once per frame after coroutines, before LateUpdate: Animators advance by dt
+        // called after FixedUpdate when game time runs: Animators in AnimatePhysics mode advance by dt
+        internal static event Action<float> PhysicsStep;
+
+        // called once per frame after coroutines, before LateUpdate: the other Animators advance by dt
         internal static event Action<float> AnimationStep;
 
         private sealed class Invocation
@@ -58,7 +61,10 @@ namespace UnityEngine
                 }
             }
             if (Time.deltaTime > 0f)
+            {
                 Send("FixedUpdate");
+                PhysicsStep?.Invoke(Time.deltaTime);
+            }
             StepRoutines(Step.Fixed);
             Send("Update");
             RunInvokes();

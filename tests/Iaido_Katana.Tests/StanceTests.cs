@@ -25,6 +25,20 @@ namespace Iaido_Katana.Tests
             Host.Set("Stance.Twist", "-40");
             Frames.Run(1.5f);
             Assert.Equal(-40f, ChestTurn(), 2f);
+            Host.Set("Stance.Enabled", "false");
+            Frames.Tick();
+            Assert.Equal(0f, ChestTurn(), 0.01f);
+        }
+
+        [Fact]
+        public void RunningHoldsTheStanceAndWithReadyWhileRunningOffItLetsGo()
+        {
+            Host.Start(StartTests.NewRoot());
+            for (int i = 0; i < 90; i++) Host.Press(run: true);
+            Assert.Equal(Plugin.StanceTwist.Value, ChestTurn(), 2f);
+            Host.Set("Stance.ReadyWhileRunning", "false");
+            for (int i = 0; i < 90; i++) Host.Press(run: true);
+            Assert.Equal(0f, ChestTurn(), 0.5f);
         }
     
         [Fact]
