@@ -1662,7 +1662,7 @@ namespace Iaido_Katana
 
         /// <summary>
         /// Entry point per player per frame. With the stance off, scabbard and wakizashi are hidden
-        /// but the state is kept. No state is made for players without a katana in hand or on the
+        /// and a pose recording is closed, but the state is kept. No state is made for players without a katana in hand or on the
         /// back. A missing bone stops everything for that player for good. The pose runs first so
         /// bone and attach places are final before the scabbard, wakizashi and trail are placed
         /// from them.
@@ -1679,6 +1679,7 @@ namespace Iaido_Katana
                 {
                     HideSaya(off);
                     HideWaki(off.Daisho);
+                    StopRecording(off);
                 }
                 return;
             }
@@ -1830,6 +1831,17 @@ namespace Iaido_Katana
             s.RecStart = s.RecNext = Time.time;
             s.RecCount = 0;
             Plugin.Log.LogInfo("recording poses to " + path + ".txt");
+        }
+
+        /// <summary>
+        /// Closes the player's recording files when the player leaves the world.
+        /// </summary>
+        internal static void StopRecording(Player player)
+        {
+            if (States.TryGetValue(player, out State s))
+            {
+                StopRecording(s);
+            }
         }
 
         private static void StopRecording(State s)

@@ -111,14 +111,17 @@ namespace Iaido_Katana
             // The overlays are screen-space UI and stay out of the grab.
             yield return new WaitForEndOfFrame();
             Camera camera = Camera.main;
-            if (id != _inkId || !camera) { WhiteFlash(); yield break; }
+            if (id != _inkId) { yield break; }
+            if (!camera) { WhiteFlash(); yield break; }
 
             // Recapture on every play rather than holding the picture.
             int w = InkWidth;
             int h = Mathf.Max(1, Mathf.RoundToInt(w * (float)Screen.height / Mathf.Max(1, Screen.width)));
             if (!_grab || _grab.width != w || _grab.height != h)
             {
-                if (_grabTarget) { _grabTarget.Release(); }
+                if (_grabTarget) { _grabTarget.Release(); UnityEngine.Object.Destroy(_grabTarget); }
+                if (_grab) { UnityEngine.Object.Destroy(_grab); }
+                if (_inkPicture) { UnityEngine.Object.Destroy(_inkPicture); }
                 _grabTarget = new RenderTexture(w, h, 24) { name = "IaidoKatana_ink_grab" };
                 _grab = new Texture2D(w, h, TextureFormat.RGB24, false) { name = "IaidoKatana_ink_read" };
                 _inkPicture = new Texture2D(w, h, TextureFormat.RGBA32, false)

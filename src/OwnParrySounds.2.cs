@@ -61,15 +61,22 @@ namespace Iaido_Katana
             Array.Sort(files, StringComparer.OrdinalIgnoreCase);
             foreach (string file in files)
             {
-                float[] samples = ReadWav(File.ReadAllBytes(file), out int channels, out int rate);
-                if (samples == null)
+                try
                 {
-                    Plugin.Log.LogWarning($"own parry sound {Path.GetFileName(file)} is not a 16 bit wav, skipped");
-                    continue;
+                    float[] samples = ReadWav(File.ReadAllBytes(file), out int channels, out int rate);
+                    if (samples == null)
+                    {
+                        Plugin.Log.LogWarning($"own parry sound {Path.GetFileName(file)} is not a 16 bit wav, skipped");
+                        continue;
+                    }
+                    var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(file), samples.Length / channels, channels, rate, false);
+                    HeavySound.SetData.Invoke(clip, new object[] { samples, 0 });
+                    _clips.Add(clip);
                 }
-                var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(file), samples.Length / channels, channels, rate, false);
-                HeavySound.SetData.Invoke(clip, new object[] { samples, 0 });
-                _clips.Add(clip);
+                catch (Exception e)
+                {
+                    Plugin.Log.LogWarning($"own parry sound {Path.GetFileName(file)} could not be loaded, skipped: {e.Message}");
+                }
             }
             Plugin.Log.LogInfo($"own parry sounds: {_clips.Count} loaded from {FolderName}");
             return _clips;

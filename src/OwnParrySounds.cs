@@ -102,16 +102,25 @@ internal static partial class OwnParrySounds
         Array.Sort(files, StringComparer.OrdinalIgnoreCase);
         foreach (string file in files)
         {
-            float[] samples = ReadWav(File.ReadAllBytes(file), out int channels, out int rate);
-            if (samples == null)
+            // A file that cannot be read or made into a clip (an empty data chunk) is skipped, and
+            // the ones after it still load.
+            try
             {
-                Plugin.Log.LogWarning($"own parry sound {Path.GetFileName(file)} is not a 16 bit wav, skipped");
-                continue;
+                float[] samples = ReadWav(File.ReadAllBytes(file), out int channels, out int rate);
+                if (samples == null)
+                {
+                    Plugin.Log.LogWarning($"own parry sound {Path.GetFileName(file)} is not a 16 bit wav, skipped");
+                    continue;
+                }
+                // The clip length is in frames, so the sample count is divided by the channel count.
+                AudioClip clip = AudioClip.Create(Path.GetFileNameWithoutExtension(file), samples.Length / channels, channels, rate, false);
+                HeavySound.SetData.Invoke(clip, new object[] { samples, 0 });
+                _clips.Add(clip);
             }
-            // The clip length is in frames, so the sample count is divided by the channel count.
-            AudioClip clip = AudioClip.Create(Path.GetFileNameWithoutExtension(file), samples.Length / channels, channels, rate, false);
-            HeavySound.SetData.Invoke(clip, new object[] { samples, 0 });
-            _clips.Add(clip);
+            catch (Exception e)
+            {
+                Plugin.Log.LogWarning($"own parry sound {Path.GetFileName(file)} could not be loaded, skipped: {e.Message}");
+            }
         }
         Plugin.Log.LogInfo($"own parry sounds: {_clips.Count} loaded from {FolderName}");
         return _clips;

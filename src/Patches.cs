@@ -509,6 +509,15 @@ namespace Iaido_Katana
             }
         }
 
+        [HarmonyPatch(typeof(Player), "OnDestroy")]
+        private static class StanceRecordingEnds
+        {
+            private static void Prefix(Player __instance)
+            {
+                IaiStance.StopRecording(__instance);
+            }
+        }
+
         [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.HideHandItems))]
         private static class SheatheBeforePuttingAway
         {

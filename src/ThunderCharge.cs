@@ -101,6 +101,9 @@ namespace Iaido_Katana
         private static readonly HashSet<string> Warned = new HashSet<string>();
 
         private float _cancelAt = -1f;
+        // The ball's size and light when cancelled, which the fade scales down from.
+        private Vector3 _cancelScale;
+        private float _cancelIntensity;
 
         // Every source played, with the time it stops (or -1) and the volume it started at.
         private readonly List<(AudioSource source, float until, float volume)> _sources = new List<(AudioSource, float, float)>();
@@ -148,6 +151,8 @@ namespace Iaido_Katana
             if (_cancelled || Elapsed >= _prep) return;
             _cancelled = true;
             _cancelAt = Time.time;
+            if (_glow) _cancelScale = _glow.localScale;
+            if (_light) _cancelIntensity = _light.intensity;
         }
 
         private Vector3 Hands()
@@ -172,8 +177,8 @@ namespace Iaido_Katana
                 float left = 1f - (Time.time - _cancelAt) / CancelFade;
                 foreach (var entry in _sources)
                     if (entry.source) entry.source.volume = entry.volume * Mathf.Clamp01(left);
-                if (_glow) _glow.localScale *= Mathf.Clamp01(left);
-                if (_light) _light.intensity *= Mathf.Clamp01(left);
+                if (_glow) _glow.localScale = _cancelScale * Mathf.Clamp01(left);
+                if (_light) _light.intensity = _cancelIntensity * Mathf.Clamp01(left);
                 if (left <= 0f) Destroy(gameObject);
                 return;
             }
