@@ -1662,8 +1662,8 @@ namespace Iaido_Katana
 
         /// <summary>
         /// Entry point per player per frame. With the stance off, scabbard and wakizashi are hidden
-        /// and a pose recording is closed, but the state is kept. No state is made for players without a katana in hand or on the
-        /// back. A missing bone stops everything for that player for good. The pose runs first so
+        /// and a pose recording is closed, but the state is kept. No state is made for players
+        /// without a katana in hand or on the back. A missing bone stops everything for that player for good. The pose runs first so
         /// bone and attach places are final before the scabbard, wakizashi and trail are placed
         /// from them.
         /// </summary>
