@@ -11,10 +11,10 @@ using UnityEngine;
 
 namespace Iaido_Katana
 {
-    // One birth's claim on one spearman's animator. It owns the speed the game used
+    // One attack's claim on one player's animator. It owns the speed the game used
     // before our first write, writes the total at the end of the game's own update,
-    // and gives the spearman back -- at the same speed, on his own path -- when the
-    // animation archetype is wrong, the animator has been destroyed, the game slows him
+    // and gives the player back -- at the same speed, on his own path -- when the
+    // attack is wrong, the animator has been destroyed, the game slows him
     // itself, or he stops following the animation we began.
     internal sealed partial class AnimationLease
     {
@@ -84,13 +84,12 @@ namespace Iaido_Katana
             Animator.speed = speed;
         }
 
-        // The body is held while its animation still ADVANCES. A legitimate hold -- the
-        // katana's final beat, the spearman's long throw -- passes through Present to wait
-        // at its end, and the timeout is only for a clock that has stopped. Measured here,
-        // a paused animator holds its time exactly, and an animation occasionally empties
-        // the whole mask for only a frame or two at its joint; any motion in any layer (an
-        // entering time included at the source) restarts the count, so those two cannot be
-        // mistaken for a stall while a true one still ends the commitment.
+        // The body is held while its animation still ADVANCES. A legitimate hold -- the katana's
+        // final beat -- waits at its end, and the timeout is only for a clock that has stopped.
+        // Measured here, a paused animator holds its time exactly, and an animation occasionally
+        // empties the whole mask for only a frame or two at its joint; any motion in any layer (an
+        // entering time included at the source) restarts the count, so those two cannot be mistaken
+        // for a stall while a true one still ends the commitment.
         internal bool Stalled( float dt, bool paused )
         {
             // Before the first write, or once the animator is gone, the stall count starts over
@@ -102,11 +101,11 @@ namespace Iaido_Katana
             }
             // The layer is chosen again on each call, so a switch to another layer shows up as a
             // changed state hash, which counts as movement.
-            int attack = AnimationSafety.AttackLayer( Animator );
-            var current = Animator.GetCurrentAnimatorStateInfo( attack );
+            int layer = AnimationSafety.AttackLayer( Animator );
+            var current = Animator.GetCurrentAnimatorStateInfo( layer );
             // When not in transition, the default state info gives a hash and time of zero, which
             // stay constant and so do not count as movement.
-            var next = Animator.IsInTransition( attack ) ? Animator.GetNextAnimatorStateInfo( attack ) : default;
+            var next = Animator.IsInTransition( layer ) ? Animator.GetNextAnimatorStateInfo( layer ) : default;
             return _progress.Step( current.fullPathHash, current.normalizedTime, next.fullPathHash, next.normalizedTime, paused, dt );
         }
 

@@ -246,11 +246,11 @@ namespace Iaido_Katana
             var half = new List<float>();
             // from is where the blade starts on y; for example, from 0 and a top of .8 give slices
             // .05 tall.
-            float top_step = ( top - from ) / SpineSlices;
+            float sliceHeight = ( top - from ) / SpineSlices;
             for ( int i = 0; i < SpineSlices; i++ )
             {
-                float y0 = from + i * top_step;
-                float y1 = y0 + top_step;
+                float y0 = from + i * sliceHeight;
+                float y1 = y0 + sliceHeight;
                 float left = float.MaxValue;
                 float right = float.MinValue;
                 foreach ( var p in v )
@@ -263,20 +263,20 @@ namespace Iaido_Katana
                 // SpineSlices points, with uneven spacing between them.
                 if ( right < left )
                     continue;
-                spine.Add( new Vector3( ( left + right ) * .5f, y0 + top_step * .5f, 0f ) );
+                spine.Add( new Vector3( ( left + right ) * .5f, y0 + sliceHeight * .5f, 0f ) );
                 half.Add( ( right - left ) * .5f );
             }
             var tip = Vector3.zero;
-            int rows = 0;
+            int tipVertices = 0;
             foreach ( var p in v )
                 if ( p.y > top - .004f )
                 {
                     tip += p;
-                    rows++;
+                    tipVertices++;
                 }
-            if ( rows > 0 )
+            if ( tipVertices > 0 )
             {
-                spine.Add( new Vector3( tip.x / rows, top, 0f ) );
+                spine.Add( new Vector3( tip.x / tipVertices, top, 0f ) );
                 half.Add( 0f );
             }
 

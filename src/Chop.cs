@@ -97,10 +97,10 @@ namespace Iaido_Katana
                 var flat = d;
                 flat.y = 0f;
                 // Within the blade's height, or into the arc like any other target.
-                bool here = flat.sqrMagnitude < Near && Vector3.Dot( flat, ahead ) > -0.1f && Mathf.Abs( d.y ) <= height;
+                bool atHilt = flat.sqrMagnitude < Near && Vector3.Dot( flat, ahead ) > -0.1f && Mathf.Abs( d.y ) <= height;
                 // The hilt test admits a trunk that is too close for the swing shape to catch, as
                 // long as it is not clearly behind along ahead and lies within the blade's height.
-                if ( !here && !Katana.InSwing( d, ahead, 0f, range, angle, height ) )
+                if ( !atHilt && !Katana.InSwing( d, ahead, 0f, range, angle, height ) )
                     continue;
                 // A tree is marked done only after it passes the wall test, so a tree blocked at
                 // one collider can still be struck through another of its colliders.

@@ -286,10 +286,10 @@ namespace Iaido_Katana
 
             // True when an earlier build did replace clips but its override no longer exists; only
             // that case takes a diagnostic snapshot before rebuilding.
-            bool alive = swap != null && swap.Replaced > 0 && swap.Override == null;
+            bool invalid = swap != null && swap.Replaced > 0 && swap.Override == null;
             if (NeedsRebuild(swap, current))
             {
-                if (alive)
+                if (invalid)
                     Diagnostics.Snapshot("rebuilding an invalid animation override", player, animator);
                 // The old record is removed first, because ConditionalWeakTable.Add throws on an
                 // existing key.
@@ -336,13 +336,13 @@ namespace Iaido_Katana
             for (int i = 0; i < swap.Buffer.Count; i++)
             {
                 KeyValuePair<AnimationClip, AnimationClip> pair = swap.Buffer[i];
-                string baseName;
+                string ownName;
                 AnimationClip expected;
                 // Skipped: pairs with no game clip, game clips not in the table, table entries the
                 // bundle lacks, and pairs that already hold the bundle's clip.
                 if (pair.Key == null
-                    || !Replaces.TryGetValue(pair.Key.name, out baseName)
-                    || !Clips.TryGetValue(baseName, out expected)
+                    || !Replaces.TryGetValue(pair.Key.name, out ownName)
+                    || !Clips.TryGetValue(ownName, out expected)
                     || expected == null
                     || ReferenceEquals(pair.Value, expected))
                 {
@@ -466,11 +466,11 @@ namespace Iaido_Katana
             for (int i = 0; i < buffer.Count; i++)
             {
                 AnimationClip clip = buffer[i].Key;
-                string baseName;
+                string ownName;
                 AnimationClip own;
                 // Matching is by the game clip's name; the value already in the pair is replaced
                 // whatever it was.
-                if (clip && Replaces.TryGetValue(clip.name, out baseName) && Clips.TryGetValue(baseName, out own))
+                if (clip && Replaces.TryGetValue(clip.name, out ownName) && Clips.TryGetValue(ownName, out own))
                 {
                     buffer[i] = new KeyValuePair<AnimationClip, AnimationClip>(clip, own);
                     replaced++;

@@ -368,7 +368,7 @@ namespace Iaido_Katana
                     + $"{Time.time - _parryTime:0.00} s after the parry)");
 
             // Every other parry that landed inside the window gets its own hit.
-            bool meleeJoins = !ranged;
+            bool anyMelee = !ranged;
             foreach ((Character target, bool joinedRanged) in AlsoParried)
             {
                 if (!target || target.IsDead())
@@ -381,7 +381,7 @@ namespace Iaido_Katana
                 KatanaFx.HitEffect(weapon.m_shared.m_hitEffect, h.m_point, Quaternion.LookRotation(h.m_dir),
                     ImpactFrame.InkHides);
                 LocalFreeze(target, Plugin.ImpactFreeze.Value);
-                meleeJoins |= !joinedRanged;
+                anyMelee |= !joinedRanged;
                 if (Plugin.LogCounters.Value)
                     Plugin.Log.LogInfo($"counter on {target.m_name}, parried with it: {h.m_damage.GetTotalDamage():0} "
                                        + $"before resistances and stagger (x{f:0.00} of the katana"
@@ -391,7 +391,7 @@ namespace Iaido_Katana
             AlsoParried.Clear();
 
             // A melee parry among them lets the stroke cut whoever else stands in it.
-            if (meleeJoins && Plugin.CounterArea.Value)
+            if (anyMelee && Plugin.CounterArea.Value)
                 CutAround(player, attacker, weapon);
         }
 
@@ -538,10 +538,10 @@ namespace Iaido_Katana
                 return;
             // Uses the same origin, direction, range, angle and height as the cut, and returns how
             // many trees, logs or stumps it hit, for logging.
-            int logs = Chop.CutAround(player, weapon, origin, direction,
+            int chopped = Chop.CutAround(player, weapon, origin, direction,
                 Plugin.CounterAreaRange.Value, Plugin.CounterAreaAngle.Value, AreaHeight);
             if (Plugin.LogCounters.Value)
-                Plugin.Log.LogInfo($"counter chop: {logs} trees, logs or stumps "
+                Plugin.Log.LogInfo($"counter chop: {chopped} trees, chopped or stumps "
                                    + $"(chop {Chop.Damage(weapon):0}, tier {Chop.Tier(weapon)}, "
                                    + $"{Plugin.CounterAreaAngle.Value:0} degrees, {Plugin.CounterAreaRange.Value:0.#} m)");
         }

@@ -252,7 +252,7 @@ namespace Iaido_Katana
         {
             int[] t = new int[Mathf.Max(0, points - 1) * 2 * 12];
             int at = 0;
-            // Three rows wide now: corner, centre spine, corner. Both
+            // Three rows wide: corner, centre spine, corner. Both
             // faces of every quad, since the camera can swing around it.
             for (int ring = 0; ring < points - 1; ring++)
                 for (int winding = 0; winding < 2; winding++)
@@ -434,17 +434,17 @@ namespace Iaido_Katana
                 Vector3 path = new Vector3(0f, Height, distance) + _along * (offset * span);
                 // The ribbon's thickness direction is perpendicular to both the strip and the view
                 // ray, so the thin ribbon turns its face toward the camera.
-                Vector3 hidden = Vector3.Cross(_along, eye - path);
+                Vector3 across = Vector3.Cross(_along, eye - path);
                 // When the eye lies on the strip's line the cross product vanishes, and up is used
                 // instead.
-                hidden = hidden.sqrMagnitude < 1e-6f ? Vector3.up : hidden.normalized;
+                across = across.sqrMagnitude < 1e-6f ? Vector3.up : across.normalized;
                 // Example: 0.08 * (0.3 + 0.7 * 0.19) ≈ 0.035 at the ends and 0.08 at the middle.
                 float bellows = delta * (.3f + Depth * profile);
                 Color edge = stops[1]; edge.a = 0f;
                 Color centre = bodyColor; centre.a = bodyAlpha;
-                _vertices[n * 3] = path - hidden * bellows;
+                _vertices[n * 3] = path - across * bellows;
                 _vertices[n * 3 + 1] = path;
-                _vertices[n * 3 + 2] = path + hidden * bellows;
+                _vertices[n * 3 + 2] = path + across * bellows;
                 _colours[n * 3] = edge;
                 _colours[n * 3 + 1] = centre;
                 _colours[n * 3 + 2] = edge;
@@ -455,11 +455,11 @@ namespace Iaido_Katana
                 Color tip = stops[1]; tip.a = 0f;
                 // The wake block begins after 13 * 3 ribbon vertices, matching WakeTriangles'
                 // start.
-                int ray_vertex = 39 + n * 2;
-                _vertices[ray_vertex] = path;
-                _vertices[ray_vertex + 1] = new Vector3(0f, Height, wakeFrom) + _along * (offset * wakeSpan);
-                _colours[ray_vertex] = ray;
-                _colours[ray_vertex + 1] = tip;
+                int rayVertex = 39 + n * 2;
+                _vertices[rayVertex] = path;
+                _vertices[rayVertex + 1] = new Vector3(0f, Height, wakeFrom) + _along * (offset * wakeSpan);
+                _colours[rayVertex] = ray;
+                _colours[rayVertex + 1] = tip;
             }
             _mesh.vertices = _vertices;
             _mesh.colors = _colours;

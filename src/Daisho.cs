@@ -187,7 +187,7 @@ namespace Iaido_Katana
 
         // Snap to the aim at the start, then keep turning toward it while the
         // run lasts.
-        static void Face(Player player, bool at)
+        static void Face(Player player, bool snap)
         {
             Vector3 forward = player.GetLookDir();
             forward.y = 0f;
@@ -195,7 +195,7 @@ namespace Iaido_Katana
             // left as it is.
             if (forward.sqrMagnitude < .01f) return;
             Quaternion want = Quaternion.LookRotation(forward.normalized);
-            player.transform.rotation = at
+            player.transform.rotation = snap
                 ? want
                 : Quaternion.RotateTowards(player.transform.rotation, want,
                     AimTurn * Time.deltaTime);

@@ -88,9 +88,9 @@ namespace Iaido_Katana
                 if (m.Name != name) continue;
                 try
                 {
-                    ParameterInfo[] count = m.GetParameters();
-                    if (count.Length == 2 && count[0].ParameterType == typeof(float[]) &&
-                        count[1].ParameterType == typeof(int))
+                    ParameterInfo[] parameters = m.GetParameters();
+                    if (parameters.Length == 2 && parameters[0].ParameterType == typeof(float[]) &&
+                        parameters[1].ParameterType == typeof(int))
                         return m;
                 }
                 catch (Exception)
@@ -109,7 +109,7 @@ namespace Iaido_Katana
         {
             if (Master <= 0f || !LoadSwell()) return;
             // The swell uses the sword clip's mixer group, so both sounds route the same way.
-            AudioMixerGroup mixer = ThunderCharge.ClipOf(SwingPrefab, SwordClip).Item2;
+            AudioMixerGroup mixer = ThunderCharge.ClipOf(SwingPrefab, SwordClip).group;
             GameObject holder = new GameObject("IaidoKatana_heavyswell") { transform = { position = at } };
             AudioSource source = Source(holder, _swell, mixer, 1f, SwellVolume);
             // With untilPeak 0.5, playback starts 0.644 s into the clip with no wait. With
@@ -129,7 +129,7 @@ namespace Iaido_Katana
         {
             if (Master <= 0f) return;
             (AudioClip sword, AudioMixerGroup mixer) = ThunderCharge.ClipOf(SwingPrefab, SwordClip);
-            AudioClip over = ThunderCharge.ClipOf(SwingPrefab, OverClip).Item1;
+            AudioClip over = ThunderCharge.ClipOf(SwingPrefab, OverClip).clip;
             // Plays if at least one clip was found. A missing clip just skips its half of each
             // tap.
             if (!sword && !over) return;
@@ -208,7 +208,7 @@ namespace Iaido_Katana
                     data = memory.ToArray();
                 }
             }
-            int channels = 0, rate = 0, bits = 0, fmt = -1, samples = 0, dataSize = 0;
+            int channels = 0, rate = 0, bits = 0, dataAt = -1, samples = 0, dataSize = 0;
             // Skips the 12-byte RIFF header (tag, size and WAVE form) to the first chunk.
             int pos = 12;
             while (pos + 8 <= data.Length)
@@ -223,22 +223,22 @@ namespace Iaido_Katana
                     rate = BitConverter.ToInt32(data, pos + 12);
                     bits = BitConverter.ToInt16(data, pos + 22);
                 }
-                else if (id == "data") { fmt = pos + 8; break; }
+                else if (id == "data") { dataAt = pos + 8; break; }
                 // Chunks are padded to an even size, so an odd size skips one extra byte.
                 pos += 8 + dataSize + (dataSize & 1);
             }
-            if (fmt < 0 || bits != 16 || channels < 1 || rate <= 0)
+            if (dataAt < 0 || bits != 16 || channels < 1 || rate <= 0)
             {
                 Plugin.Log.LogWarning($"steel heavy swell: the sound could not be read ({channels} channels, {rate} Hz, {bits} bit), no swell");
                 return false;
             }
             // Counts interleaved 16-bit values, limited to the bytes actually present. One second
             // of 48000 Hz stereo is 192000 bytes, which gives 96000 values and 48000 per channel.
-            samples = Mathf.Min(dataSize, data.Length - fmt) / 2;
+            samples = Mathf.Min(dataSize, data.Length - dataAt) / 2;
             float[] pcm = new float[samples];
             // Reads little-endian signed 16-bit samples, each scaled into the range from -1 up to
             // just under 1.
-            for (int i = 0; i < samples; i++) pcm[i] = BitConverter.ToInt16(data, fmt + 2 * i) / 32768f;
+            for (int i = 0; i < samples; i++) pcm[i] = BitConverter.ToInt16(data, dataAt + 2 * i) / 32768f;
             // The clip length is given per channel, so the interleaved count is divided by
             // channels. The clip is not streamed.
             _swell = AudioClip.Create("IaidoKatana_heavyswell", samples / channels, channels, rate, false);

@@ -737,7 +737,7 @@ namespace Iaido_Katana
             Vector3 wield = s.Attach.rotation * Vector3.forward;
             // The clip time at which this own clip's hit lands; every event below is timed against
             // it.
-            float reach = Moves.HitOf(s.OwnStep);
+            float hitAt = Moves.HitOf(s.OwnStep);
 
             // The swell starts once per heavy, and only early in the clip. With warp on and the
             // clip at full speed, it waits until clip time SwellWait.
@@ -750,7 +750,7 @@ namespace Iaido_Katana
                     // The peak lands SwingLead × speed clip seconds before the hit. Example: hit
                     // 0.9, speed 1, clip at 0.1 gives a target of 0.714, so the peak comes in
                     // 0.614 s.
-                    s.HeavySwellPeak = HeavyUntil(clipTime, speed, reach - SwingLead * speed);
+                    s.HeavySwellPeak = HeavyUntil(clipTime, speed, hitAt - SwingLead * speed);
                     HeavySound.Swell(player.transform.position + Vector3.up * SwellHeight, s.HeavySwellPeak);
 
                     if (Plugin.LogCounters.Value)
@@ -779,8 +779,8 @@ namespace Iaido_Katana
             {
                 // Squaring the climb makes the glint start slowly and speed up toward the tip.
                 // Position goes from 0.3 to 1.8 along the blade, and brightness from 0.15 to 1.
-                float s0 = climb * climb;
-                KatanaFx.MoveGlint(s.HeavyGlint, s.Attach.position + wield * Mathf.Lerp(ClimbFrom, ClimbTo, s0), Mathf.Lerp(ClimbFaint, 1f, s0));
+                float climbEased = climb * climb;
+                KatanaFx.MoveGlint(s.HeavyGlint, s.Attach.position + wield * Mathf.Lerp(ClimbFrom, ClimbTo, climbEased), Mathf.Lerp(ClimbFaint, 1f, climbEased));
             }
 
             // When the climb finishes, the glint is swapped for a shine at ClimbTo. It is given a
@@ -814,7 +814,7 @@ namespace Iaido_Katana
             }
 
             // The swing sound uses the same lead as the swell's peak, so the two meet.
-            if (!s.HeavySwung && clipTime >= reach - SwingLead * speed)
+            if (!s.HeavySwung && clipTime >= hitAt - SwingLead * speed)
             {
                 s.HeavySwung = true;
                 HeavySound.Swing(s.Attach.position);
@@ -827,7 +827,7 @@ namespace Iaido_Katana
                 }
             }
             // The upright afterimage appears at the hit itself, in the held katana's look.
-            if (!s.HeavyArc && clipTime >= reach)
+            if (!s.HeavyArc && clipTime >= hitAt)
             {
                 s.HeavyArc = true;
                 KatanaFx.SlashArc(player.transform, LookIndex(RightItem(VisOf(player))), false, true, 0f, 0f, 0f);

@@ -323,8 +323,8 @@ namespace Iaido_Katana
             float seconds = Plugin.ImpactFlashSeconds.Value;
             if (seconds <= 0f) { return; }
             CameraEffects effects = CameraEffects.instance;
-            PostProcessingBehaviour camera = effects ? PostProcessing(effects) : null;
-            ColorGradingModel grading = camera && camera.profile ? camera.profile.colorGrading : null;
+            PostProcessingBehaviour postProcessing = effects ? PostProcessing(effects) : null;
+            ColorGradingModel grading = postProcessing && postProcessing.profile ? postProcessing.profile.colorGrading : null;
             if (grading == null)
             {
                 if (!_warnedFlash)

@@ -71,10 +71,10 @@ namespace Iaido_Katana
                 if (cam)
                 {
                     // Faces the camera, its long axis along the swing.
-                    Vector3 up = cam.transform.position - mark.transform.position;
-                    Vector3 across = up - along * Vector3.Dot(up, along);
-                    if (across.sqrMagnitude > 1e-6f)
-                        mark.transform.rotation = Quaternion.LookRotation(-across, along);
+                    Vector3 toCamera = cam.transform.position - mark.transform.position;
+                    Vector3 facing = toCamera - along * Vector3.Dot(toCamera, along);
+                    if (facing.sqrMagnitude > 1e-6f)
+                        mark.transform.rotation = Quaternion.LookRotation(-facing, along);
                 }
                 float grow = Mathf.Clamp01(t / MarkGrow);
                 float fade = t < MarkHold ? 1f : 1f - (t - MarkHold) / MarkFade;

@@ -61,21 +61,21 @@ internal static partial class OwnParrySounds
 
         // The blocked sound's mixer group, a new source has none of its own.
         GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(MixerPrefab) : null;
-        AudioSource source0 = prefab ? prefab.GetComponentInChildren<AudioSource>(true) : null;
+        AudioSource mixerSource = prefab ? prefab.GetComponentInChildren<AudioSource>(true) : null;
 
-        GameObject hit = new GameObject("IaidoKatana_own_parry_sound");
-        AudioSource sound = hit.AddComponent<AudioSource>();
+        GameObject holder = new GameObject("IaidoKatana_own_parry_sound");
+        AudioSource sound = holder.AddComponent<AudioSource>();
         sound.clip = clips[index];
-        if (source0)
+        if (mixerSource)
         {
-            sound.outputAudioMixerGroup = source0.outputAudioMixerGroup;
+            sound.outputAudioMixerGroup = mixerSource.outputAudioMixerGroup;
         }
         sound.spatialBlend = 0f;
         // Volumes above 1 are capped at 1.
         sound.volume = Mathf.Min(1f, Plugin.OwnParrySoundVolume.Value);
         sound.Play();
         // The object lives 0.1 s past the clip's length, then is destroyed.
-        UnityEngine.Object.Destroy(hit, clips[index].length + 0.1f);
+        UnityEngine.Object.Destroy(holder, clips[index].length + 0.1f);
 
         if (Plugin.LogCounters.Value)
         {

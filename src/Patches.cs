@@ -40,12 +40,12 @@ namespace Iaido_Katana
             private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
             {
                 var code = instructions.ToList();
-                var guardTimer = AccessTools.Field(typeof(Humanoid), nameof(Humanoid.m_blockTimer));
+                var blockTimer = AccessTools.Field(typeof(Humanoid), nameof(Humanoid.m_blockTimer));
                 var window = AccessTools.Method(typeof(Katana), nameof(Katana.ParryWindow));
                 var matches = new List<int>();
                 for (var i = 0; i < code.Count - 1; i++)
                 {
-                    if (code[i].LoadsField(guardTimer) && code[i + 1].opcode == OpCodes.Ldc_R4 &&
+                    if (code[i].LoadsField(blockTimer) && code[i + 1].opcode == OpCodes.Ldc_R4 &&
                         (float)code[i + 1].operand == 0.25f)
                     {
                         matches.Add(i + 1);
@@ -177,11 +177,11 @@ namespace Iaido_Katana
             // before the original runs.
             private static bool Prefix(Humanoid __instance, bool secondaryAttack, ref bool __result)
             {
-                if (__instance is Player pre &&
+                if (__instance is Player player &&
                     ReferenceEquals(__instance, Player.m_localPlayer) &&
-                    Katana.IsKatana(pre.GetCurrentWeapon()))
+                    Katana.IsKatana(player.GetCurrentWeapon()))
                 {
-                    ClipSwap.Step(pre, true);
+                    ClipSwap.Step(player, true);
                 }
 
                 if (!Thunderclap.TryStart(__instance, secondaryAttack) && !Daisho.TryStart(__instance, secondaryAttack))
@@ -218,9 +218,9 @@ namespace Iaido_Katana
                     if (attack.m_attackAnimation.StartsWith("shovel"))
                     {
                         // A heavy draws from the sheath first (IaiStance).
-                        if (secondaryAttack && __instance is Player heavy)
+                        if (secondaryAttack && __instance is Player player)
                         {
-                            IaiStance.StartHeavy(heavy);
+                            IaiStance.StartHeavy(player);
                         }
 
                         SwingWarp.BeginEven(animation, ChainLevel(attack),

@@ -238,7 +238,7 @@ namespace Iaido_Katana
         /// </summary>
         private static readonly Dictionary<ItemDrop.ItemData.SharedData, BaseMoveset> BaseMoves = new Dictionary<ItemDrop.ItemData.SharedData, BaseMoveset>();
         // The base weapon's original hit settings of each attack, put back when the katana's own cuts are off.
-        private static readonly Dictionary<Attack, (bool, float, float, float, Attack.AttackType)> KromHit = new Dictionary<Attack, (bool, float, float, float, Attack.AttackType)>();
+        private static readonly Dictionary<Attack, (bool hitThroughWalls, float heightChar1, float heightChar2, float rayWidthCharExtra, Attack.AttackType attackType)> KromHit = new Dictionary<Attack, (bool, float, float, float, Attack.AttackType)>();
         /// <summary>
         /// Holds the fields ApplyMoveSettings overwrites on a katana: the animation state, plus
         /// each attack's animation name, chain levels and random animations.
@@ -521,7 +521,7 @@ namespace Iaido_Katana
             return match.Success ? new Version(match.Groups[1].Value) : new Version(0, 0);
         }
         // Removes entries that are no longer bound from the main config file and saves it. With nothing given every orphaned entry goes.
-        private void DropOldSettings(params (string, string)[] old)
+        private void DropOldSettings(params (string section, string key)[] old)
         {
             try
             {
@@ -534,7 +534,7 @@ namespace Iaido_Katana
                 // name that is not an orphan, or that comes twice, fails Remove and is not
                 // counted.
                 List<ConfigDefinition> remove = old.Length > 0
-                    ? old.Select(o => new ConfigDefinition(o.Item1, o.Item2)).ToList()
+                    ? old.Select(o => new ConfigDefinition(o.section, o.key)).ToList()
                     : orphans.Keys.ToList();
                 int removed = 0;
                 foreach (ConfigDefinition key in remove)
@@ -578,7 +578,7 @@ namespace Iaido_Katana
                 "blackforge", 3, Katana.FlametalRecipe, "Upgrader6Weapon");
         }
         private static void AddKatana(string prefabName, string basePrefab, string token, Action<ItemDrop.ItemData.SharedData> applyStats, string look, Color tint,
-            string station, int stationLevel, (string, int, int)[] recipe, string idol)
+            string station, int stationLevel, (string item, int amount, int perLevel)[] recipe, string idol)
         {
             // CreateClonedPrefab copies the base prefab under the new name. A null result means
             // the base was missing; the katana is then left out entirely, with no entry in
@@ -622,7 +622,7 @@ namespace Iaido_Katana
             bool model = KatanaModelOn.Value && KatanaModel.Apply(item, look);
             if (!model) Tint(item, tint);
             // Only ingredients that exist go on the recipe, a missing one is logged.
-            foreach ((string prefab, int amount, int quality) in recipe.Where(x => PrefabManager.Instance.GetPrefab(x.Item1) == null))
+            foreach ((string prefab, int amount, int perLevel) in recipe.Where(x => PrefabManager.Instance.GetPrefab(x.item) == null))
             {
                 Log.LogWarning(prefabName + " recipe: item '" + prefab + "' does not exist in this game version");
             }
@@ -630,7 +630,7 @@ namespace Iaido_Katana
             if (!hasIdol) Log.LogWarning(prefabName + " recipe: idol '" + idol + "' does not exist in this game version");
             // Each tuple gives the item, the amount and the amount per upgrade level. Every
             // ingredient is marked as recovered when the item is broken down.
-            var requirements = recipe.Where(r => PrefabManager.Instance.GetPrefab(r.Item1) != null).Select(r => new RequirementConfig(r.Item1, r.Item2, r.Item3, true)).ToList();
+            var requirements = recipe.Where(r => PrefabManager.Instance.GetPrefab(r.item) != null).Select(r => new RequirementConfig(r.item, r.amount, r.perLevel, true)).ToList();
             // The idol goes last.
             if (hasIdol) requirements.Add(new RequirementConfig(idol, 1, 0));
             // Name and Description are localization tokens, so the item's text comes from
@@ -713,7 +713,7 @@ namespace Iaido_Katana
             // settings are rewritten after it.
             ApplyAttackSettings();
         }
-        private static (bool, float, float, float, Attack.AttackType) Krom(Attack attack)
+        private static (bool hitThroughWalls, float heightChar1, float heightChar2, float rayWidthCharExtra, Attack.AttackType attackType) Krom(Attack attack)
         {
             // Stored the first time an attack is seen and never updated. Later calls return the
             // values from before ApplyAttackSettings first overwrote those fields, not the ones it
@@ -748,18 +748,18 @@ namespace Iaido_Katana
                 var kromHeavy = Krom(heavy);
                 // With the full-body moves, both attacks hit through walls. Otherwise each keeps
                 // what it had when first recorded.
-                attack.m_hitThroughWalls = full || krom.Item1;
-                heavy.m_hitThroughWalls = full || kromHeavy.Item1;
+                attack.m_hitThroughWalls = full || krom.hitThroughWalls;
+                heavy.m_hitThroughWalls = full || kromHeavy.hitThroughWalls;
                 // With FullBody, the heavy is a vertical cut 120 degrees wide and 0.45 m thick. It
                 // has no character height offsets and 0.15 m of extra ray width against creatures.
                 // Without FullBody, the heavy uses HeavyAngle and HeavyRayWidth (45 and 0.9 by
                 // default) and Krom's recorded type, heights and extra width.
-                heavy.m_attackType = full ? Attack.AttackType.Vertical : kromHeavy.Item5;
+                heavy.m_attackType = full ? Attack.AttackType.Vertical : kromHeavy.attackType;
                 heavy.m_attackAngle = full ? OwnHeavyAngle : HeavyAngle.Value;
                 heavy.m_attackRayWidth = full ? OwnHeavyRayWidth : HeavyRayWidth.Value;
-                heavy.m_attackHeightChar1 = full ? 0f : kromHeavy.Item2;
-                heavy.m_attackHeightChar2 = full ? 0f : kromHeavy.Item3;
-                heavy.m_attackRayWidthCharExtra = full ? OwnHeavyCreatureExtra : kromHeavy.Item4;
+                heavy.m_attackHeightChar1 = full ? 0f : kromHeavy.heightChar1;
+                heavy.m_attackHeightChar2 = full ? 0f : kromHeavy.heightChar2;
+                heavy.m_attackRayWidthCharExtra = full ? OwnHeavyCreatureExtra : kromHeavy.rayWidthCharExtra;
                 // Off on both attacks, so the game does not lower the damage when one swing hits
                 // several targets.
                 attack.m_lowerDamagePerHit = false;

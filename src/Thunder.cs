@@ -108,9 +108,8 @@ namespace Iaido_Katana
                     Grip = crouched.Grip, BladeYaw = crouched.Yaw,
                     BladePitch = crouched.Pitch, EdgeRoll = crouched.Roll
                 };
-                Vector3 lp; Quaternion _; Vector3 ma;
-                StanceSolver.Sword(Vector3.zero, Quaternion.identity, hilt, out lp, out _, out ma);
-                toBack.Grip -= ma * SheatheOut;
+                StanceSolver.Sword(Vector3.zero, Quaternion.identity, hilt, out _, out _, out Vector3 mouth);
+                toBack.Grip -= mouth * SheatheOut;
                 toBack.Left = 0;
 
                 if (u0 < 0.75f)
@@ -138,13 +137,12 @@ namespace Iaido_Katana
 
             into.LeftAlongBlade = stance.LeftAlongBlade + (CrouchLeftAlong - stance.LeftAlongBlade) * crouch;
 
-            var held_sword = new StanceSettings
+            var heldSword = new StanceSettings
             {
                 Grip = crouched.Grip, BladeYaw = crouched.Yaw, BladePitch = crouched.Pitch, EdgeRoll = crouched.Roll
             };
-            Vector3 left; Quaternion q; Vector3 axis;
-            StanceSolver.Sword(Vector3.zero, Quaternion.identity, held_sword, out left, out q, out axis);
-            into.LeftHand = left + axis * CrouchLeftAlong;
+            StanceSolver.Sword(Vector3.zero, Quaternion.identity, heldSword, out Vector3 grip, out _, out Vector3 axis);
+            into.LeftHand = grip + axis * CrouchLeftAlong;
             into.MouthAxis = axis;
             into.HeadForward = stance.HeadForward;
 

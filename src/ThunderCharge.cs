@@ -39,8 +39,8 @@ namespace Iaido_Katana
                 Prefab = "fx_Lightning",
                 Clip = "EnergyRifle_ElecHumLoop1",
                 Copies = 1,
-                Each = 0.695f,
-                Active = 2.31f,
+                Volume = 0.695f,
+                Length = 2.31f,
             },
 
             // Crackles, coming faster as the charge gathers.
@@ -49,8 +49,8 @@ namespace Iaido_Katana
                 Prefab = "ChainLightning",
                 Clip = "Player_Weapons_Enchant_Lightning_Chain_0",
                 Copies = 1,
-                Each = 0.2f,
-                Active = 0.5f,
+                Volume = 0.2f,
+                Length = 0.5f,
             },
 
             // The rise, timed to end at full charge.
@@ -59,9 +59,9 @@ namespace Iaido_Katana
                 Prefab = "sfx_dverger_heal_start",
                 Clip = "Enemy_Dverger_ChargeUp_Big_01",
                 Copies = 1,
-                Each = 1f,
+                Volume = 1f,
                 Head = 0.2f,
-                Active = 2.538f,
+                Length = 2.538f,
             },
 
             Scream = new Part
@@ -69,8 +69,8 @@ namespace Iaido_Katana
                 Prefab = "sfx_fallenvalkyrie_attack_spin_charge",
                 Clip = "Enemy_FallenValkyrie_Attack_Wingspin_Charge_01",
                 Copies = 1,
-                Each = 0.595f,
-                Active = 1.514f,
+                Volume = 0.595f,
+                Length = 1.514f,
             },
 
             Ready = new Part
@@ -78,8 +78,8 @@ namespace Iaido_Katana
                 Prefab = "sfx_weapons_lightning_enable",
                 Clip = "Player_Weapons_Enchant_Lightning_Enable_02",
                 Copies = 1,
-                Each = 0.595f,
-                Active = 1.5f,
+                Volume = 0.595f,
+                Length = 1.5f,
             },
 
             Crack = new Part
@@ -87,8 +87,8 @@ namespace Iaido_Katana
                 Prefab = "vfx_lever",
                 Clip = "Thunder01",
                 Copies = 1,
-                Each = 1f,
-                Active = 3.48f,
+                Volume = 1f,
+                Length = 3.48f,
             };
 
         private static readonly Color BallLight = new Color(0.6f, 0.8f, 1.000f);
@@ -125,7 +125,7 @@ namespace Iaido_Katana
         private float Elapsed { get { return Time.time - _start; }}
         private static float Master { get { return Plugin.ChargeSoundVolume.Value; }}
 
-        internal static float RiseActive { get { return Rise.Active; }}
+        internal static float RiseLength { get { return Rise.Length; }}
 
         internal static ThunderCharge Begin(Player player, Transform rightHand, Transform leftHand, float prep)
         {
@@ -184,7 +184,7 @@ namespace Iaido_Katana
             }
             UpdateSound(t);
             UpdateBall(t);
-            if (t > _prep + Crack.Active + 0.5f) Destroy(gameObject);
+            if (t > _prep + Crack.Length + 0.5f) Destroy(gameObject);
         }
 
         private void UpdateSound(float t)
@@ -194,7 +194,7 @@ namespace Iaido_Katana
             {
                 float fadeIn = Mathf.Clamp01(t / HumFadeIn);
                 float fadeOut = Mathf.Clamp01((_prep - t) / HumEnd);
-                float volume = Mathf.Min(1f, Hum.Each * Master * (0.4f + 0.6f * share) * fadeIn * fadeOut);
+                float volume = Mathf.Min(1f, Hum.Volume * Master * (0.4f + 0.6f * share) * fadeIn * fadeOut);
                 foreach (var entry in _sources)
                 {
                     AudioSource source = entry.source;
@@ -209,9 +209,9 @@ namespace Iaido_Katana
             {
                 float at = _nextCrackle / _prep;
                 AudioSource crackle = Play(Crackle, Crackle.Clip + (1 + _crackles % 6), 0f,
-                    0.95f + 0.4f * at, Crackle.Each * (0.25f + 0.75f * at));
+                    0.95f + 0.4f * at, Crackle.Volume * (0.25f + 0.75f * at));
                 if (crackle)
-                    _sources[_sources.Count - 1] = (crackle, Time.time + Crackle.Active / crackle.pitch, crackle.volume);
+                    _sources[_sources.Count - 1] = (crackle, Time.time + Crackle.Length / crackle.pitch, crackle.volume);
                 _crackles++;
                 _nextCrackle += Mathf.Lerp(CrackleSlow, CrackleFast, at);
             }
@@ -222,23 +222,23 @@ namespace Iaido_Katana
                 if (t >= start)
                 {
                     _rise = true;
-                    Play(Rise, Rise.Clip, Rise.Head + skip, pitch, Rise.Each);
+                    Play(Rise, Rise.Clip, Rise.Head + skip, pitch, Rise.Volume);
                 }
             }
             if (!_scream && t >= _prep - ScreamBefore && Master > 0f)
             {
                 _scream = true;
-                Play(Scream, Scream.Clip, Mathf.Max(0f, ScreamBefore - _prep), 1f, Scream.Each);
+                Play(Scream, Scream.Clip, Mathf.Max(0f, ScreamBefore - _prep), 1f, Scream.Volume);
             }
             if (!_ready && t >= _prep - ReadyBefore && Master > 0f)
             {
                 _ready = true;
-                Play(Ready, Ready.Clip, Mathf.Max(0f, ReadyBefore - _prep) * ReadyPitch, ReadyPitch, Ready.Each);
+                Play(Ready, Ready.Clip, Mathf.Max(0f, ReadyBefore - _prep) * ReadyPitch, ReadyPitch, Ready.Volume);
             }
             if (!_crack && t >= _prep - CrackBefore && Master > 0f)
             {
                 _crack = true;
-                Play(Crack, Crack.Clip, Mathf.Max(0f, CrackBefore - _prep), 1f, Crack.Each);
+                Play(Crack, Crack.Clip, Mathf.Max(0f, CrackBefore - _prep), 1f, Crack.Volume);
             }
 
             // Sources with an end time fade out just before it.
@@ -255,12 +255,12 @@ namespace Iaido_Katana
         // When the rise starts, its pitch, and how far into the clip it starts, so it ends at full charge.
         internal static (float start, float pitch, float skip) RiseTiming(float prep)
         {
-            float pitch = Mathf.Clamp(Rise.Active / Mathf.Max(0.01f, prep - RiseEarly), 1f, RiseMaxPitch);
-            float length = Rise.Active / pitch;
+            float pitch = Mathf.Clamp(Rise.Length / Mathf.Max(0.01f, prep - RiseEarly), 1f, RiseMaxPitch);
+            float length = Rise.Length / pitch;
             return (Mathf.Max(0f, prep - length), pitch, length > prep ? (length - prep) * pitch : 0f);
         }
 
-        private AudioSource Play(Part part, string clipName, float from, float pitch, float each, bool loop = false)
+        private AudioSource Play(Part part, string clipName, float from, float pitch, float volume, bool loop = false)
         {
             var (clip, group) = ClipOf(part.Prefab, clipName);
             if (!clip) return null;
@@ -275,7 +275,7 @@ namespace Iaido_Katana
                 source.outputAudioMixerGroup = group;
                 source.loop = loop;
                 source.pitch = pitch;
-                source.volume = Mathf.Min(1f, each * Master);
+                source.volume = Mathf.Min(1f, volume * Master);
                 source.spatialBlend = 1f;
                 source.rolloffMode = AudioRolloffMode.Linear;
                 source.minDistance = 3f;
@@ -418,7 +418,7 @@ namespace Iaido_Katana
         {
             internal string Prefab, Clip;
             internal int Copies;
-            internal float Each, Head, Active;
+            internal float Volume, Head, Length;
         }
     }
 }

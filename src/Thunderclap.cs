@@ -58,7 +58,7 @@ internal static class Thunderclap
     /// <summary>
     /// Measured from where the player stands once the dash has finished, not from its start.
     /// </summary>
-    internal const float TrailEmitters = 4.25f; // How far ahead of the wielder the trail is spawned.
+    internal const float TrailAhead = 4.25f; // How far ahead of the wielder the trail is spawned.
 
     /// <summary>
     /// The one player whose attack is running; Busy compares against it, so no second player can
@@ -297,7 +297,7 @@ internal static class Thunderclap
         }
 
         // And those in front of the line's end, within a counter's swing.
-        Vector3 mid = _from + _dir * _distance + Vector3.up * BodyHeight;
+        Vector3 end = _from + _dir * _distance + Vector3.up * BodyHeight;
         int added = 0;
         foreach (Character who in Character.GetAllCharacters())
         {
@@ -305,10 +305,10 @@ internal static class Thunderclap
             Vector3 at = who.GetCenterPoint();
             // Checked from the line's end point at chest height, using the counter's range and
             // angle settings.
-            if (!Katana.InSwing(at - mid, _dir, who.GetRadius(), Plugin.CounterAreaRange.Value, Plugin.CounterAreaAngle.Value, 3f))
+            if (!Katana.InSwing(at - end, _dir, who.GetRadius(), Plugin.CounterAreaRange.Value, Plugin.CounterAreaAngle.Value, 3f))
                 continue;
             // A wall between them stops the hit.
-            if (Physics.Linecast(mid, at, Walls)) continue;
+            if (Physics.Linecast(end, at, Walls)) continue;
             caught.Add(who);
             // At the full distance, so these are hit as the dash nears its end.
             Targets.Add(new Target { Who = who, At = _distance });
@@ -334,9 +334,9 @@ internal static class Thunderclap
         HashSet<IDestructible> seen = new();
 
         // A little past the line's end, so a tree right where the dash stops is still caught.
-        Vector3 mid = _from + Vector3.up * BodyHeight;
+        Vector3 start = _from + Vector3.up * BodyHeight;
         // The sweep reaches 0.35 + 0.4 = 0.75 m beyond _distance.
-        foreach (RaycastHit hit in Physics.SphereCastAll(mid, Plugin.ThunderWidth.Value, _dir,
+        foreach (RaycastHit hit in Physics.SphereCastAll(start, Plugin.ThunderWidth.Value, _dir,
                      _distance + WallMargin + WallRadius, Chop.Mask))
         {
             IDestructible tree = Chop.Tree(hit.collider);
@@ -344,7 +344,7 @@ internal static class Thunderclap
 
             // The nearest point of the collider's bounds to the line's start; At is clamped, so a
             // tree past the end counts as reached at the end.
-            Vector3 at = hit.collider.ClosestPointOnBounds(mid);
+            Vector3 at = hit.collider.ClosestPointOnBounds(start);
             Trees.Add(new TreeTarget { Tree = tree, Point = at, At = Mathf.Clamp(Vector3.Dot(at - _from, _dir), 0f, _distance) });
         }
     }
@@ -361,7 +361,7 @@ internal static class Thunderclap
         if (prefab)
         {
             // Faces back along the line from a point 4.25 m ahead of where the player now stands.
-            Object.Instantiate(prefab, player.transform.position + _dir * TrailEmitters, Quaternion.LookRotation(-_dir));
+            Object.Instantiate(prefab, player.transform.position + _dir * TrailAhead, Quaternion.LookRotation(-_dir));
             return;
         }
         Plugin.Log.LogWarning($"thunderclap: effect '{TrailFx}' not found");
