@@ -107,10 +107,9 @@ namespace Iaido_Katana
                 if ( Blocked( from, point, tree ) )
                     continue;
                 done.Add( tree );
-                var dir = point - from;
                 // When the point lies within about a centimetre of from, the normalised offset
                 // would be meaningless, so the swing direction is used instead.
-                Hit( player, weapon, tree, point, dir.sqrMagnitude > 0.0001f ? dir.normalized : ahead );
+                Hit( player, weapon, tree, point, d.sqrMagnitude > 0.0001f ? d.normalized : ahead );
             }
             return done.Count;
         }

@@ -236,7 +236,7 @@ namespace Iaido_Katana
             bool on = swap != null && swap.Override != null && ReferenceEquals(current, swap.Override);
             // Switching controllers mid-attack would cut the playing clip, so any change waits for
             // both the character's attack flag and the animator's attack check to clear.
-            if (want != on && (((Character) player).InAttack() || AnimationSafety.Attacking(animator)))
+            if (want != on && (player.InAttack() || AnimationSafety.Attacking(animator)))
             {
                 Trace(player, "controller change deferred until attack ends", want, on, current, swap);
                 return;
@@ -250,7 +250,7 @@ namespace Iaido_Katana
             {
                 // Repair is also held back during an attack; CheckAt is not advanced then, so it
                 // runs as soon as the attack ends.
-                if (!((Character) player).InAttack() && !AnimationSafety.Attacking(animator))
+                if (!player.InAttack() && !AnimationSafety.Attacking(animator))
                 {
                     swap.CheckAt = Time.time + CheckInterval;
                     int repaired = Repair(swap);

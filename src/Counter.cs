@@ -61,11 +61,11 @@ namespace Iaido_Katana
             // The end of the swing is the attack state leaving once it has been seen. A swing that
             // never begins is released shortly, and any swing after a second.
             if (Time.time - _swingStart > SwingMaxTime
-                || (!((Character) player).InAttack() && (_swingSeen || Time.time - _swingStart > 0.3f)))
+                || (!player.InAttack() && (_swingSeen || Time.time - _swingStart > 0.3f)))
                 EndSwing();
             else
             {
-                if (((Character) player).InAttack())
+                if (player.InAttack())
                     _swingSeen = true;
 
                 // Paused frames keep the swing alive but write no speed.

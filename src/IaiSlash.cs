@@ -32,13 +32,11 @@ namespace Iaido_Katana
         /// </summary>
         internal static void Sample(float t, StanceSettings stance, StanceSettings into)
         {
-            Vector3 grip, axis;
-            Quaternion rot;
             StanceSettings sheathed = new StanceSettings
             {
                 Grip = stance.Grip, BladeYaw = stance.BladeYaw, BladePitch = stance.BladePitch, EdgeRoll = stance.EdgeRoll
             };
-            StanceSolver.Sword(Vector3.zero, Quaternion.identity, sheathed, out grip, out rot, out axis);
+            StanceSolver.Sword(Vector3.zero, Quaternion.identity, sheathed, out _, out _, out Vector3 axis);
 
             Key start = new Key
             {

@@ -2403,7 +2403,7 @@ namespace Iaido_Katana
         {
             Quaternion root = player.transform.rotation;
             Transform[] b = s.Bones;
-            Quaternion hipsTurn = new Quaternion(0, 0, 0, 1);
+            Quaternion hipsTurn = Quaternion.identity;
             if (restSpine)
             {
                 b[SpineLow].localRotation = RestSpine;

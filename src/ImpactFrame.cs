@@ -149,8 +149,7 @@ namespace Iaido_Katana
                     screen.y / Mathf.Max(1, Screen.height) * h)
                 : new Vector2(-1f, -1f);
 
-            bool invert = Plugin.ImpactInkInvert.Value;
-            Inkify(pixels, w, h, cut, invert);
+            Inkify(pixels, w, h, cut, Plugin.ImpactInkInvert.Value);
             _inkPicture.SetPixels32(pixels);
             _inkPicture.Apply(false);
             _ink.texture = _inkPicture;

@@ -979,7 +979,7 @@ namespace Iaido_Katana
                 mark.transform.localScale = new Vector3(MarkWidth * (1f + 0.5f * (1f - fade)),
                     length * (0.4f + 0.6f * grow), 1f);
                 // White at the start, reaching the look's colour when the hold ends.
-                var tint = Color.Lerp(new Color(1f, 1f, 1f, 1f), colour, Mathf.Clamp01(elapsed / hold));
+                var tint = Color.Lerp(Color.white, colour, Mathf.Clamp01(elapsed / hold));
                 tint.a = fade * alpha;
                 for (var i = 0; i < 4; i++)
                 {

@@ -269,8 +269,7 @@ internal static partial class KatanaModel
             variantMaterial.SetTexture("_EmissionMap", glow);
             variantMaterial.SetColor("_EmissionColor", glow ? GlowStrength : Color.black);
         }
-        MeshRenderer blade = node.AddComponent<MeshRenderer>();
-        blade.sharedMaterial = variantMaterial;
+        node.AddComponent<MeshRenderer>().sharedMaterial = variantMaterial;
         // Stored under the variant name, which MaterialFor later reads.
         Materials[variant] = variantMaterial;
 

@@ -565,8 +565,7 @@ namespace Iaido_Katana
             else
             {
                 StanceSettings angles = new StanceSettings { BladeYaw = k.Yaw, BladePitch = k.Pitch, EdgeRoll = k.Roll };
-                Vector3 grip, mouth;
-                StanceSolver.Sword(Vector3.zero, Quaternion.identity, angles, out grip, out rot, out mouth);
+                StanceSolver.Sword(Vector3.zero, Quaternion.identity, angles, out _, out rot, out _);
             }
             return new Pose
             {
@@ -731,9 +730,7 @@ namespace Iaido_Katana
 
         internal static Pose FromSettings(StanceSettings s)
         {
-            Quaternion rot;
-            Vector3 grip, mouth;
-            StanceSolver.Sword(Vector3.zero, Quaternion.identity, s, out grip, out rot, out mouth);
+            StanceSolver.Sword(Vector3.zero, Quaternion.identity, s, out _, out Quaternion rot, out _);
             return new Pose
             {
                 Grip = s.Grip,

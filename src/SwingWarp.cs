@@ -132,11 +132,11 @@ namespace Iaido_Katana
             if (_lease.Stalled(dt, paused)) { Cancel("owned animation made no progress"); return; }
             // With something other than a katana in hand the warp keeps running; this is
             // reported once.
-            if (!_foreignLogged && Plugin.LogCounters.Value && !Katana.IsKatana(((Humanoid)player).GetCurrentWeapon()))
+            if (!_foreignLogged && Plugin.LogCounters.Value && !Katana.IsKatana(player.GetCurrentWeapon()))
             {
                 _foreignLogged = true;
                 Plugin.Log.LogInfo($"swing {_key} still warping with " +
-                    $"{((Humanoid)player).GetCurrentWeapon()?.m_shared.m_name ?? "no weapon"} in hand: animator speed " +
+                    $"{player.GetCurrentWeapon()?.m_shared.m_name ?? "no weapon"} in hand: animator speed " +
                     $"{animator.speed:0.00}, hit done {_hitDone}, animation time {_animTime:0.00} s");
             }
             // Pausing freezes time, so nothing is written or counted while paused.
