@@ -403,7 +403,7 @@ namespace Iaido_Katana
 
         void Draw(float age)
         {
-            Color[] stops = _look == 3 ? FrostWave : RedWave;
+            Color[] stops = _look == KatanaLook.Frost ? FrostWave : RedWave;
             Camera cam = Camera.main;
             // The camera is taken into the wave's local space; with no main camera a point 5 units
             // behind at strip height stands in.

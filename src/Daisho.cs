@@ -16,7 +16,7 @@ namespace Iaido_Katana
     // toward the aim; a dodge cancels it.
     internal static class Daisho
     {
-        // Parry windows, as fractions of the run rather than clock times.
+        // The parry's beats, in seconds of the move's time.
         internal const float ParryKatanaAt = .11f;
         internal const float ParryWakizashiAt = .21f;
         // The opening beat: the strokes sit still for this long first.

@@ -266,7 +266,7 @@ namespace Iaido_Katana
         /// to 9 (Hips) and move bone 7 goes to 0 (Spine1). The first seven entries are hips and
         /// legs, which is what DaishoLegs counts in DaishoTail.
         /// </summary>
-        private static readonly int[] DaishoMap = { 9, 10, 11, 12, 13, 14, 15, 0, 1, 2, 3, 4, 5, 6, 7, 8 };
+        private static readonly int[] DaishoMap = { HipsBone, LUp, LLow, LFoot, RUp, RLow, RFoot, Spine1, Spine2, Neck, RArm, RFore, RHand, LArm, LFore, LHand };
 
         /// <summary>
         /// Where the wakizashi sits, and how it is turned, relative to the left hand while the move
@@ -891,7 +891,7 @@ namespace Iaido_Katana
                 }
                 if (afterimage == "Arc" || afterimage == "Both")
                 {
-                    KatanaFx.SlashArc(player.transform, 1, false, false, 0f, 0f, 0f);
+                    KatanaFx.SlashArc(player.transform, KatanaLook.Flametal, false, false, 0f, 0f, 0f);
                 }
                 if (Plugin.LogCounters.Value && afterimage != "Off")
                 {
@@ -1283,8 +1283,8 @@ namespace Iaido_Katana
                     {
                         // Upper clip 2 is read as the heavy (step 3) while combo step 3 is running
                         // or within HeavyWindow of StartHeavy.
-                        bool heavy = index == 2 && (s.Move == 1 && s.MoveStep == 3 || Time.time - s.HeavyAt < HeavyWindow);
-                        step = heavy ? 3 : index;
+                        bool heavy = index == 2 && (s.Move == 1 && s.MoveStep == Moves.HeavyStep || Time.time - s.HeavyAt < HeavyWindow);
+                        step = heavy ? Moves.HeavyStep : index;
                         clipTime = Moves.KeyTime(step, upper.normalizedTime * info.clip.length);
                         return true;
                     }
@@ -1317,7 +1317,7 @@ namespace Iaido_Katana
                 }
                 if (name == HeavyClip)
                 {
-                    step = 3;
+                    step = Moves.HeavyStep;
                     clipTime = state.normalizedTime * info.clip.length;
                     return true;
                 }
@@ -1351,7 +1351,7 @@ namespace Iaido_Katana
         private static void StartCombo(Player player, State s, int step, float clipTime)
         {
             s.MoveFrom = s.HasLast ? s.LastPose : Shown(player, s);
-            s.MoveFromScabbard = (step == 0 || step == 3) && s.HasLast && s.LastSheathed;
+            s.MoveFromScabbard = (step == 0 || step == Moves.HeavyStep) && s.HasLast && s.LastSheathed;
             s.MoveBlend = !s.HasLast;
             s.StrikeSounded = clipTime >= Moves.FullStrikeAt(step);
             s.Feet.Reset();
@@ -1816,7 +1816,7 @@ namespace Iaido_Katana
             s.RecFrames.WriteLine("time state clip weight move ownstep blending blocking standing x y z yaw");
             File.WriteAllText(path + "_info.txt", string.Join("\n", new[]
             {
-                "Iaido_Katana 0.4.1",
+                Plugin.ModName + " " + Plugin.ModVersion,
                 "SpineHold " + Plugin.StanceSpineHold.Value,
                 "ShoulderHold " + Plugin.StanceShoulderHold.Value,
                 "TorsoHold " + Plugin.StanceTorsoHold.Value,
@@ -2049,7 +2049,7 @@ namespace Iaido_Katana
             s.Trail?.Bold(fullBody || ownClip);
             // Own steps 3 and 4 are heavies: they get swell, glint and swing sound through
             // HeavyEvents instead of the plain strike sound.
-            bool heavy = ownClip && (s.OwnStep == 3 || s.OwnStep == 4);
+            bool heavy = ownClip && (s.OwnStep == Moves.HeavyStep || s.OwnStep == Moves.HeavyOutStep);
             if ((fullBody || ownClip) && !heavy && !s.StrikeSounded
                 && clipTime >= Moves.FullStrikeAt(fullBody ? s.MoveStep : s.OwnStep))
             {
@@ -2090,7 +2090,7 @@ namespace Iaido_Katana
             }
             // While the animator blends into own clip 0 or 3 and the stance is no longer wanted,
             // the weight is frozen so the stance does not fade halfway into the clip.
-            bool holdInto = ownClip && s.OwnBlending && !want && s.Weight > 0 && (s.OwnStep == 0 || s.OwnStep == 3);
+            bool holdInto = ownClip && s.OwnBlending && !want && s.Weight > 0 && (s.OwnStep == 0 || s.OwnStep == Moves.HeavyStep);
             if (holdInto && !s.HeldIntoClip && Plugin.LogCounters.Value)
             {
                 Plugin.Log.LogInfo(string.Format("stance held through the blend into own clip {0}", s.OwnStep));
@@ -3043,20 +3043,20 @@ namespace Iaido_Katana
             Transform visual = AnimatorOf(player).transform;
             if (d.IsParry)
             {
-                if (d.NextCut == 0 && d.T >= 0.11f)
+                if (d.NextCut == 0 && d.T >= Daisho.ParryKatanaAt)
                 {
                     d.NextCut = 1;
-                    KatanaFx.SlashArc(player.transform, 2, true, false, 0f, 0f, 0f);
+                    KatanaFx.SlashArc(player.transform, KatanaLook.Thunderblood, true, false, 0f, 0f, 0f);
                     ParryWave(player, visual, local, false);
                     if (Plugin.LogCounters.Value && local)
                     {
                         Plugin.Log.LogInfo("daisho parry: the katana's arc");
                     }
                 }
-                else if (d.NextCut == 1 && d.T >= 0.21f)
+                else if (d.NextCut == 1 && d.T >= Daisho.ParryWakizashiAt)
                 {
                     d.NextCut = 2;
-                    KatanaFx.SlashArc(player.transform, 3, true, false, ParryWakizashiRoll, 2.4f, 150f);
+                    KatanaFx.SlashArc(player.transform, KatanaLook.Frost, true, false, ParryWakizashiRoll, 2.4f, 150f);
                     ParryWave(player, visual, local, true);
                     if (local)
                     {
@@ -3072,7 +3072,7 @@ namespace Iaido_Katana
             while (d.NextCut < move.Cuts.Length && d.T >= move.Cuts[d.NextCut].Hit)
             {
                 DaishoMove.Cut cut = move.Cuts[d.NextCut++];
-                int look = cut.Wakizashi ? 3 : 2;
+                int look = cut.Wakizashi ? KatanaLook.Frost : KatanaLook.Thunderblood;
                 Quaternion root = player.transform.rotation;
                 KatanaFx.RanbuSound(visual.position + root * Vector3.up, look);
                 if (local && cut.Shape != null && cut.Shape.Length > 1)
@@ -3094,7 +3094,7 @@ namespace Iaido_Katana
                     Wakizashi = cut.Wakizashi,
                     DamageShare = cut.Wakizashi ? Plugin.CrescentWakizashiShare.Value : Plugin.CrescentKatanaShare.Value
                 };
-                Crescent.Spawn(cut.Shape, visual.position, root, look, group, d.NextCut > move.Cuts.Length - 2 ? 1.35f : 1f);
+                Crescent.Spawn(cut.Shape, visual.position, root, look, group, d.NextCut > move.Cuts.Length - 2 ? Crescent.FinisherScale : 1f);
             }
         }
 
@@ -3113,7 +3113,7 @@ namespace Iaido_Katana
                 Wakizashi = wakizashi,
                 DamageShare = (wakizashi ? Plugin.CrescentWakizashiShare.Value : Plugin.CrescentKatanaShare.Value) * Plugin.ParryWaveShare.Value
             };
-            Crescent.Spawn(new[] { -side, side }, visual.position, player.transform.rotation, wakizashi ? 3 : 2, group, 1f);
+            Crescent.Spawn(new[] { -side, side }, visual.position, player.transform.rotation, wakizashi ? KatanaLook.Frost : KatanaLook.Thunderblood, group, 1f);
         }
 
         /// <summary>
@@ -3287,7 +3287,7 @@ namespace Iaido_Katana
             Place(d.Blade.transform, wakiAt, wakiTurn, node, scale);
             d.Trail = d.Trail ?? BladeTrail.Make(player.transform, d.Blade.layer);
             d.TrailOn = d.Move != null && DaishoCut(d, true) && Plugin.SlashTrailOn.Value;
-            d.Trail?.Sample(d.Blade.transform, d.TrailOn, 3);
+            d.Trail?.Sample(d.Blade.transform, d.TrailOn, KatanaLook.Frost);
         }
 
         private static Quaternion RestSayaTurn(int rig)

@@ -491,7 +491,7 @@ namespace Iaido_Katana
             }
             // Look 0 draws a steady arc; every other look jitters radius, alpha and light each
             // frame.
-            var flicker = look != 0;
+            var flicker = look != KatanaLook.Steel;
             // Index 0 is the hot edge colour and index 1 the deep inner colour; look values not
             // matched by TrailOf get the steel colours.
             var colour = TrailOf(look)[0];
@@ -834,7 +834,7 @@ namespace Iaido_Katana
             }
             // Two layers: the sword swing at pitch 1.15 for any non-zero look and 1.25 for look 0,
             // and the knife swing at 0.9 pitch and 70% volume.
-            ImpactFrame.PlayLayer(point, SlashHigh, look != 0 ? 1.15f : 1.25f, volume, 0f, true, 0f);
+            ImpactFrame.PlayLayer(point, SlashHigh, look != KatanaLook.Steel ? 1.15f : 1.25f, volume, 0f, true, 0f);
             ImpactFrame.PlayLayer(point, SlashEdge, 0.9f, volume * 0.7f, 0f, true, 0f);
         }
 
@@ -932,7 +932,7 @@ namespace Iaido_Katana
             // separate mark glow colours.
             var colour = TrailOf(look)[0];
             Plugin.Instance.StartCoroutine(PlayMark(mark, mesh, light, along.normalized, colour, MarkLight,
-                look != 0 ? 1f : SteelMarkAlpha, hold, fade, length));
+                look != KatanaLook.Steel ? 1f : SteelMarkAlpha, hold, fade, length));
             var camera = GameCamera.instance;
             // Every mark, the cut flash included, shakes the camera when the SlashShake setting is
             // above zero.
@@ -1303,7 +1303,7 @@ namespace Iaido_Katana
                 return;
             }
             var lightning = BladeFx.Lightning(node, blade, source, LightningName,
-                BladeFx.StormHot, BladeFx.StormDeep, 1.56f, 1.3f);
+                BladeFx.StormHot, BladeFx.StormDeep, BladeFx.StormSize, BladeFx.StormBright);
             // The shell reuses the renderer material of the VFX node itself.
             var sourceRenderer = source.GetComponent<MeshRenderer>();
             var material = sourceRenderer ? sourceRenderer.sharedMaterial : null;

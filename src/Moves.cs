@@ -241,8 +241,8 @@ namespace Iaido_Katana
 
         internal static float KeyTime(int step, float clipTime)
         {
-            float from = step == 3 ? HeavyHit : HitTimes[step];
-            float to = UpperHitTimes[step == 3 ? 2 : step];
+            float from = step == HeavyStep ? HeavyHit : HitTimes[step];
+            float to = UpperHitTimes[step == HeavyStep ? 2 : step];
             return clipTime * from / to;
         }
 
@@ -296,9 +296,9 @@ namespace Iaido_Katana
         {
             switch (step)
             {
-                case 4:
+                case HeavyOutStep:
                     return HeavyOutHit;
-                case 3:
+                case HeavyStep:
                     return HeavyHit;
             }
             return HitTimes[Mathf.Clamp(step, 0, HitTimes.Length - 1)];
@@ -360,11 +360,11 @@ namespace Iaido_Katana
 
         private static float ElbowOutWeight(int step, float clipTime)
         {
-            if (step == 4)
+            if (step == HeavyOutStep)
             {
                 return 1f;
             }
-            if (step == 3)
+            if (step == HeavyStep)
             {
                 return Mathf.Clamp01((clipTime - HeavyOutFrom) / (HeavyOutTo - HeavyOutFrom));
             }
@@ -385,7 +385,7 @@ namespace Iaido_Katana
                 WriteFooting(BodyNow, into);
                 return;
             }
-            CrouchSettings.Lerp(Kamae, Lunge, step == 3 ? HeavyStepWeight(clipTime) : 0f, into);
+            CrouchSettings.Lerp(Kamae, Lunge, step == HeavyStep ? HeavyStepWeight(clipTime) : 0f, into);
         }
 
         internal static bool Owns(int step)
@@ -395,7 +395,7 @@ namespace Iaido_Katana
 
         internal static bool HasFullBody(int step)
         {
-            return FullBody && step >= 0 && step <= 4;
+            return FullBody && step >= 0 && step <= HeavyOutStep;
         }
 
         private static Key Two(float time, Vector3 grip, float yaw, float pitch, float roll)
@@ -411,9 +411,9 @@ namespace Iaido_Katana
         {
             switch (step)
             {
-                case 4:
+                case HeavyOutStep:
                     return FullHeavyOutBody;
-                case 3:
+                case HeavyStep:
                     return FullHeavyBody;
                 case 2:
                     return FullDiagonalBody;
@@ -427,9 +427,9 @@ namespace Iaido_Katana
         {
             switch (step)
             {
-                case 4:
+                case HeavyOutStep:
                     return FullHeavyOut;
-                case 3:
+                case HeavyStep:
                     return FullHeavy;
                 case 2:
                     return FullDiagonal;
@@ -796,7 +796,7 @@ namespace Iaido_Katana
                 into.LeftNatural = Mathf.Lerp(stance.LeftNatural, DiagonalLeftNatural, lowWeight);
                 return;
             }
-            Key[] keys = step == 3 ? (fromScabbard ? DrawUp : from.Grip.x > HeavyOutFrom ? RaiseUpWide : RaiseUp)
+            Key[] keys = step == HeavyStep ? (fromScabbard ? DrawUp : from.Grip.x > HeavyOutFrom ? RaiseUpWide : RaiseUp)
                 : step == 1 ? OverheadCut : step == 0 ? (fromScabbard ? DrawCut : SideCut) : DiagonalCut;
             Write(Sample(keys, clipTime, Mathf.Min(startClip, keys[0].Time - 0.05f), from, stance), stance, into);
         }
@@ -804,7 +804,7 @@ namespace Iaido_Katana
         internal static void Sheathe(float t, float hold, float length, Pose from, StanceSettings stance, StanceSettings into)
         {
             float local = t < hold ? 0f : (t - hold) * NotoBase / Mathf.Max(0.1f, length);
-            Key[] keys = from.Left > 0.5f && from.Along < 0 && from.Grip.y < 1.3f ? (EdgeDown(from) ? NotoFromHeavy : NotoFromLow) : Noto;
+            Key[] keys = from.Left > 0.5f && from.Along < 0 && from.Grip.y < NotoLowGrip ? (EdgeDown(from) ? NotoFromHeavy : NotoFromLow) : Noto;
             Write(Sample(keys, local, 0, from, stance), stance, into);
         }
 

@@ -46,7 +46,7 @@ namespace Iaido_Katana
                 for (var i = 0; i < code.Count - 1; i++)
                 {
                     if (code[i].LoadsField(blockTimer) && code[i + 1].opcode == OpCodes.Ldc_R4 &&
-                        (float)code[i + 1].operand == 0.25f)
+                        (float)code[i + 1].operand == Katana.VanillaParryWindow)
                     {
                         matches.Add(i + 1);
                     }
